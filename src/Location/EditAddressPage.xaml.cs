@@ -1,0 +1,451 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using fenravio.Common.Utilities;
+using Microsoft.AppCenter.Analytics;
+using fenravio.Common;
+using fenravio.Common.Objects;
+using Parse;
+using fenravio.Models.Local;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using fenravio.Models.Remote;
+
+namespace fenravio.Location
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class EditAddressPage : ContentPage, IPopUpInteractor
+    {
+        public AddressClass AddressClass { get; set; }
+
+        public List<StateClass> States { get; set; } = new List<StateClass>();
+        public List<AreaClass> Areas { get; set; } = new List<AreaClass>();
+        public List<BuildingClass> Buildings { get; set; } = new List<BuildingClass>();
+        public List<Branch> Branches { get; set; } = new List<Branch>();
+
+        BuildingClass SelectedBuilding { get; set; }
+        AreaClass SelectedArea { get; set; }
+        StateClass SelectedState { get; set; }
+        Branch SelectedBranch { get; set; }
+
+        string BuildingPopUpTitle = "Select Building";
+
+        string selectBuildingTxt = "Building Name";
+        string selectVillaTxt = "Street / Cluster";
+
+        string selectAreaTxt = "Neighbourhood / Area";
+        string selectStateTxt = "City";
+        string selectBranchTxt = "Branch";
+
+        int visibleIndex = 0;
+        bool _isVillaSelected = false;
+
+        GeneralItemSelectionPopUpView StateDialog;
+
+        GeneralItemSelectionPopUpView AreaDialog;
+
+        GeneralItemSelectionPopUpView BuildingDialog;
+
+        GeneralItemSelectionPopUpView BranchDialog;
+
+        #region constructors
+        /// <summary>
+        /// backButtonEnabled shows the back and cancel buttons, and after a save it also picks the
+        /// next page: settings if shown, categories if not.
+        /// </summary>
+        public EditAddressPage(bool backButtonEnabled = false, AddressClass addressClass = null)
+        {
+            AddressClass = addressClass;
+            States = StateModel.StateList;
+
+            InitializeComponent();
+            BindingContext = this;
+
+            // Fills the pickers before the cascade runs. SetStateView runs only for a new address,
+            // because on edit the saved selections must stay.
+            FillInitialValues();
+
+            if (AddressClass == null)
+            {
+                SetStateView();
+            }
+
+            BackButtonLayout.IsVisible = backButtonEnabled;
+            CancelButton.IsVisible = backButtonEnabled;
+        }
+        #endregion
+
+        #region helpers
+        private void FillInitialValues()
+        {
+            if (AddressClass != null)
+            {
+                ApartmenEntry.Text = AddressClass.ApartmentNumber;
+                // Edit path rebuilds the chain building -> area -> state from the saved
+                // BuildingId. Each lookup expects the previous one to have matched.
+                BuildingClass currentBuilding = BuildingModel.BuildingList.Find(x => x?.objectId == AddressClass.BuildingId);
+                AreaClass currentArea = AreaModel.AreaList.Find(x => x?.objectId == currentBuilding.AreaId);
+                StateClass currentState = StateModel.StateList.Find(x => x?.objectId == currentArea.StateId);
+
+				Branches = BranchHelper.GetServingBranches(currentBuilding.objectId);
+
+                // Keeps the user's current active branch if it serves this building, matched by
+                // name. Otherwise it falls back to the first serving branch.
+                SelectedBranch = Branches?.Find(x => x?.Name == BranchHelper.GetBranch(UserClassFunctions.GetUser().ActiveBranch)?.Name);
+                if (SelectedBranch == null)
+                {
+                    SelectedBranch = Branches[0];
+                }
+
+				SelectBranchLabel.Text = SelectedBranch.Name;
+
+                Buildings = BuildingModel.BuildingList?.Where(x => x?.AreaId == currentArea.objectId)?.ToList();
+
+                BuildingClass condo = Buildings?.Find(x => x?.objectId == currentBuilding.objectId);
+				SelectedBuilding = condo;
+                // A cluster building puts the form in villa mode. The building list then holds
+                // only clusters, or only non-clusters, so the picker matches the saved kind.
+                if (condo != null && condo.IsCluster)
+				{
+                    VillaImg.Source = "registerp_fullellipse.png";
+                    ApartmentImg.Source = "registerp_emptyellipse.png";
+					SelectBuildingLabel.Text = selectVillaTxt;
+                    ApartmenEntry.Placeholder = "Villa Number";
+
+                    Buildings = Buildings?.Where(x => x.IsCluster)?.ToList();
+						_isVillaSelected = true;
+
+                }
+                else
+                {
+                    VillaImg.Source = "registerp_emptyellipse.png";
+                    ApartmentImg.Source = "registerp_fullellipse.png";
+					SelectBuildingLabel.Text = selectBuildingTxt;
+                    ApartmenEntry.Placeholder = "Apartment Number";
+					Buildings = Buildings?.Where(x => x?.IsCluster == false)?.ToList();
+						_isVillaSelected = false;
+                }
+
+
+                // Replaces the mode caption set above with the saved building's name.
+                SelectedBuilding = condo;
+                SelectBuildingLabel.Text = SelectedBuilding.BuildingName;
+
+                Areas = AreaModel.AreaList?.Where(x => x?.StateId == currentState.objectId)?.ToList(); ;
+                SelectedArea = Areas.Find(x => x?.objectId == currentArea.objectId);
+				SelectAreaLabel.Text = SelectedArea.AreaName;
+
+                States = StateModel.StateList;
+                SelectedState = States?.Find(x => x?.objectId == currentState.objectId);
+                SelectStateLabel.Text = SelectedState.StateName;
+
+                AddressDetail.Text = AddressClass.Note;
+            }
+            else
+            {
+				// New address: lists are pre-filled from the first city, area and cluster
+				// building, with the area, building and branch pickers disabled. An empty list
+				// stops here, which leaves the later pickers as they were and skips the flag
+				// reset.
+				States = StateModel.StateList;
+                if (!States.Any())
+					return;
+				Areas = AreaModel.AreaList?.Where(x => x?.StateId == States[0].objectId)?.ToList();
+                SelectArea_AbsLayout.IsEnabled = false;
+                if (!Areas.Any())
+					return;
+				Buildings = BuildingModel.BuildingList?.Where(x => x?.AreaId == Areas[0]?.objectId && x.IsCluster)?.ToList();
+                SelectBuilding_AbsLayout.IsEnabled = false;
+                if (!Buildings.Any())
+					return;
+				Branches = BranchHelper.GetServingBranches(Buildings[0]?.objectId);
+                SelectBranch_AbsLayout.IsEnabled = false;
+                if (!Branches.Any())
+					return;
+				ResetAllCollectionSelections();
+            }
+        }
+
+        /// <summary>
+        /// Clears the IsSelected flag on the first flagged item in each list. It starts each picker
+        /// without a highlight.
+        /// </summary>
+        private void ResetAllCollectionSelections()
+        {
+			StateClass selectedState = States.FirstOrDefault((arg) => arg.IsSelected);
+			if (selectedState != null)
+			{
+				selectedState.IsSelected = false;
+			}
+
+			AreaClass selectedArea = Areas.FirstOrDefault((arg) => arg.IsSelected);
+			if (selectedArea != null)
+			{
+				selectedArea.IsSelected = false;
+			}
+
+			BuildingClass selectedBuilding = Buildings.FirstOrDefault((arg) => arg.IsSelected);
+			if (selectedBuilding != null)
+			{
+				selectedBuilding.IsSelected = false;
+			}
+
+			Branch selectedBranch = Branches.FirstOrDefault((arg) => arg.IsSelected);
+			if (selectedBranch != null)
+			{
+				selectedBranch.IsSelected = false;
+			}
+        }
+        #endregion
+
+        #region event handlers
+        private async void ConfirmButton_Clicked(object sender, EventArgs e)
+        {
+            // The loading overlay is shown first, so every early return below hides it before
+            // showing an alert.
+            MyDevice.rootPage.ShowLoading();
+            // All four selections and a non-blank apartment number are required.
+            if (SelectedState == null || SelectedArea == null || SelectedBuilding == null || SelectedBranch == null || string.IsNullOrWhiteSpace(ApartmenEntry.Text))
+            {
+                MyDevice.rootPage.HideLoading();
+                AlertClass alert = AlertModel.GetAlert(AlertType.Address_Add_Fail);
+                await DisplayAlert(alert.Title, alert.Message, alert.OkText);
+                return;
+            }
+            if (AddressClass != null)
+            {
+                // Editing with the same apartment, building, branch and note is treated as no
+                // change, and nothing is sent.
+                if (ApartmenEntry.Text == AddressClass.ApartmentNumber && SelectedBuilding.objectId == AddressClass.BuildingId)
+                {
+                    if (SelectedBranch.ID == AddressClass.BranchId && AddressDetail.Text == AddressClass.Note)
+                    {
+                        MyDevice.rootPage.HideLoading();
+                        AlertClass alert = AlertModel.GetAlert(AlertType.Address_Update_Same);
+                        await DisplayAlert(alert.Title, alert.Message, alert.OkText);
+                        return;
+                    }
+
+                }
+            }
+            // A building named "OTHER" needs a note. Note text equal to the placeholder wording
+            // counts as not filled in.
+            if ((SelectedBuilding?.BuildingName == "OTHER" && string.IsNullOrWhiteSpace(AddressDetail.Text)) || AddressDetail.Text == "Full address(Street/ Floor/ Landmark)")
+            {
+                MyDevice.rootPage.HideLoading();
+                AlertClass alert = AlertModel.GetAlert(AlertType.Address_Update_Same);
+                await DisplayAlert(alert.Title, "The Full address(Street/ Floor/ Landmark) is mandatory. Kindly fill it.", alert.OkText);
+                return;
+            }
+
+            AddressClass newAddress = new AddressClass();
+
+            // Name, surname and phone come from the current Parse user, not from the form.
+            newAddress.Name = ((ParseUser)ParseUser.CurrentUser).Get<string>("FirstName");
+            newAddress.Surname = ((ParseUser)ParseUser.CurrentUser).Get<string>("LastName");
+            newAddress.PhoneNumber = ((ParseUser)ParseUser.CurrentUser).Get<string>("PhoneNumber");
+            newAddress.Address = SelectedArea?.AreaName;
+            newAddress.AddressDescription = SelectedBuilding?.BuildingName;
+            //AddressLine3 holds the apartment number
+            newAddress.AddressLine3 = ApartmenEntry.Text;
+            newAddress.Note = AddressDetail.Text;
+            newAddress.BuildingId = SelectedBuilding.objectId;
+            newAddress.UserID = ((ParseUser)ParseUser.CurrentUser).ObjectId;
+            // Saved inactive; MakeActive below activates it only after the server call succeeds.
+            newAddress.IsActive = false;
+            newAddress.ApartmentNumber = ApartmenEntry.Text;
+            // BranchId is null when no branch serves the building.
+            if (Branches != null && Branches.Count() > 0)
+            {
+                newAddress.BranchId = SelectedBranch.ID;
+            }
+            else
+            {
+                newAddress.BranchId = null;
+            }
+
+            if (AddressClass == null)
+            {
+                // AddressClass is assigned before the send, whether or not the send succeeds.
+                AddressClass = newAddress;
+                var success = await AddressModel.SendAddressToRemote(newAddress);
+                if (!success)
+                {
+                    MyDevice.rootPage.HideLoading();
+                    AlertClass alert = AlertModel.GetAlert(AlertType.Connection_Alert);
+                    await DisplayAlert(alert.Title, alert.Message, alert.OkText);
+                    return;
+                }
+            }
+            else
+            {
+                // Update reuses the existing Id so the server record is replaced rather than
+                // duplicated.
+                newAddress.Id = AddressClass.Id;
+                var success = await AddressModel.UpdateAddress(newAddress);
+                if (!success)
+                {
+                    MyDevice.rootPage.HideLoading();
+                    AlertClass alert = AlertModel.GetAlert(AlertType.Connection_Alert);
+                    await DisplayAlert(alert.Title, alert.Message, alert.OkText);
+                    return;
+                }
+            }
+
+            AddressClassFunctions.MakeActive(newAddress);
+
+            // Switching branch clears per-branch product data and re-initialises the cart. Prices
+            // and stock differ by branch, so the old cart must not carry over. This runs only
+            // after the address is saved.
+            if (SelectedBranch.ID != UserClassFunctions.GetActiveBranchFromUser())
+            {
+                UserClassFunctions.AddActiveBranchToUser(SelectedBranch.ID);
+                ProductBranchInfoModel.PopulateProductBranchInfoDictionary(null);
+				Cart.Initialize();
+			}
+
+
+            MyDevice.rootPage.HideLoading();
+            // Tracks area, building name and branch ID for each saved address.
+            Analytics.TrackEvent("AddressPage", new Dictionary<string, string> { { "Area", SelectedArea?.AreaName }, { "Building", SelectedBuilding?.BuildingName }, { "Branch", SelectedBranch.ID.ToString() } });
+            AlertClass alertClass = AlertModel.GetAlert(AlertType.Address_Add_Success);
+            await DisplayAlert(alertClass.Title, alertClass.Message, alertClass.OkText);
+            if (BackButtonLayout.IsVisible)
+            {
+                MyDevice.rootPage.LoadSettingsPage();
+            }
+            else
+            {
+                MyDevice.rootPage.LoadCategoriesPage();
+            }
+        }
+        /// <summary>
+        /// With several cities and none chosen, the user must pick one, so the area is cleared and
+        /// nothing else changes. A single city is selected automatically. Example: StateList with 1
+        /// entry -&gt; States[0] becomes SelectedState.
+        /// </summary>
+        private void SetStateView()
+        {
+            if (SelectedState == null && States.Count > 1)
+            {
+                SelectedArea = null;
+                return;
+            }
+
+            if (SelectedState == null && States.Count == 1)
+            {
+                SelectedState = States[0];
+                SelectStateLabel.Text = SelectedState.StateName;
+            }
+            // A new city enables the area picker and disables building and branch, since those
+            // depend on the area.
+            Areas = AreaModel.AreaList?.Where(x => x.StateId == SelectedState.objectId)?.ToList(); ;
+            SelectArea_AbsLayout.IsEnabled = true;
+			SelectAreaLabel.Text = selectAreaTxt;
+
+            SelectBuilding_AbsLayout.IsEnabled = false;
+			SelectBuildingLabel.Text = selectBuildingTxt;
+
+			SelectBranch_AbsLayout.IsEnabled = false;
+			SelectBranchLabel.Text = selectBranchTxt;
+
+			// Clears old highlight flags so the lists opened next show no stale selection.
+			AreaClass selectedArea = Areas.FirstOrDefault((arg) => arg.IsSelected);
+			if (selectedArea != null)
+			{
+				selectedArea.IsSelected = false;
+			}
+
+			BuildingClass selectedBuilding = Buildings.FirstOrDefault((arg) => arg.IsSelected);
+			if (selectedBuilding != null)
+			{
+				selectedBuilding.IsSelected = false;
+			}
+
+			Branch selectedBranch = Branches.FirstOrDefault((arg) => arg.IsSelected);
+			if (selectedBranch != null)
+			{
+				selectedBranch.IsSelected = false;
+			}
+        }
+
+        /// <summary>
+        /// Without an area there is no building list, so the building is cleared.
+        /// </summary>
+        private void SetAreaView()
+        {
+			if (SelectedArea == null)
+            {
+                SelectedBuilding = null;
+                return;
+            }
+            // Buildings are filtered by area and by the villa/apartment mode. Toggling the mode
+            // therefore needs this call again.
+            Buildings = BuildingModel.BuildingList?.Where(x => x.AreaId == SelectedArea?.objectId && x.IsCluster == _isVillaSelected)?.ToList();
+            SelectBuilding_AbsLayout.IsEnabled = true;
+
+            if (_isVillaSelected)
+            {
+                SelectBuildingLabel.Text = selectVillaTxt;
+            }
+            else
+            {
+                SelectBuildingLabel.Text = selectBuildingTxt;
+            }
+
+			// Branch stays disabled until a building is picked.
+			SelectBranch_AbsLayout.IsEnabled = false;
+			SelectBranchLabel.Text = selectBranchTxt;
+
+			BuildingClass selectedBuilding = Buildings.FirstOrDefault((arg) => arg.IsSelected);
+			if (selectedBuilding != null)
+			{
+				selectedBuilding.IsSelected = false;
+			}
+
+			Branch selectedBranch = Branches.FirstOrDefault((arg) => arg.IsSelected);
+			if (selectedBranch != null)
+			{
+				selectedBranch.IsSelected = false;
+			}
+        }
+        /// <summary>
+        /// Without a building no branch can be served, so the branch is cleared.
+        /// </summary>
+        private void SetBuildingView()
+        {
+            if (SelectedBuilding == null)
+            {
+                SelectedBranch = null;
+                return;
+            }
+            // Branches are reloaded only when the building belongs to the current list. Otherwise
+            // the previous Branches list is kept.
+            if (Buildings.Contains(SelectedBuilding))
+            {
+                Branches = BranchHelper.GetServingBranches(SelectedBuilding?.objectId);
+                // Exactly one serving branch is chosen for the user. With two or more, the user
+                // must pick.
+                if (Branches.Count > 0 && Branches.Count < 2)
+                {
+                    SelectedBranch = Branches[0];
+                    SelectBranchLabel.Text = SelectedBranch.Name;
+                }
+            }
+			SelectBranch_AbsLayout.IsEnabled = true;
+            if (Branches?.Count == 1)
+            {
+                SelectBranchLabel.Text = Branches[0].Name;
+                SelectedBranch = Branches[0];
+            }
+
+            // Clears any leftover highlight in the branch list.
+            Branch selectedBranch = Branches.FirstOrDefault(arg => arg.IsSelected);
+            if (selectedBranch != null)
+            {
+                selectedBranch.IsSelected = false;
+            }
+        }
+        #endregion
+    }
+}
