@@ -8,7 +8,6 @@ using fenravio.Models.Remote;
 using fenravio.Common.Utilities;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
-using Plugin.Media;
 using Plugin.Media.Abstractions;
 
 namespace fenravio

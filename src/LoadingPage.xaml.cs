@@ -8,7 +8,6 @@ using Parse;
 using Plugin.Connectivity;
 using fenravio.Common.Objects;
 using fenravio.Common.Utilities;
-using fenravio.Common.Utility;
 using fenravio.Location;
 using fenravio.MainViews;
 using fenravio.Models.Local;

@@ -4,11 +4,9 @@ using System.Globalization;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using Plugin.LocalNotifications.Abstractions;
 using Plugin.LocalNotifications;
 using System.Threading;
 using Parse;
-using Microsoft.AppCenter;
 using Microsoft.AppCenter.Crashes;
 
 namespace fenravio

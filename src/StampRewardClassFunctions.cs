@@ -6,7 +6,6 @@ using fenravio.Models.Local;
 using SQLite;
 using fenravio.Common.Objects;
 using Parse;
-using fenravio.Common.ApiFunclasses;
 
 namespace fenravio
 {

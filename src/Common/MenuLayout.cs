@@ -15,9 +15,7 @@ using fenravio.Common.ViewCells;
 using fenravio.Models.Local;
 using fenravio.Models.Remote;
 using System.Collections.ObjectModel;
-using FFImageLoading;
 using FFImageLoading.Forms;
-using FFImageLoading.Config;
 
 namespace fenravio.Common
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using fenravio.Common.CustomRenderers;
 using fenravio.Common.Utilities;
 using Rg.Plugins.Popup.Animations;
-using Rg.Plugins.Popup.Converters.TypeConverters;
 using Rg.Plugins.Popup.Enums;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
@@ -11,7 +10,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace fenravio.Location {
-	[XamlFilePath("Location/FindLocationPopUp.xaml")]
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class FindLocationPopUp : PopupPage, IDisposable {
 		private async void CloseTapGestureRecognizer_OnTapped(object sender, EventArgs e) {

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using fenravio.Common;
-using fenravio.Common.Converters;
+using Objects = fenravio.Common.Objects;
 using fenravio.Common.Headers;
 using fenravio.Common.Utilities;
 using fenravio.Common.ViewCells;

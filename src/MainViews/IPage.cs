@@ -1,6 +1,5 @@
 using System;
 using Xamarin.Forms;
-using Raspberry.Common.Models.Server;
 using fenravio.Common;
 using fenravio.Models.Remote;
 using System.Linq;

@@ -18,11 +18,9 @@ using Plugin.Connectivity;
 using fenravio.Common.Objects;
 using Plugin.ExternalMaps;
 using Plugin.ExternalMaps.Abstractions;
-using fenravio.Product.Cells;
 using fenravio.Location;
 using Acr.UserDialogs;
 using Xamarin.Forms.PlatformConfiguration;
-using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 
 namespace fenravio.MainViews
 {

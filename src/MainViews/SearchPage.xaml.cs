@@ -12,7 +12,6 @@ using Raspberry.Common.Views;
 
 using fenravio.Common;
 using fenravio.Common.Utilities;
-using fenravio.Common.Models;
 using fenravio.Common.Objects;
 using fenravio.Common.Headers;
 using fenravio.Common.Views;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using fenravio.Common;
 using fenravio.Common.CustomRenderers;
-using fenravio.Common.Popup;
 using fenravio.Common.Utilities;
 using fenravio.Models.Remote;
 using Parse;
@@ -17,9 +16,7 @@ using Label = Xamarin.Forms.Label;
 using fenravio.Common.Objects;
 using Product = fenravio.Common.Objects.Product;
 using FFImageLoading.Forms;
-using FFImageLoading;
 using fenravio.Stamp;
-using fenravio.Helpers;
 using fenravio.Models.Local;
 
 

@@ -1,6 +1,4 @@
 using fenravio.Models.Local;
-using fenravio.Models.Parse;
-using fenravio.ViewModels;
 using Rg.Plugins.Popup.Pages;
 using System;
 using Xamarin.Forms;

@@ -1,7 +1,6 @@
 using System.Threading;
 using fenravio.Common.CustomRenderers;
 using fenravio.Common.Objects;
-using fenravio.Common.Pages;
 using fenravio.Common.Utilities;
 using fenravio.Models.Remote;
 using Xamarin.Forms;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using fenravio.Common.ClassExtentions;
 using fenravio.Common.CustomRenderers;
 using fenravio.Common.Objects;
 using fenravio.Common.Utilities;

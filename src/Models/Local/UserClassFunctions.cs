@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using fenravio.Common.Utilities;
 using SQLite;
 using Microsoft.AppCenter.Crashes;
-using fenravio.Models.Utilities.Helper;
 
 namespace fenravio.Models.Local
 {
