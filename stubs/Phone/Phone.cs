@@ -186,7 +186,7 @@ namespace Phone
 			var line = Draw().FirstOrDefault(l => l.N == n);
 			var act = line == null ? null : action(line);
 			if (act == null)
-				Print(what + ": " + (line == null ? "no element [" + n + "]" : "[" + n + "] takes no " + what));
+				Print(what + ": " + (line == null ? "no element [" + n + "]" : "[" + n + "] takes no " + (what == "type" ? "text" : what == "pick" ? "item" : "tap")));
 			else if (!line.Enabled)
 				Print(what + ": [" + n + "] is disabled");
 			else

@@ -61,17 +61,16 @@ namespace Phone
 					};
 				}
 			}
-			var children = ((IElementController)element).LogicalChildren.ToList();
-			if (element is ListView list)
-				children.AddRange(Rows(list).Select(r => r.cell));
-			foreach (var child in children.Distinct())
+			var list = element as ListView;
+			var cells = list == null ? new List<Cell>() : Rows(list).Select(r => r.cell).ToList();
+			foreach (var child in ((IElementController)element).LogicalChildren.Concat(cells).Distinct().ToList())
 				Enable(child);
 			// A list's header, footer and rows are laid out as its renderer would: full width, their
 			// own height.
-			if (element is ListView lv)
+			if (list != null)
 			{
-				double width = lv.Width > 0 ? lv.Width : ScreenRect.Width;
-				var views = new[] { lv.HeaderElement, lv.FooterElement }.Concat(Rows(lv).Select(r => (r.cell as ViewCell)?.View));
+				double width = list.Width > 0 ? list.Width : ScreenRect.Width;
+				var views = new[] { list.HeaderElement, list.FooterElement }.Concat(cells.OfType<ViewCell>().Select(c => c.View));
 				foreach (var view in views.OfType<View>().Where(view => view.Width != width || view.Height <= 0))
 					view.Layout(new Rectangle(0, 0, width, view.Measure(width, double.PositiveInfinity, MeasureFlags.IncludeMargins).Request.Height));
 			}
@@ -301,7 +300,7 @@ namespace Phone
 		{
 			switch (source)
 			{
-				case FileImageSource f: return f.File;
+				case FileImageSource f: return f.File == null ? null : System.IO.Path.GetFileName(f.File);
 				case UriImageSource u: return u.Uri?.ToString();
 				case null: return null;
 				default: return source.GetType().Name;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Pages;
-using Xamarin.Forms;
 
 namespace Rg.Plugins.Popup.Services
 {
@@ -27,8 +26,6 @@ namespace Rg.Plugins.Popup.Services
 
 		public async Task PushAsync(PopupPage page, bool animate = true)
 		{
-			if (page.Parent == null)
-				page.Parent = Application.Current;
 			Phone.Phone.Overlays.Add(page);
 			page.SendAppearing();
 			await page.SendAppearingAnimationEndAsync();

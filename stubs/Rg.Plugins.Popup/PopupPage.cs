@@ -19,6 +19,7 @@ namespace Rg.Plugins.Popup.Pages
 
 		public ScaleAnimation Animation { get; set; }
 
+		// The stand-in phone has no tap on the shade around a popup, so these two are never raised there.
 		public event EventHandler BackgroundClicked;
 
 		protected virtual bool OnBackgroundClicked()
