@@ -4,10 +4,12 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using fenravio.Common.Utilities;
 using fenravio.Models.Local;
 using fenravio.Models.Remote;
+using Parse;
 using Xamarin.Forms;
 
 namespace fenravio.Common.Objects
@@ -31,6 +33,12 @@ namespace fenravio.Common.Objects
         private Cart()
         {
         }
+
+        /// <summary>
+        /// The running cart reminder (CartNotification), null while none runs. It starts when a
+        /// signed-in user's cart gets products and is cancelled when the cart is emptied or ordered.
+        /// </summary>
+        public static CancellationTokenSource CartNotificationToken { get; private set; }
 
         private string _note = string.Empty;
         /// <summary>
@@ -163,8 +171,10 @@ namespace fenravio.Common.Objects
         /// </summary>
         public static async Task<AlertClass> IsCheckoutAllowed()
         {
-            // The opening hours are read again, as they may have changed since the app started.
+            // The opening hours and the open branches are read again, as they may have changed
+            // since the app started.
             await SettingsModel.GetVersionFromRemote();
+            await BranchModel.FetchBranches();
 
             var now = MyDevice.DubaiDateTimeNow;
             if (!IsStoreOpen(now))
@@ -372,6 +382,17 @@ namespace fenravio.Common.Objects
             OnPropertyChanged(nameof(ProductTotalPrice));
             OnPropertyChanged(nameof(PromotionTotalDiscountPrice));
             MyDevice.mCartLayout?.RefreshView();
+
+            if (ProductsInCart.Count == 0 && CartNotificationToken != null)
+            {
+                CartNotificationToken.Cancel();
+                CartNotificationToken = null;
+            }
+            else if (ProductsInCart.Count > 0 && CartNotificationToken == null && ParseUser.CurrentUser != null)
+            {
+                CartNotificationToken = new CancellationTokenSource();
+                CartNotification.ExecuteCartNotificationService(CartNotificationToken, LocalTime.Time.DateTime);
+            }
         }
 
         void OnPropertyChanged(string propertyName)
