@@ -108,6 +108,7 @@ namespace tests
 			var screen = TestApp.Do("tap BasketIcon");
 			Assert.Contains("BasketIcon.png 3", screen);
 			Assert.Contains("Label: AED 17.00", screen); // apples' line: 2 x 8.50
+			Assert.Contains("Image: prd02.jpg\n  Label: Bananas", screen); // added on the page left before
 			var totals = "Label: Subtotal\nLabel: 23.25\nLabel: Delivery Fee\nLabel: FREE\nLabel: Total Discount\nLabel: 4.65\nLabel: Total\nLabel: 18.60";
 			Assert.Contains(totals, screen);
 

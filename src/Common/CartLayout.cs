@@ -544,6 +544,10 @@ namespace fenravio.Common {
 			Rectangle mainDestionation;
 			Rectangle otherDeslete;
 			if (!IsCartOpen) {
+				// The page left last released the rows' images; the rows show them again.
+				foreach (CartCellNew cell in mCartListView.TemplatedItems) {
+					cell.Restart();
+				}
 
 				offsetX = -MyDevice.GetScaledSize(mCartWidth);
 

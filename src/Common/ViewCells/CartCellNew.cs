@@ -172,19 +172,20 @@ namespace fenravio.Common.ViewCells
                 return;
             }
 
-            if (!LastSixCell.Contains(this))
-                LastSixCell.Enqueue(this);
-
             Restart();
         }
 
         /// <summary>
-        /// Shows the bound product again from scratch: texts, image, count and price.
+        /// Shows the bound product again from scratch: texts, image, count and price; the cell
+        /// joins LastSixCell again if a page's Dispose took it out.
         /// </summary>
         public void Restart()
         {
             if (product == null)
                 return;
+
+            if (!LastSixCell.Contains(this))
+                LastSixCell.Enqueue(this);
 
             _productNameLabel.Text = product.Name;
             _productQuantityLabel.Text = product.Quantity;
