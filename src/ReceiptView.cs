@@ -210,7 +210,7 @@ namespace fenravio
             var status = StatusOf(_order);
 
             AddTitle("ORDER " + _order.ObjectId);
-            AddText(_order.CreatedAt?.ToString("dd MMM yyyy HH:mm") ?? "");
+            AddText((_order.CreatedAt + LocalTime.Offset)?.ToString("dd MMM yyyy HH:mm") ?? "");
             AddLine("Status", status);
             if (status == StatusCancelled)
                 AddLine("Reason", TextOf(_order, "CancelReason", "-"));

@@ -206,10 +206,10 @@ namespace tests
 		{
 			StartSignedIn();
 			StoreOrder("orderOld", "2026-01-05T10:00:00.000Z", "old one");
-			StoreOrder("orderNew", "2026-02-05T10:00:00.000Z", "new one");
+			StoreOrder("orderNew", "2026-02-04T21:30:00.000Z", "new one");
 			var screen = TestApp.Do("tap MenuIcon", "tap Track & History");
 			Assert.Contains("== TrackHistoryPage ==", screen);
-			Assert.True(screen.IndexOf("05 Feb 2026") < screen.IndexOf("05 Jan 2026"), screen);
+			Assert.True(screen.IndexOf("Order of 05 Feb 2026 01:30") < screen.IndexOf("Order of 05 Jan 2026 14:00"), screen); // Dubai time
 			Assert.Contains("Placed - AED 15.00", screen);
 
 			screen = TestApp.Do("tap Order of 05 Jan 2026");

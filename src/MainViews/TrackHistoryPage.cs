@@ -121,7 +121,7 @@ namespace fenravio.MainViews
                     .Select(x => new OrderRow
                     {
                         Order = x,
-                        Title = "Order of " + (x.CreatedAt?.ToString("dd MMM yyyy HH:mm") ?? ""),
+                        Title = "Order of " + ((x.CreatedAt + LocalTime.Offset)?.ToString("dd MMM yyyy HH:mm") ?? ""),
                         Detail = ReceiptView.StatusOf(x) + " - AED " + (x.ContainsKey("Total") ? x.Get<double>("Total") : 0).ToString("0.00")
                     })
                     .ToList();
