@@ -3,6 +3,7 @@
 //   tap N|TEXT, type N TEXT, pick N ITEM, back, notify JSON, show, quit
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -103,7 +104,23 @@ namespace Phone
 		{
 			EnterMain();
 			Run(app.SendStart);
+			// The first screen comes up at once; while it loads, the screen is shown at each step
+			// of its progress bars.
+			var bars = new List<ProgressBar>();
+			Collect(app.MainPage, bars);
+			PropertyChangedEventHandler progressed = (s, e) => { if (e.PropertyName == "Progress") Out.WriteLine(Screen); };
+			Out.WriteLine(Screen);
+			bars.ForEach(b => b.PropertyChanged += progressed);
 			RunQueue();
+			bars.ForEach(b => b.PropertyChanged -= progressed);
+		}
+
+		static void Collect(Element element, List<ProgressBar> bars)
+		{
+			if (element is ProgressBar bar)
+				bars.Add(bar);
+			foreach (var child in ((IElementController)element)?.LogicalChildren ?? Enumerable.Empty<Element>())
+				Collect(child, bars);
 		}
 
 		/// <summary>One line to the phone's output (toasts, opened links, maps, notifications, ...).</summary>

@@ -208,6 +208,9 @@ namespace Phone
 					case ListView list:
 						List(list, depth, x, y, enabled, input);
 						return;
+					case ProgressBar bar:
+						Add(depth, "ProgressBar", Math.Round(bar.Progress * 100) + "%", tap, enabled, input, rect);
+						return;
 				}
 				var image = ImageName(v.GetType().GetProperty("Source")?.GetValue(v) as ImageSource);
 				if (image != null)
