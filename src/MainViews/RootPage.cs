@@ -190,6 +190,14 @@ namespace fenravio.MainViews
                 var index = _history.FindIndex(x => x.PageType == typeof(T));
                 if (index >= 0)
                     _history.RemoveRange(index, _history.Count - index);
+
+                // The profile, e-mail, password and address pages lead to one another; each
+                // replaces the other, so back returns to the page they were opened from.
+                if (IsSettingsChild(typeof(T)))
+                {
+                    while (_history.Count > 0 && IsSettingsChild(_history.Last().PageType))
+                        _history.RemoveAt(_history.Count - 1);
+                }
             }
 
             var entry = new HistoryEntry { PageType = typeof(T), Create = () => create(), UsesSharedLayouts = usesSharedLayouts };

@@ -1,6 +1,5 @@
 // Stand-in for the Acr.UserDialogs package: toasts, the loading dialog, prompts and confirms, shown through the stand-in phone.
 using System;
-using System.Threading.Tasks;
 
 namespace Acr.UserDialogs
 {

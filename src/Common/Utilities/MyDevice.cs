@@ -290,14 +290,14 @@ namespace fenravio.Common.Utilities
         }
 
         /// <summary>
-        /// Signs out and forgets the user's local data (addresses, favourites, active branch), so
-        /// that the next user does not see it.
+        /// Signs out and forgets what belongs to the session rather than to a user row: the
+        /// favourites (restored from the user at the next sign-in) and the active branch (chosen
+        /// again from the next user's address).
         /// </summary>
         public static async Task Logout()
         {
             await ParseUser.LogOutAsync();
 
-            AddressClassFunctions.ResetTable();
             FavoritiesClassFunctions.ResetTable();
             FavoriteModel.FavoriteDictionary?.Clear();
             UserClassFunctions.AddActiveBranchToUser(-1);
