@@ -158,15 +158,18 @@ namespace Phone
 			EnterMain();
 			// Equal text before contained text; in each, an element's own text before a container's
 			// (a row, a tapped layout), whose text is that of what it holds.
+			// As on a phone, the tap lands on the innermost tappable element that shows the text
+			// (a button in a list row, not the row).
 			text = text.Trim();
-			var lines = Draw().Where(l => l.N > 0 && l.Match != null).ToList();
+			var all = Draw();
+			var lines = all.Where(l => l.N > 0 && l.Match != null).ToList();
 			var line = new Func<Line, bool>[]
 			{
 				l => l.Text != null && string.Equals(l.Match.Trim(), text, StringComparison.OrdinalIgnoreCase),
 				l => string.Equals(l.Match.Trim(), text, StringComparison.OrdinalIgnoreCase),
 				l => l.Text != null && l.Match.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0,
 				l => l.Match.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0,
-			}.Select(test => lines.FirstOrDefault(test)).FirstOrDefault(l => l != null);
+			}.Select(test => Innermost(all, lines.FirstOrDefault(test), test)).FirstOrDefault(l => l != null);
 			if (line != null)
 				Tap(line.N);
 			else
@@ -174,6 +177,14 @@ namespace Phone
 				Print("tap: nothing shows '" + text + "'");
 				RunQueue();
 			}
+		}
+
+		static Line Innermost(List<Line> all, Line line, Func<Line, bool> test)
+		{
+			for (var inner = line; inner != null; inner = all.Skip(all.IndexOf(line) + 1).TakeWhile(l => l.Depth > line.Depth)
+				.FirstOrDefault(l => l.N > 0 && l.Match != null && test(l)))
+				line = inner;
+			return line;
 		}
 
 		public static void Type(int n, string text) => Input(n, "type", line => line.Type == null ? null : (Action)(() => line.Type(text)));

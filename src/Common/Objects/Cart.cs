@@ -91,10 +91,12 @@ namespace fenravio.Common.Objects
 
         /// <summary>
         /// Rebuilds the cart for the active branch from the counts kept in the Products table.
-        /// Products the branch does not sell are dropped; the others take the branch's prices.
+        /// Products the branch does not sell are dropped; the others take the branch's prices and
+        /// promotions.
         /// </summary>
         public static void Initialize()
         {
+            ProductModel.PopulateProductDictionaries();
             foreach (var product in ProductsInCart)
             {
                 product.ProductNumberInCart = 0;
