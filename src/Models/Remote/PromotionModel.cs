@@ -75,6 +75,12 @@ namespace fenravio.Models.Remote
                     Description = p.Description, EndDate = p.EndDate, ImageId = p.ImageId, StartDate = p.StartDate,
                     Subdescription = p.SubDescription, Subtitle = p.SubTitle, Title = p.Title,
                     DiscountPercentage = p.SaleValue, ProductList = new List<Product>()};
+                // Expired and not-yet-started promotions are dropped before they touch any
+                // product. A promotion whose EndDate equals the current time counts as expired.
+                if (newPromotion.EndDate - MyDevice.DubaiDateTimeNow <= TimeSpan.Zero) continue;
+                // A promotion whose StartDate equals the current time is skipped too; it has to
+                // have started strictly before now to be kept.
+                if (MyDevice.DubaiDateTimeNow - newPromotion.StartDate <= TimeSpan.Zero) continue;
                 
                 switch (p.PromotionType)
                 {
@@ -344,13 +350,6 @@ namespace fenravio.Models.Remote
                 
                 short.TryParse(p.PromotionType, out var promotionTypeId);
                 newPromotion.PromotionTypeId = promotionTypeId;
-                // Expired and not-yet-started promotions are dropped only here, after the switch
-                // has already flagged their products and set discounted prices and dictionary
-                // entries. A promotion whose EndDate equals the current time counts as expired.
-                if (newPromotion.EndDate - MyDevice.DubaiDateTimeNow <= TimeSpan.Zero) continue;
-                // A promotion whose StartDate equals the current time is skipped too; it has to
-                // have started strictly before now to be kept.
-                if (MyDevice.DubaiDateTimeNow - newPromotion.StartDate <= TimeSpan.Zero) continue;
                 tempPromotions.Add(newPromotion);
             }
             
