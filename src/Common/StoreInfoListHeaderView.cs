@@ -1,6 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using CarouselView.FormsPlugin.Abstractions;
 using fenravio.Common.CustomRenderers;
+using fenravio.Common.Objects;
 using fenravio.Common.Utilities;
 using fenravio.Common.ViewCells;
 using Xamarin.Forms;
@@ -10,7 +14,7 @@ namespace fenravio.Common
     /// <summary>
     /// Header of the store information list: a carousel of shop pictures (StoreInfoImageView), a
     /// description label of the given height and the opening hours from
-    /// SettingsModel.ActiveHoursList (TimingCell).
+    /// SettingsModel.ActiveHoursList (TimingCell, in LocalTime's 12-hour format).
     /// </summary>
     public class StoreInfoListHeaderView : StackLayout
     {
@@ -79,13 +83,26 @@ namespace fenravio.Common
                 HeightRequest = MyDevice.GetScaledSize(40) * SettingsModel.ActiveHoursList.Count,
                 SeparatorVisibility = SeparatorVisibility.None,
                 ItemTemplate = new DataTemplate(typeof(TimingCell)),
-                ItemsSource = SettingsModel.ActiveHoursList
+                ItemsSource = SettingsModel.ActiveHoursList.Select(x => new ActiveHours
+                {
+                    DayofWeek = x.DayofWeek,
+                    Open = FormatTime(x.Open),
+                    Close = FormatTime(x.Close)
+                }).ToList()
             };
 
             Children.Add(_carouselView);
             Children.Add(descriptionLabel);
             Children.Add(openingHoursLabel);
             Children.Add(_timingListView);
+        }
+
+        /// <summary>
+        /// "08:00" as "08:00 AM"; a time that does not parse is shown as it is.
+        /// </summary>
+        private static string FormatTime(string time)
+        {
+            return TimeSpan.TryParse(time, CultureInfo.InvariantCulture, out var value) ? LocalTime.NonMilitaryTimeFormat(value) : time;
         }
 
         public void Dispose()
