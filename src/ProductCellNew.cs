@@ -5,9 +5,11 @@ using fenravio.Common;
 using fenravio.Common.CustomRenderers;
 using fenravio.Common.Objects;
 using fenravio.Common.Utilities;
+using fenravio.MainViews;
 using fenravio.Models.Local;
 using fenravio.Models.Remote;
 using FFImageLoading.Forms;
+using Parse;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using XLabs2.Forms.Controls;
@@ -18,7 +20,8 @@ namespace fenravio
     /// A product in a GridView2: image, name, quantity and price (the discounted price with the
     /// struck-through regular one while the product is in a promotion), and an ADD TO CART button
     /// that turns into a minus/count/plus strip once the product is in the cart. Tapping the image
-    /// or the name opens the product. Every built cell is recorded in LastSixCell.
+    /// or the name opens the product; the heart marks or unmarks it as a favourite. Every built
+    /// cell is recorded in LastSixCell.
     /// </summary>
     [Preserve(AllMembers = true)]
     public class ProductCellNew : FastGridCell
@@ -40,11 +43,13 @@ namespace fenravio
         private CustomizableLabel _minusLabel;
         private CustomizableLabel _countLabel;
         private CustomizableLabel _plusLabel;
+        private Image _favoriteImage;
 
         private TapGestureRecognizer _openProductRecognizer;
         private TapGestureRecognizer _addToCartRecognizer;
         private TapGestureRecognizer _minusRecognizer;
         private TapGestureRecognizer _plusRecognizer;
+        private TapGestureRecognizer _favoriteRecognizer;
 
         private Product _product => BindingContext as Product;
 
@@ -180,6 +185,15 @@ namespace fenravio
             _plusRecognizer.Tapped += AddToCartTapped;
             _plusLabel.GestureRecognizers.Add(_plusRecognizer);
 
+            _favoriteImage = new Image
+            {
+                WidthRequest = cellWidth * 0.16,
+                HeightRequest = cellWidth * 0.16
+            };
+            _favoriteRecognizer = new TapGestureRecognizer();
+            _favoriteRecognizer.Tapped += FavoriteTapped;
+            _favoriteImage.GestureRecognizers.Add(_favoriteRecognizer);
+
             // Only one of the two cart controls shows: ADD TO CART while none is in the cart, the
             // strip otherwise. Both follow the bound product's count.
             _addToCartLabel.SetBinding(VisualElement.IsVisibleProperty, nameof(Product.ProductNumberInCart), converter: new CountIsZeroConverter(true));
@@ -192,6 +206,7 @@ namespace fenravio
             _mainAbsoluteLayout.Children.Add(_originalPriceLabel, new Point(margin + innerWidth / 2, priceY));
             _mainAbsoluteLayout.Children.Add(_addToCartLabel, new Point(margin, cellHeight - margin - buttonHeight));
             _mainAbsoluteLayout.Children.Add(_cartItemLayout, new Point(margin, cellHeight - margin - buttonHeight));
+            _mainAbsoluteLayout.Children.Add(_favoriteImage, new Point(cellWidth - margin - _favoriteImage.WidthRequest, margin));
 
             View = _mainAbsoluteLayout;
         }
@@ -228,6 +243,42 @@ namespace fenravio
             _originalPriceLabel.IsVisible = _product.IsInPromotion && _product.DiscountedPrice != _product.Price;
 
             ImageModel.SetImageSource(_productImage, _product.ImageName, _product.ProductImagePath, _product.ProductImageEnviromentPath);
+            SetFavoriteImage();
+        }
+
+        private void SetFavoriteImage()
+        {
+            _favoriteImage.Source = FavoriteModel.FavoriteDictionary.Contains(_product.ProductID)
+                ? "ProductCell_FavoriteOn.png"
+                : "ProductCell_FavoriteOff.png";
+        }
+
+        /// <summary>
+        /// Marks or unmarks the product as a favourite: the local table, the home page's favourites
+        /// strip when the home page is shown, and the signed-in user's favourites on the server.
+        /// </summary>
+        private async void FavoriteTapped(object sender, EventArgs e)
+        {
+            var product = _product;
+            if (product == null)
+                return;
+
+            var homePage = MyDevice.currentPage as BrowseCategoriesPage;
+            if (FavoriteModel.FavoriteDictionary.Contains(product.ProductID))
+            {
+                FavoriteModel.RemoveProductID(product.ProductID);
+                homePage?.RemoveProductFromFavorites(product);
+            }
+            else
+            {
+                FavoriteModel.AddProductID(product.ProductID);
+                homePage?.AddProductToFavorites(product);
+            }
+            if (_product == product)
+                SetFavoriteImage();
+
+            if (ParseUser.CurrentUser != null)
+                await FavoriteModel.SendFavoritesToRemote(FavoritiesClassFunctions.GetProductIdString());
         }
 
         /// <summary>
@@ -294,6 +345,10 @@ namespace fenravio
             _plusRecognizer.Tapped -= AddToCartTapped;
             _plusLabel.GestureRecognizers.Remove(_plusRecognizer);
             _plusRecognizer = null;
+
+            _favoriteRecognizer.Tapped -= FavoriteTapped;
+            _favoriteImage.GestureRecognizers.Remove(_favoriteRecognizer);
+            _favoriteRecognizer = null;
         }
 
         /// <summary>
