@@ -203,6 +203,9 @@ namespace fenravio.MainViews
                 EnsureSharedLayouts();
             DetachSharedLayouts();
 
+            // As on a phone, the page left behind disappears before the next page builds its
+            // cells (the search page unhooks every product cell when it disappears).
+            Application.Current.MainPage?.SendDisappearing();
             var page = entry.Create();
             entry.Page = page;
             Application.Current.MainPage = page;
