@@ -19,9 +19,9 @@ namespace fenravio
     /// <summary>
     /// A product in a GridView2: image, name, quantity and price (the discounted price with the
     /// struck-through regular one while the product is in a promotion), and an ADD TO CART button
-    /// that turns into a minus/count/plus strip once the product is in the cart. Tapping the image
-    /// or the name opens the product; the heart marks or unmarks it as a favourite. Every built
-    /// cell is recorded in LastSixCell.
+    /// (OUT OF STOCK when the active branch has none) that turns into a minus/count/plus strip once
+    /// the product is in the cart. Tapping the image or the name opens the product; the heart marks
+    /// or unmarks it as a favourite. Every built cell is recorded in LastSixCell.
     /// </summary>
     [Preserve(AllMembers = true)]
     public class ProductCellNew : FastGridCell
@@ -241,6 +241,8 @@ namespace fenravio
             _priceLabel.Text = _product.IsInPromotion ? $"AED {_product.DiscountedPrice:0.00}" : $"AED {_product.Price:0.00}";
             _originalPriceLabel.Text = _product.IsInPromotion ? $"AED {_product.Price:0.00}" : "";
             _originalPriceLabel.IsVisible = _product.IsInPromotion && _product.DiscountedPrice != _product.Price;
+            // The cart takes no product the active branch has run out of.
+            _addToCartLabel.Text = _product.IsInStock ? "ADD TO CART" : "OUT OF STOCK";
 
             ImageModel.SetImageSource(_productImage, _product.ImageName, _product.ProductImagePath, _product.ProductImageEnviromentPath);
             SetFavoriteImage();

@@ -33,12 +33,20 @@ namespace Phone
 		static readonly TimeSpan pool = TimeSpan.FromMilliseconds(Setting("PHONE_POOL_MS", 5000));
 		static readonly System.Reflection.PropertyInfo pending = typeof(ThreadPool).GetProperty("PendingWorkItemCount");
 
-		static bool PoolBusy()
+		// Pool threads still busy when the phone last went quiet (a test host's own) are not the
+		// app's work.
+		static int idle;
+
+		static int PoolThreadsBusy()
 		{
 			ThreadPool.GetMaxThreads(out int most, out _);
 			ThreadPool.GetAvailableThreads(out int free, out _);
-			int busy = most - free - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0);
-			return busy > 0 || Convert.ToInt64(pending?.GetValue(null) ?? 0L) > 0;
+			return most - free - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0);
+		}
+
+		static bool PoolBusy(int before)
+		{
+			return PoolThreadsBusy() > before || Convert.ToInt64(pending?.GetValue(null) ?? 0L) > 0;
 		}
 
 		internal static bool OnMainThread => Thread.CurrentThread == mainThread;
@@ -87,6 +95,7 @@ namespace Phone
 			EnterMain();
 			DateTime start = DateTime.UtcNow, last = start;
 			bool settled = false;
+			int before = idle;
 			while (true)
 			{
 				(Action work, bool counts) item = (null, false);
@@ -140,17 +149,21 @@ namespace Phone
 				{
 					if (queue.Count > 0)
 						continue;
-					if (now - start < pool && PoolBusy())
+					if (now - start < pool && PoolBusy(before))
 						last = now;
 					var until = last + quiet;
 					foreach (var t in timers)
 						if (t.Busy || (!t.Fired && t.Due <= last + hold))
 							until = t.Due > until ? t.Due : until;
 					if (now >= until)
+					{
+						idle = PoolThreadsBusy();
 						break;
+					}
 					if (now - start > max)
 					{
 						Print("busy: stopped waiting after " + (int)max.TotalMilliseconds + " ms");
+						idle = PoolThreadsBusy();
 						break;
 					}
 					var wake = timers.Select(t => t.Due).Where(d => d < until).DefaultIfEmpty(until).Min();
