@@ -407,7 +407,7 @@ namespace fenravio.UserRegistration
                                 await DisplayAlert("Warning", $"A user with '{_emailEntry.Text}' email already exists!", "OK");
                                 return;
                             }
-                            else if (await ParseUser.Query.WhereEqualTo("PhoneNumber", _mobileEntry.Text).CountAsync() != 0)
+                            else if (await ParseUser.Query.WhereEqualTo("PhoneNumber", _phonePicker.SelectedItem?.ToString() + _mobileEntry.Text.Trim()).CountAsync() != 0)
                             {
                                 HideLoading();
                                 await DisplayAlert("Warning", $"A user with '{_mobileEntry.Text}' phone number already exists!", "OK");
