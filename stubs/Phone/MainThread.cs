@@ -33,12 +33,19 @@ namespace Phone
 		static readonly TimeSpan pool = TimeSpan.FromMilliseconds(Setting("PHONE_POOL_MS", 5000));
 		static readonly System.Reflection.PropertyInfo pending = typeof(ThreadPool).GetProperty("PendingWorkItemCount");
 
-		static bool PoolBusy()
+		// Pool threads already busy when the phone starts (e.g. a test runner's) are not the app's.
+		static int idleBusy;
+
+		static int BusyThreads()
 		{
 			ThreadPool.GetMaxThreads(out int most, out _);
 			ThreadPool.GetAvailableThreads(out int free, out _);
-			int busy = most - free - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0);
-			return busy > 0 || Convert.ToInt64(pending?.GetValue(null) ?? 0L) > 0;
+			return most - free - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0);
+		}
+
+		static bool PoolBusy()
+		{
+			return BusyThreads() > idleBusy || Convert.ToInt64(pending?.GetValue(null) ?? 0L) > 0;
 		}
 
 		internal static bool OnMainThread => Thread.CurrentThread == mainThread;
@@ -71,6 +78,7 @@ namespace Phone
 				timers.Clear();
 			}
 			shown = new List<Page>();
+			idleBusy = BusyThreads();
 			EnterMain();
 		}
 
