@@ -146,8 +146,8 @@ namespace tests
 			Assert.Contains("== LoginPage ==", screen);
 			Assert.Null(ParseUser.CurrentUser);
 			Assert.Empty(TestApp.Stored("_Session"));
-			Assert.Contains("== LoginPage ==", Start(false));
 			Assert.Contains("SIGN IN", TestApp.Do("tap SKIP", "tap MenuIcon"));
+			Assert.Contains("== LoginPage ==", Start(false));
 		}
 
 		[Fact]
