@@ -271,6 +271,8 @@ namespace fenravio
 				stateLabel.Text = string.Format("Checking The {0} Server for New Promotions",MyDevice.Brand);
 				if (CrossConnectivity.Current.IsConnected)
 					await PromotionModel.FetchPromotions();
+				if (CrossConnectivity.Current.IsConnected)
+					await StampModel.FetchStamps();
 				
 				ProgressBar1.Progress = 1;
 			
@@ -285,6 +287,7 @@ namespace fenravio
 					await AddressModel.FetchAddressesAndSaveItToLocal();
 					UserClassFunctions.GetActiveBranchFromUser();
 					await ProductModel.FetchFavoriteAndCartProducts();
+					await UserStampModel.FetchUserStamps();
 					
 					var address = AddressClassFunctions.GetAllAddresses();
 					if (address != null)

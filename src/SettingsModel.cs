@@ -47,6 +47,7 @@ namespace fenravio
 
                     MyDevice.FeedbackPromptsCount = p.Get<double>("NumOfFeedbackPrompts");
                     MyDevice.FeedbackPromptsOffset = p.Get<double>("FeedbackPromptsOffset");
+                    StampPin = p.Get<string>("StampPin");
 
                     // The list is replaced only when deserialization succeeds; a failure keeps the
                     // previous list. A JSON null would leave it null, and Sort would then throw

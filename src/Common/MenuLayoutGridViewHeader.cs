@@ -28,11 +28,11 @@ namespace fenravio.Common
         List<ViewCells.MenuGridCell> _menuCellList = new List<ViewCells.MenuGridCell>();
         /// <summary>
         /// The order of this list fixes each cell's grid slot, because the cells are placed by
-        /// index 0 to 8 further down. It must hold exactly nine entries, or ElementAt throws or a
+        /// index 0 to 9 further down. It must hold exactly ten entries, or ElementAt throws or a
         /// cell is left out.
         /// </summary>
         List<MenuButtonTypes> _menuTypeList = new List<MenuButtonTypes> { MenuButtonTypes.StoreInfo, MenuButtonTypes.Branches, MenuButtonTypes.MyProfile,
-            MenuButtonTypes.Favorites, MenuButtonTypes.TrackHistory, MenuButtonTypes.Promotions, MenuButtonTypes.SuggestProduct, MenuButtonTypes.CustomerComplaints, MenuButtonTypes.Logout};
+            MenuButtonTypes.Favorites, MenuButtonTypes.TrackHistory, MenuButtonTypes.Promotions, MenuButtonTypes.SuggestProduct, MenuButtonTypes.CustomerComplaints, MenuButtonTypes.Logout, MenuButtonTypes.Stamps};
         Dictionary<MenuButtonTypes, string> _menuItemNameDictionary;
         ViewCells.MenuGridCell _logoutCell;
         public MenuLayoutGridViewHeader(double widthRequest)
@@ -51,6 +51,7 @@ namespace fenravio.Common
                 { MenuButtonTypes.SuggestProduct, "Suggest Product" },
                 { MenuButtonTypes.CustomerComplaints, "Feedback" },
                 { MenuButtonTypes.Logout, "" },
+                { MenuButtonTypes.Stamps, "Stamps" },
                 { MenuButtonTypes.Categories, "CATEGORIES" },
             };
 
@@ -164,8 +165,8 @@ namespace fenravio.Common
 
             _menuGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            // (column, row) pairs place two cells per row. Index 8 (Logout) sits alone in row 4,
-            // column 0.
+            // (column, row) pairs place two cells per row. Index 8 (Logout) sits in row 4,
+            // column 0, beside index 9 (Stamps).
             _menuGrid.Children.Add(_menuCellList.ElementAt(0).View, 0, 0);
             _menuGrid.Children.Add(_menuCellList.ElementAt(1).View, 1, 0);
             _menuGrid.Children.Add(_menuCellList.ElementAt(2).View, 0, 1);
@@ -175,6 +176,7 @@ namespace fenravio.Common
             _menuGrid.Children.Add(_menuCellList.ElementAt(6).View, 0, 3);
             _menuGrid.Children.Add(_menuCellList.ElementAt(7).View, 1, 3);
             _menuGrid.Children.Add(_menuCellList.ElementAt(8).View, 0, 4);
+            _menuGrid.Children.Add(_menuCellList.ElementAt(9).View, 1, 4);
 
             _menuItemStackLayout.Children.Add(_menuGrid);
 
@@ -193,7 +195,7 @@ namespace fenravio.Common
             CategoryPanel.Children.Add(menu.View, new Point(0, MyDevice.GetScaledSize(15)));
 
             this.Children.Add(_menuItemStackLayout, new Point(0, MyDevice.GetScaledSize(5)));
-            // The row count rounds up by integer division, so 9 cells give (9 + 1) / 2 = 5 rows.
+            // The row count rounds up by integer division, so 10 cells give (10 + 1) / 2 = 5 rows.
             // With widthRequest 500, each row is GetScaledSize(250) high. Spacing is scaled 0, so
             // the 8 gaps add nothing unless Spacing changes. The two panel heights and 30 scaled
             // units of padding are added on top.
@@ -305,6 +307,26 @@ namespace fenravio.Common
                     {
                         Crashes.TrackError(ex);
                         MyDevice.rootPage.GoToLoginPage();
+                    }
+                    break;
+                case MenuButtonTypes.Stamps:
+                    // Same sign-in rule as SuggestProduct; with several stamp cards the user
+                    // picks one.
+                    MyDevice.mMenuLayout.ResetPosition();
+                    if (ParseUser.CurrentUser == null)
+                    {
+                        MyDevice.rootPage.GoToLoginPage();
+                        return;
+                    }
+                    var stamp = Models.Remote.StampModel.StampList.FirstOrDefault();
+                    if (Models.Remote.StampModel.StampList.Count > 1)
+                    {
+                        var title = await Application.Current.MainPage.DisplayActionSheet("Stamps", "Cancel", null, Models.Remote.StampModel.StampList.Select(x => x.Title).ToArray());
+                        stamp = Models.Remote.StampModel.StampList.Find(x => x.Title == title);
+                    }
+                    if (stamp != null)
+                    {
+                        await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(new Stamp.StampCardPopUpPage(stamp));
                     }
                     break;
                 case MenuButtonTypes.Categories:

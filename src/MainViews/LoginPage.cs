@@ -580,6 +580,7 @@ namespace fenravio.MainViews
                         await AddressModel.FetchAddressesAndSaveItToLocal();
 
                         await ProductModel.FetchFavoriteAndCartProducts();
+                        await UserStampModel.FetchUserStamps();
 
                         // Favorites is read as one comma-separated string. A parse failure is
                         // logged and skipped so sign-in still finishes.

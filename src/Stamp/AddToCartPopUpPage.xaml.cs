@@ -67,12 +67,21 @@ namespace fenravio.Stamp
 			// UserId is null when no Parse user is logged in.
 			var selectedStampReward = new StampRewardClass
 			{
+				// Kept only on the phone, so the phone names it.
+				objectId = Guid.NewGuid().ToString(),
 				ProductId = productId,
 				StampId = _stamp.objectId,
 				UserId = ParseUser.CurrentUser?.ObjectId
 			};
+			StampRewardClassFunctions.AddStampReward(selectedStampReward);
+			// The card resets, as CongratsDiscountItemPopUpPage tells the user.
+			await UserStampModel.AddUserStamp(_stamp.objectId, 0);
 
+			var product = ProductModel.ProductDictionary[productId];
+			await Cart.Instance.AddCartProduct(product);
 
+			await PopupNavigation.Instance.PopAllAsync(true);
+			await PopupNavigation.Instance.PushAsync(new CongratsDiscountItemPopUpPage(product, _stamp), true);
 		}
 
 

@@ -81,6 +81,9 @@ namespace fenravio.Stamp
 
             if (await UserStampModel.AddUserStamp(_userStamp.StampId, newCount))
             {
+                // A card stamped for the first time holds a stand-in record, which the saved count
+                // does not reach otherwise.
+                _userStamp.Count = newCount;
                 CongratsStampAddPopUpPage congratsPage = new CongratsStampAddPopUpPage(Stamp, _userStamp, _stampCounter, _shouldGetReward);
                 await PopupNavigation.Instance.PushAsync(congratsPage, true);
             }

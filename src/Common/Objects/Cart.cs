@@ -131,7 +131,12 @@ namespace fenravio.Common.Objects
                 return Task.FromResult(false);
 
             if (!ProductsInCart.Contains(product))
+            {
                 ProductsInCart.Add(product);
+                // A product that counts for stamp cards shows them as it goes into the cart.
+                foreach (var stamp in product.ProductRelatedStamps)
+                    Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(new Stamp.StampCardAvailablePopUpPage(stamp));
+            }
 
             product.ProductNumberInCart++;
             SaveCount(product.ProductID, product.ProductNumberInCart);

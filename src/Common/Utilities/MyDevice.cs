@@ -290,7 +290,7 @@ namespace fenravio.Common.Utilities
         }
 
         /// <summary>
-        /// Signs out and forgets the user's local data (addresses, favourites, active branch), so
+        /// Signs out and forgets the user's local data (addresses, favourites, active branch, stamps), so
         /// that the next user does not see it.
         /// </summary>
         public static async Task Logout()
@@ -301,6 +301,9 @@ namespace fenravio.Common.Utilities
             FavoritiesClassFunctions.ResetTable();
             FavoriteModel.FavoriteDictionary?.Clear();
             UserClassFunctions.AddActiveBranchToUser(-1);
+            // The next user's stamp counts are fetched from the start.
+            UserStampModel.UserStampList.Clear();
+            UserClassFunctions.AddUserStampsUpdateDateToUser(DateTime.MinValue);
 
             mCartLayout?.SetUser();
             await AuthenticationStateChange();
