@@ -30,7 +30,7 @@ namespace tests
 			if (templateData == null)
 			{
 				TestApp.Start();
-				TestApp.Do("tap Sign Up", "pick 2 Mr", "type 3 Omar", "type 4 Haddad", "type 6 501234567",
+				Do("tap Sign Up", "pick 2 Mr", "type 3 Omar", "type 4 Haddad", "type 6 501234567",
 					"type 7 omar@example.com", "type 8 1234", "type 10 1234", "tap 15", "tap Next", "tap OK",
 					"tap City", "tap Dubai", "tap Neighbourhood", "tap Marina", "tap Building Name",
 					"tap Harbour View Tower", "tap Branch", "type 7 1204", "tap Confirm", "tap OK");
@@ -77,13 +77,29 @@ namespace tests
 		static void SetHours(object hours) =>
 			Edit("Settings", rows => rows[0]["ActiveHours"] = JsonConvert.SerializeObject(hours));
 
+		/// <summary>
+		/// TestApp.Do that closes the stamp card notice a stamp product shows when it goes into
+		/// the cart.
+		/// </summary>
+		static string Do(params string[] commands)
+		{
+			var screen = "";
+			foreach (var command in commands)
+			{
+				screen = TestApp.Do(command);
+				if (screen.Contains("popup StampCardAvailablePopUpPage"))
+					screen = TestApp.Do("tap Okay Great");
+			}
+			return screen;
+		}
+
 		static string Dialog(string screen) =>
 			screen.Contains("== dialog ==") ? screen.Substring(screen.IndexOf("== dialog ==")) : "";
 
 		/// <summary>Bananas from the product cell, two Red Apples from the detail page.</summary>
 		static void FillCart()
 		{
-			TestApp.Do("tap fruits", "tap OK", "tap ADD TO CART", "tap Red Apples", "tap A d d", "tap ProductDetailAdd.png");
+			Do("tap fruits", "tap OK", "tap ADD TO CART", "tap Red Apples", "tap A d d", "tap ProductDetailAdd.png");
 		}
 
 		static JObject StoreOrder(string id, string createdAt, string note = "")
@@ -105,7 +121,7 @@ namespace tests
 		{
 			StartSignedIn();
 			FillCart();
-			var screen = TestApp.Do("tap BasketIcon");
+			var screen = Do("tap BasketIcon");
 			Assert.Contains("BasketIcon.png 3", screen);
 			Assert.Contains("Label: AED 17.00", screen); // apples' line: 2 x 8.50
 			Assert.Contains("Image: prd02.jpg\n  Label: Bananas", screen); // added on the page left before
@@ -113,12 +129,12 @@ namespace tests
 			Assert.Contains(totals, screen);
 
 			Restart();
-			screen = TestApp.Do("tap BasketIcon");
+			screen = Do("tap BasketIcon");
 			Assert.Contains(totals, screen);
 			Assert.Contains("CHECKOUT NOW AED 18.60", screen);
 
 			// The cart's minus: one apple goes; the last banana asks first.
-			screen = TestApp.Do("tap 14", "tap 11", "tap Remove");
+			screen = Do("tap 14", "tap 11", "tap Remove");
 			Assert.DoesNotContain("Bananas", screen.Substring(screen.IndexOf("Basket (AED)")));
 			Assert.Contains("Label: Subtotal\nLabel: 8.50\nLabel: Delivery Fee\nLabel: FREE\nLabel: Total Discount\nLabel: 1.70", screen);
 			Assert.Equal(1, Cart.ProductsInCart.Single().ProductNumberInCart);
@@ -128,9 +144,9 @@ namespace tests
 		public void OrderNoteIsWrittenInThePopupAndShownInTheCart()
 		{
 			StartSignedIn();
-			var screen = TestApp.Do("tap BasketIcon", "tap Add a note");
+			var screen = Do("tap BasketIcon", "tap Add a note");
 			Assert.Contains("popup OrderNotePopupView", screen);
-			screen = TestApp.Do("type 1 Please ring twice", "tap Save");
+			screen = Do("type 1 Please ring twice", "tap Save");
 			Assert.DoesNotContain("OrderNotePopupView", screen);
 			Assert.Contains("Button: Note.png Please ring twice", screen);
 			Assert.Equal("Please ring twice", Cart.Instance.Note);
@@ -140,17 +156,17 @@ namespace tests
 		public void CheckoutRefusesWithTheRightAlertInItsOrder()
 		{
 			StartSignedIn();
-			Assert.Contains("Empty Basket", Dialog(TestApp.Do("tap BasketIcon", "tap CHECKOUT NOW")));
-			TestApp.Do("tap OK", "tap BasketIcon", "tap fruits", "tap OK", "tap ADD TO CART", "back", "tap BasketIcon");
+			Assert.Contains("Empty Basket", Dialog(Do("tap BasketIcon", "tap CHECKOUT NOW")));
+			Do("tap OK", "tap BasketIcon", "tap fruits", "tap OK", "tap ADD TO CART", "back", "tap BasketIcon");
 
-			Assert.Contains("add AED 25.00 more", Dialog(TestApp.Do("tap CHECKOUT NOW")));
-			TestApp.Do("tap OK");
+			Assert.Contains("add AED 25.00 more", Dialog(Do("tap CHECKOUT NOW")));
+			Do("tap OK");
 
 			// Open only on a day that is neither today nor yesterday in Dubai.
 			var day = ((int)MyDevice.DubaiDateTimeNow.DayOfWeek + 2) % 7;
 			SetHours(new[] { new { DayofWeek = day, Open = "08:00", Close = "23:00" } });
-			Assert.Contains("Store Closed", Dialog(TestApp.Do("tap CHECKOUT NOW")));
-			TestApp.Do("tap OK");
+			Assert.Contains("Store Closed", Dialog(Do("tap CHECKOUT NOW")));
+			Do("tap OK");
 			SetHours(Enumerable.Range(0, 7).Select(d => new { DayofWeek = d, Open = "00:00", Close = "24:00" }));
 
 			Edit("Branches", rows =>
@@ -158,17 +174,17 @@ namespace tests
 				rows[0]["isStoreOpen"] = false;
 				rows[0]["updatedAt"] = DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
 			});
-			Assert.Contains("Branch Closed", Dialog(TestApp.Do("tap CHECKOUT NOW")));
-			TestApp.Do("tap OK");
+			Assert.Contains("Branch Closed", Dialog(Do("tap CHECKOUT NOW")));
+			Do("tap OK");
 			Assert.Empty(TestApp.Stored("Orders"));
 
 			MyDevice.db.Execute("UPDATE AddressTable SET IsActive = 0");
-			Assert.Contains("Address Needed", Dialog(TestApp.Do("tap CHECKOUT NOW")));
-			Assert.Contains("== SettingsPage ==", TestApp.Do("tap OK"));
+			Assert.Contains("Address Needed", Dialog(Do("tap CHECKOUT NOW")));
+			Assert.Contains("== SettingsPage ==", Do("tap OK"));
 
-			TestApp.Do("tap MenuIcon", "tap LOG OUT", "tap SKIP", "tap BasketIcon");
-			Assert.Contains("Sign In", Dialog(TestApp.Do("tap CHECKOUT NOW")));
-			Assert.Contains("== LoginPage ==", TestApp.Do("tap OK"));
+			Do("tap MenuIcon", "tap LOG OUT", "tap SKIP", "tap BasketIcon");
+			Assert.Contains("Sign In", Dialog(Do("tap CHECKOUT NOW")));
+			Assert.Contains("== LoginPage ==", Do("tap OK"));
 		}
 
 		[Fact]
@@ -176,8 +192,8 @@ namespace tests
 		{
 			StartSignedIn();
 			FillCart();
-			TestApp.Do("tap BasketIcon", "tap 10", "tap 10", "tap Add a note", "type 1 Ring twice", "tap Save");
-			var screen = TestApp.Do("tap CHECKOUT NOW");
+			Do("tap BasketIcon", "tap 10", "tap 10", "tap Add a note", "type 1 Ring twice", "tap Save");
+			var screen = Do("tap CHECKOUT NOW");
 			Assert.Contains("== ReceiptView ==", screen);
 			Assert.Contains("Label: Red Apples (1 kg) x 4\nLabel: AED 34.00", screen);
 			Assert.Contains("Label: Ring twice", screen);
@@ -186,7 +202,7 @@ namespace tests
 			Assert.Contains("Label: Subtotal\nLabel: 40.25\nLabel: Delivery Fee\nLabel: FREE\nLabel: Total Discount\nLabel: 8.05\nLabel: Total\nLabel: 32.20", screen);
 
 			var reminder = Cart.CartNotificationToken;
-			TestApp.Do("tap PLACE ORDER", "tap OK");
+			Do("tap PLACE ORDER", "tap OK");
 			Assert.True(reminder.IsCancellationRequested);
 			var order = (JObject)TestApp.Stored("Orders").Single();
 			Assert.Equal((string)TestApp.Stored("_User")[0]["objectId"], (string)order["UserId"]);
@@ -207,12 +223,12 @@ namespace tests
 			StartSignedIn();
 			StoreOrder("orderOld", "2026-01-05T10:00:00.000Z", "old one");
 			StoreOrder("orderNew", "2026-02-04T21:30:00.000Z", "new one");
-			var screen = TestApp.Do("tap MenuIcon", "tap Track & History");
+			var screen = Do("tap MenuIcon", "tap Track & History");
 			Assert.Contains("== TrackHistoryPage ==", screen);
 			Assert.True(screen.IndexOf("Order of 05 Feb 2026 01:30") < screen.IndexOf("Order of 05 Jan 2026 14:00"), screen); // Dubai time
 			Assert.Contains("Placed - AED 15.00", screen);
 
-			screen = TestApp.Do("tap Order of 05 Jan 2026");
+			screen = Do("tap Order of 05 Jan 2026");
 			Assert.Contains("== ReceiptView ==", screen);
 			Assert.Contains("ORDER orderOld", screen);
 			Assert.Contains("Label: old one", screen);
@@ -223,11 +239,11 @@ namespace tests
 		{
 			StartSignedIn();
 			Assert.Null(Cart.CartNotificationToken);
-			TestApp.Do("tap fruits", "tap OK", "tap ADD TO CART");
+			Do("tap fruits", "tap OK", "tap ADD TO CART");
 			var reminder = Cart.CartNotificationToken;
 			Assert.False(reminder.IsCancellationRequested);
 
-			TestApp.Do("back", "tap BasketIcon", "tap -", "tap Remove");
+			Do("back", "tap BasketIcon", "tap -", "tap Remove");
 			Assert.True(reminder.IsCancellationRequested);
 			Assert.Null(Cart.CartNotificationToken);
 		}
@@ -241,16 +257,16 @@ namespace tests
 			StoreOrder("orderC", "2026-01-07T10:00:00.000Z", "extra bag");
 			string Reason(string id) => (string)TestApp.Stored("Orders").Single(o => (string)o["objectId"] == id)["CancelReason"];
 
-			TestApp.Do("tap MenuIcon", "tap Track & History", "tap Order of 05 Jan 2026", "tap CANCEL ORDER", "pick 1 Other", "type 2 Wrong address");
-			var screen = TestApp.Do("tap Send");
+			Do("tap MenuIcon", "tap Track & History", "tap Order of 05 Jan 2026", "tap CANCEL ORDER", "pick 1 Other", "type 2 Wrong address");
+			var screen = Do("tap Send");
 			Assert.Equal("Wrong address", Reason("orderA"));
 			Assert.Contains("== TrackHistoryPage ==", screen);
 			Assert.Contains("Cancelled - AED 15.00", screen);
 
-			TestApp.Do("tap Order of 06 Jan 2026", "tap CANCEL ORDER", "pick 1 Other", "tap Send");
+			Do("tap Order of 06 Jan 2026", "tap CANCEL ORDER", "pick 1 Other", "tap Send");
 			Assert.Equal("CancelledByUser", Reason("orderB"));
 
-			screen = TestApp.Do("tap Order of 07 Jan 2026", "tap CANCEL ORDER", "pick 1 Adding Additional Items", "tap Send");
+			screen = Do("tap Order of 07 Jan 2026", "tap CANCEL ORDER", "pick 1 Adding Additional Items", "tap Send");
 			Assert.Equal("Adding Additional Items", Reason("orderC"));
 			Assert.True((bool)TestApp.Stored("Orders").Single(o => (string)o["objectId"] == "orderC")["IsCancelled"]);
 			Assert.Contains("== BrowseCategoriesPage ==", screen);
