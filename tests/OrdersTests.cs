@@ -16,7 +16,7 @@ namespace tests
 	/// Harbour View Tower (Marina Branch, minimum order AED 30). Seed prices: Bananas 6.25 and
 	/// Red Apples 8.50, both 20% off in the running promotion.
 	/// </summary>
-	public class OrdersTests
+	public class OrdersTests : IDisposable
 	{
 		static string templateData, templateStorage;
 
@@ -54,6 +54,13 @@ namespace tests
 			ProductModel.ProductDictionary = new Dictionary<string, Product>();
 			Cart.Instance.Note = "";
 			return TestApp.Start(false);
+		}
+
+		/// <summary>The next test, of any class, starts without this one's cart.</summary>
+		public void Dispose()
+		{
+			ProductModel.ProductDictionary = new Dictionary<string, Product>();
+			Cart.Instance.Note = "";
 		}
 
 		static string Copy(string from, string to)
