@@ -125,7 +125,7 @@ namespace tests
 			Assert.Contains("AED 5.00", bananas);
 			Assert.DoesNotContain("AED 6.25", bananas);
 
-			var added = TestApp.Do("tap A d d   t o   C a r t", "tap ProductDetailAdd.png");
+			var added = TestApp.Do("tap A d d   t o   C a r t", "tap Okay Great", "tap ProductDetailAdd.png");
 			Assert.Contains("ProductDetailRemove.png", added);
 			Assert.Contains("Label: 2", added);
 			Assert.Contains("Remove Product", TestApp.Do("tap ProductDetailRemove.png", "tap ProductDetailRemove.png"));

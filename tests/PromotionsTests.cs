@@ -57,7 +57,7 @@ namespace tests
 			var screen = TestApp.Do("tap SKIP", "tap fruits.jpg", "tap OK");
 			Assert.Matches(@"Bananas[\s\S]*AED 5\.00\s+Label: AED 6\.25", screen);
 
-			screen = TestApp.Do("tap ADD TO CART", "tap ProductsPage_BasketIcon.png");
+			screen = TestApp.Do("tap ADD TO CART", "tap Okay Great", "tap ProductsPage_BasketIcon.png");
 			Assert.Matches(@"Subtotal\s+Label: 6\.25", screen);
 			Assert.Matches(@"Total Discount\s+Label: 1\.25", screen);
 			Assert.Matches(@"Total\s+Label: 5\.00", screen);
@@ -135,7 +135,7 @@ namespace tests
 
 			// Any other type: ADD puts the product itself in; a product already in the cart opens
 			// the product popup at once.
-			TestApp.Do("tap ProductsPage_BasketIcon.png", "back", "tap Fresh Fruit Week", "tap Red Apples", "tap ADD", "tap Close");
+			TestApp.Do("tap ProductsPage_BasketIcon.png", "back", "tap Fresh Fruit Week", "tap Red Apples", "tap ADD", "tap Okay Great", "tap Close");
 			Assert.Equal(1, ProductModel.ProductDictionary["prd01"].ProductNumberInCart);
 			screen = TestApp.Do("tap Red Apples");
 			Assert.DoesNotContain("Button: ADD", screen);

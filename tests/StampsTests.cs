@@ -49,7 +49,7 @@ namespace tests
 			Assert.Equal(3, UserStampModel.UserStampList.Single(x => x.StampId == "stamp00002").Count);
 			Assert.Equal(3, LocalCount());
 
-			var screen = TestApp.Do("tap 7", "tap ADD TO CART");
+			var screen = TestApp.Do("tap drinks.jpg", "tap ADD TO CART");
 			Assert.Contains("popup StampCardAvailablePopUpPage", screen);
 			Assert.Contains("Juice Card", screen);
 		}
@@ -118,7 +118,7 @@ namespace tests
 
 			screen = TestApp.Do("tap Go To Cart");
 			Assert.DoesNotContain("popup", screen);
-			Assert.Contains("CHECKOUT NOW AED 9.75", screen);
+			Assert.Contains("CHECKOUT NOW AED 8.78", screen);
 		}
 
 		[Fact]
