@@ -3,13 +3,13 @@ using Xamarin.Forms;
 namespace fenravio.Common.CustomRenderers
 {
     /// <summary>
-    /// A ListView whose row selection can be switched off; taps still raise ItemTapped.
+    /// A ListView whose selection highlight can be switched off (only the phone renderers drew
+    /// it); taps still select the row and raise ItemTapped.
     /// </summary>
     public class CustomizableListView : ListView
     {
         public static readonly BindableProperty IsSelectionEnabledProperty =
-            BindableProperty.Create("IsSelectionEnabled", typeof(bool), typeof(CustomizableListView), true,
-                propertyChanged: OnIsSelectionEnabledChanged);
+            BindableProperty.Create("IsSelectionEnabled", typeof(bool), typeof(CustomizableListView), true);
 
         public bool IsSelectionEnabled
         {
@@ -27,11 +27,6 @@ namespace fenravio.Common.CustomRenderers
         {
             get { return (double)GetValue(RowSpacingProperty); }
             set { SetValue(RowSpacingProperty, value); }
-        }
-
-        static void OnIsSelectionEnabledChanged(BindableObject bindable, object oldvalue, object newvalue)
-        {
-            ((CustomizableListView)bindable).SelectionMode = (bool)newvalue ? ListViewSelectionMode.Single : ListViewSelectionMode.None;
         }
     }
 }

@@ -107,11 +107,13 @@ namespace fenravio.Models.Local
         }
 
         /// <summary>
-        /// The signed-in user's addresses served by the branch.
+        /// The signed-in user's addresses served by the branch: saved with it, or in a building it
+        /// serves (PlaceOrderPage lets the user pick any serving branch for a saved address).
         /// </summary>
         public static List<AddressClass> GetAddressList(int branchId)
         {
-            return GetAllAddresses().Where(x => x.BranchId == branchId).ToList();
+            return GetAllAddresses().Where(x => x.BranchId == branchId ||
+                BranchHelper.GetServingBranches(x.BuildingId).Any(b => b.ID == branchId)).ToList();
         }
 
         public static void ResetTable()
