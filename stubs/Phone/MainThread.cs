@@ -33,12 +33,19 @@ namespace Phone
 		static readonly TimeSpan pool = TimeSpan.FromMilliseconds(Setting("PHONE_POOL_MS", 5000));
 		static readonly System.Reflection.PropertyInfo pending = typeof(ThreadPool).GetProperty("PendingWorkItemCount");
 
-		static bool PoolBusy()
+		// idle: pool threads already busy when the phone starts (a test runner's own), not the app's.
+		static int idle;
+
+		static int BusyThreads()
 		{
 			ThreadPool.GetMaxThreads(out int most, out _);
 			ThreadPool.GetAvailableThreads(out int free, out _);
-			int busy = most - free - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0);
-			return busy > 0 || Convert.ToInt64(pending?.GetValue(null) ?? 0L) > 0;
+			return most - free - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0);
+		}
+
+		static bool PoolBusy()
+		{
+			return BusyThreads() > idle || Convert.ToInt64(pending?.GetValue(null) ?? 0L) > 0;
 		}
 
 		internal static bool OnMainThread => Thread.CurrentThread == mainThread;
@@ -71,6 +78,7 @@ namespace Phone
 				timers.Clear();
 			}
 			shown = new List<Page>();
+			idle = BusyThreads();
 			EnterMain();
 		}
 
