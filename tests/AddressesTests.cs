@@ -16,7 +16,7 @@ namespace tests
 		[Fact]
 		public void AddAnAddressSavesItOnTheServerAndMakesItActive()
 		{
-			TestApp.Start();
+			Start();
 			Assert.Contains("== EditAddressPage ==", SignUp());
 
 			Assert.Contains("Address Incomplete", TestApp.Do("tap Confirm"));
@@ -40,7 +40,7 @@ namespace tests
 		[Fact]
 		public void EditAnAddressUpdatesItsRowOnTheServerAndOnThePhone()
 		{
-			TestApp.Start();
+			Start();
 			SignUp();
 			AddAddress("Dubai", "Al Barsha", "Garden Heights Block A", "Lakeside Branch", "12");
 			TestApp.Do("tap 1", "tap My Profile", "tap Garden Heights Block A");
@@ -62,12 +62,12 @@ namespace tests
 		[Fact]
 		public void ChooseASavedAddressAndTheBranchToShopFrom()
 		{
-			TestApp.Start();
+			Start();
 			SignUp();
 			AddAddress("Dubai", "Al Barsha", "Garden Heights Block A", "Lakeside Branch", "12");
 			TestApp.Do("tap 1", "tap My Profile", "tap ADD ADDRESS");
 			AddAddress("Sharjah", "Al Nahda", "Lakeside Villas", null, "V7", villa: true);
-			Restart();
+			Start(fresh: false);
 
 			TestApp.Do("tap SELECT A SAVED ADDRESS");
 			var screen = TestApp.Do("tap Garden Heights Block A");
@@ -87,7 +87,7 @@ namespace tests
 		[Fact]
 		public void AGuestShopsFromTheDefaultBranchWithoutAnAddress()
 		{
-			TestApp.Start();
+			Start();
 
 			Assert.Contains("== BrowseCategoriesPage ==", TestApp.Do("tap SKIP"));
 			Assert.Equal(BranchHelper.BranchList[ReleaseConfig.DefaultBranchIndex].ID, UserClassFunctions.GetActiveBranchFromUser());
@@ -98,7 +98,7 @@ namespace tests
 		[Fact]
 		public void ServingBranchesAreTheOpenBranchesLinkedToTheBuilding()
 		{
-			TestApp.Start();
+			Start();
 			Assert.Equal(new[] { 1 }, Serving("bdMarina1"));
 			Assert.Equal(new[] { 1, 2 }, Serving("bdBarsha1"));
 			Assert.Equal(new[] { 2 }, Serving("bdNahdaV"));
@@ -110,7 +110,7 @@ namespace tests
 			lakeside["isStoreOpen"] = false;
 			lakeside["updatedAt"] = DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
 			File.WriteAllText(file, branches.ToString());
-			Restart();
+			Start(fresh: false);
 
 			Assert.Equal(new[] { 1 }, Serving("bdBarsha1"));
 			Assert.Empty(Serving("bdNahda1"));
@@ -119,28 +119,28 @@ namespace tests
 		[Fact]
 		public void TheStartAndTheLoginRouteByTheNumberOfSavedAddresses()
 		{
-			TestApp.Start();
+			Start();
 			SignUp();
-			Assert.Contains("== EditAddressPage ==", Restart());
+			Assert.Contains("== EditAddressPage ==", Start(fresh: false));
 
 			AddAddress("Dubai", "Marina", "Harbour View Tower", null, "5");
-			Assert.Contains("== BrowseCategoriesPage ==", Restart());
+			Assert.Contains("== BrowseCategoriesPage ==", Start(fresh: false));
 
 			TestApp.Do("tap 1", "tap My Profile", "tap ADD ADDRESS");
 			AddAddress("Dubai", "Marina", "Palm Crest Tower", null, "6");
-			Assert.Contains("== AvailableAddressPage ==", Restart());
+			Assert.Contains("== AvailableAddressPage ==", Start(fresh: false));
 
 			// A new phone: the login finds the two addresses on the server.
 			TestApp.Storage = Path.Combine(Path.GetDirectoryName(TestApp.Storage), "phone2");
-			Restart();
+			Start(fresh: false);
 			Assert.Contains("== AvailableAddressPage ==", TestApp.Do("type 1 sam@example.com", "type 2 secret12", "tap SIGN IN"));
 		}
 
-		/// <summary>Starts the app again on the same folders, as a new process would (the active branch not yet read).</summary>
-		static string Restart()
+		/// <summary>Starts the app as a new process would: the cached active branch not yet read.</summary>
+		static string Start(bool fresh = true)
 		{
 			UserClassFunctions.ActiveBranch = -1;
-			return TestApp.Start(fresh: false);
+			return TestApp.Start(fresh);
 		}
 
 		static int[] Serving(string buildingId) =>
