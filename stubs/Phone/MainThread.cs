@@ -33,8 +33,8 @@ namespace Phone
 		static readonly TimeSpan pool = TimeSpan.FromMilliseconds(Setting("PHONE_POOL_MS", 5000));
 		static readonly System.Reflection.PropertyInfo pending = typeof(ThreadPool).GetProperty("PendingWorkItemCount");
 
-		// idle: pool threads already busy when the phone starts (a test runner's own), not the app's.
-		static int idle;
+		// Pool threads already busy when the phone starts (e.g. a test runner's) are not the app's.
+		static int idleBusy;
 
 		static int BusyThreads()
 		{
@@ -45,7 +45,7 @@ namespace Phone
 
 		static bool PoolBusy()
 		{
-			return BusyThreads() > idle || Convert.ToInt64(pending?.GetValue(null) ?? 0L) > 0;
+			return BusyThreads() > idleBusy || Convert.ToInt64(pending?.GetValue(null) ?? 0L) > 0;
 		}
 
 		internal static bool OnMainThread => Thread.CurrentThread == mainThread;
@@ -78,7 +78,7 @@ namespace Phone
 				timers.Clear();
 			}
 			shown = new List<Page>();
-			idle = BusyThreads();
+			idleBusy = BusyThreads();
 			EnterMain();
 		}
 
