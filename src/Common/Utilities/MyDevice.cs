@@ -291,8 +291,8 @@ namespace fenravio.Common.Utilities
 
         /// <summary>
         /// Signs out and forgets what belongs to the session rather than to a user row: the
-        /// favourites (restored from the user at the next sign-in) and the active branch (chosen
-        /// again from the next user's address).
+        /// favourites (restored from the user at the next sign-in), the active branch (chosen
+        /// again from the next user's address) and the stamp counts (fetched for the next user).
         /// </summary>
         public static async Task Logout()
         {
@@ -301,6 +301,9 @@ namespace fenravio.Common.Utilities
             FavoritiesClassFunctions.ResetTable();
             FavoriteModel.FavoriteDictionary?.Clear();
             UserClassFunctions.AddActiveBranchToUser(-1);
+            // The next user's stamp counts are fetched from the start.
+            UserStampModel.UserStampList.Clear();
+            UserClassFunctions.AddUserStampsUpdateDateToUser(DateTime.MinValue);
 
             mCartLayout?.SetUser();
             await AuthenticationStateChange();
