@@ -11,8 +11,11 @@ using Xunit;
 namespace tests
 {
 	/// <summary>Issue 5: add, edit and choose delivery addresses, and shop from a branch.</summary>
-	public class AddressesTests
+	public class AddressesTests : IDisposable
 	{
+		/// <summary>The next test starts as a new process would, without this test's active branch.</summary>
+		public void Dispose() => UserClassFunctions.ActiveBranch = -1;
+
 		[Fact]
 		public void AddAnAddressSavesItOnTheServerAndMakesItActive()
 		{
