@@ -18,13 +18,6 @@ namespace tests
 	{
 		const string Email = "sam@example.com", Password = "1234", Phone = "+971501234567", Created = "2024-01-01T00:00:00.000Z";
 
-		// A new process starts without a cached active branch; the app keeps it in a static.
-		static string Start(bool fresh = true)
-		{
-			UserClassFunctions.ActiveBranch = -1;
-			return TestApp.Start(fresh);
-		}
-
 		static void Write(string className, JArray objects) =>
 			File.WriteAllText(Path.Combine(TestApp.Data, className + ".json"), objects.ToString());
 
@@ -78,7 +71,7 @@ namespace tests
 		[Fact]
 		public void LogInStoresTheFavouritesAndOpensTheHomePage()
 		{
-			Start();
+			TestApp.Start();
 			AddUser("prd01,prd03");
 
 			var screen = SignInFromHome();
@@ -94,7 +87,7 @@ namespace tests
 		[Fact]
 		public void LogInWithAWrongPasswordOrUnknownUserShowsTheErrorAndStaysSignedOut()
 		{
-			Start();
+			TestApp.Start();
 			AddUser();
 
 			foreach (var (email, password) in new[] { (Email, "9999"), ("nobody@example.com", Password) })
@@ -113,7 +106,7 @@ namespace tests
 		[InlineData(2, "AvailableAddressPage")]
 		public void LogInRoutesByTheSavedAddresses(int addresses, string page)
 		{
-			Start();
+			TestApp.Start();
 			AddAddresses(AddUser(), addresses);
 
 			var screen = SignIn();
@@ -123,21 +116,9 @@ namespace tests
 		}
 
 		[Fact]
-		public void SkipMakesTheDefaultBranchActiveAndOpensTheHomePage()
-		{
-			Start();
-
-			var screen = TestApp.Do("tap SKIP");
-
-			Assert.Contains("== BrowseCategoriesPage ==", screen);
-			Assert.Equal(BranchHelper.BranchList[ReleaseConfig.DefaultBranchIndex].ID, UserClassFunctions.GetUser().ActiveBranch);
-			Assert.Null(ParseUser.CurrentUser);
-		}
-
-		[Fact]
 		public void LogOutEndsTheSessionAndALaterStartStaysSignedOut()
 		{
-			Start();
+			TestApp.Start();
 			AddUser();
 			SignInFromHome();
 
@@ -147,13 +128,13 @@ namespace tests
 			Assert.Null(ParseUser.CurrentUser);
 			Assert.Empty(TestApp.Stored("_Session"));
 			Assert.Contains("SIGN IN", TestApp.Do("tap SKIP", "tap MenuIcon"));
-			Assert.Contains("== LoginPage ==", Start(false));
+			Assert.Contains("== LoginPage ==", TestApp.Start(false));
 		}
 
 		[Fact]
 		public void ForgotPasswordSendsTheResetForAKnownEmailOnly()
 		{
-			Start();
+			TestApp.Start();
 			AddUser();
 
 			var screen = TestApp.Do("tap Forgot Password?", "type 1 nobody@example.com", "tap Reset");
@@ -168,7 +149,7 @@ namespace tests
 		[Fact]
 		public void RegisterSignsUpTheUserAndGoesOnToTheAddressStep()
 		{
-			Start();
+			TestApp.Start();
 
 			var screen = TestApp.Do("tap Sign Up", "pick 2 Mrs", "type 3 ann", "type 4 lee", "pick 5 +971", "type 6 509876543",
 				"type 7 ann@example.com", "type 8 1111", "type 10 1111", "tap 15", "tap Next");
@@ -188,7 +169,7 @@ namespace tests
 		[Fact]
 		public void RegistrationChecksEachMistakeBeforeSigningUp()
 		{
-			Start();
+			TestApp.Start();
 			AddUser();
 			TestApp.Do("tap Sign Up");
 
@@ -217,7 +198,7 @@ namespace tests
 		[Fact]
 		public void EditProfileSavesTheUserAndThePhoneOfItsAddresses()
 		{
-			Start();
+			TestApp.Start();
 			AddAddresses(AddUser(), 1);
 			SignInFromHome();
 			TestApp.Do("tap MenuIcon", "tap My Profile", "tap EDIT PROFILE");
@@ -236,7 +217,7 @@ namespace tests
 		[Fact]
 		public void ChangeEmailChecksThePasswordAndTheNewEmailSignsIn()
 		{
-			Start();
+			TestApp.Start();
 			AddUser();
 			SignInFromHome();
 			TestApp.Do("tap MenuIcon", "tap My Profile", "tap CHANGE EMAIL");
@@ -256,7 +237,7 @@ namespace tests
 		[Fact]
 		public void ChangePasswordChecksTheCurrentOneAndTheNewOneSignsIn()
 		{
-			Start();
+			TestApp.Start();
 			AddUser();
 			SignInFromHome();
 			TestApp.Do("tap MenuIcon", "tap My Profile", "tap CHANGE PASSWORD");

@@ -11,15 +11,12 @@ using Xunit;
 namespace tests
 {
 	/// <summary>Issue 5: add, edit and choose delivery addresses, and shop from a branch.</summary>
-	public class AddressesTests : IDisposable
+	public class AddressesTests
 	{
-		/// <summary>The next test starts as a new process would, without this test's active branch.</summary>
-		public void Dispose() => UserClassFunctions.ActiveBranch = -1;
-
 		[Fact]
 		public void AddAnAddressSavesItOnTheServerAndMakesItActive()
 		{
-			Start();
+			TestApp.Start();
 			Assert.Contains("== EditAddressPage ==", SignUp());
 
 			Assert.Contains("Address Incomplete", TestApp.Do("tap Confirm"));
@@ -43,7 +40,7 @@ namespace tests
 		[Fact]
 		public void EditAnAddressUpdatesItsRowOnTheServerAndOnThePhone()
 		{
-			Start();
+			TestApp.Start();
 			SignUp();
 			AddAddress("Dubai", "Al Barsha", "Garden Heights Block A", "Lakeside Branch", "12");
 			TestApp.Do("tap 1", "tap My Profile", "tap Garden Heights Block A");
@@ -65,12 +62,12 @@ namespace tests
 		[Fact]
 		public void ChooseASavedAddressAndTheBranchToShopFrom()
 		{
-			Start();
+			TestApp.Start();
 			SignUp();
 			AddAddress("Dubai", "Al Barsha", "Garden Heights Block A", "Lakeside Branch", "12");
 			TestApp.Do("tap 1", "tap My Profile", "tap ADD ADDRESS");
 			AddAddress("Sharjah", "Al Nahda", "Lakeside Villas", null, "V7", villa: true);
-			Start(fresh: false);
+			TestApp.Start(fresh: false);
 
 			TestApp.Do("tap SELECT A SAVED ADDRESS");
 			var screen = TestApp.Do("tap Garden Heights Block A");
@@ -90,7 +87,7 @@ namespace tests
 		[Fact]
 		public void AGuestShopsFromTheDefaultBranchWithoutAnAddress()
 		{
-			Start();
+			TestApp.Start();
 
 			Assert.Contains("== BrowseCategoriesPage ==", TestApp.Do("tap SKIP"));
 			Assert.Equal(BranchHelper.BranchList[ReleaseConfig.DefaultBranchIndex].ID, UserClassFunctions.GetActiveBranchFromUser());
@@ -101,7 +98,7 @@ namespace tests
 		[Fact]
 		public void ServingBranchesAreTheOpenBranchesLinkedToTheBuilding()
 		{
-			Start();
+			TestApp.Start();
 			Assert.Equal(new[] { 1 }, Serving("bdMarina1"));
 			Assert.Equal(new[] { 1, 2 }, Serving("bdBarsha1"));
 			Assert.Equal(new[] { 2 }, Serving("bdNahdaV"));
@@ -113,7 +110,7 @@ namespace tests
 			lakeside["isStoreOpen"] = false;
 			lakeside["updatedAt"] = DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
 			File.WriteAllText(file, branches.ToString());
-			Start(fresh: false);
+			TestApp.Start(fresh: false);
 
 			Assert.Equal(new[] { 1 }, Serving("bdBarsha1"));
 			Assert.Empty(Serving("bdNahda1"));
@@ -122,28 +119,21 @@ namespace tests
 		[Fact]
 		public void TheStartAndTheLoginRouteByTheNumberOfSavedAddresses()
 		{
-			Start();
+			TestApp.Start();
 			SignUp();
-			Assert.Contains("== EditAddressPage ==", Start(fresh: false));
+			Assert.Contains("== EditAddressPage ==", TestApp.Start(fresh: false));
 
 			AddAddress("Dubai", "Marina", "Harbour View Tower", null, "5");
-			Assert.Contains("== BrowseCategoriesPage ==", Start(fresh: false));
+			Assert.Contains("== BrowseCategoriesPage ==", TestApp.Start(fresh: false));
 
 			TestApp.Do("tap 1", "tap My Profile", "tap ADD ADDRESS");
 			AddAddress("Dubai", "Marina", "Palm Crest Tower", null, "6");
-			Assert.Contains("== AvailableAddressPage ==", Start(fresh: false));
+			Assert.Contains("== AvailableAddressPage ==", TestApp.Start(fresh: false));
 
 			// A new phone: the login finds the two addresses on the server.
 			TestApp.Storage = Path.Combine(Path.GetDirectoryName(TestApp.Storage), "phone2");
-			Start(fresh: false);
+			TestApp.Start(fresh: false);
 			Assert.Contains("== AvailableAddressPage ==", TestApp.Do("type 1 sam@example.com", "type 2 secret12", "tap SIGN IN"));
-		}
-
-		/// <summary>Starts the app as a new process would: the cached active branch not yet read.</summary>
-		static string Start(bool fresh = true)
-		{
-			UserClassFunctions.ActiveBranch = -1;
-			return TestApp.Start(fresh);
 		}
 
 		static int[] Serving(string buildingId) =>

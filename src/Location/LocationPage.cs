@@ -3,15 +3,12 @@ using fenravio.Models.Local;
 namespace fenravio.Location
 {
     /// <summary>
-    /// Keeps the outlet chosen in SelectLocationPickerPage.
+    /// Told of the outlet chosen in SelectLocationPickerPage; nothing reads it.
     /// </summary>
     public static class LocationPage
     {
-        public static OutletClass SelectedOutlet { get; private set; }
-
         public static void DoSelectLocationPicker(OutletClass outlet)
         {
-            SelectedOutlet = outlet;
         }
     }
 }

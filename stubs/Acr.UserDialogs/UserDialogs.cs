@@ -100,10 +100,7 @@ namespace Acr.UserDialogs
 
 		public IProgressDialog Loading(string title, Action onCancel = null, string cancelText = null, bool show = false, MaskType? maskType = null)
 		{
-			var dialog = new ProgressDialog(title);
-			if (show)
-				dialog.Show();
-			return dialog;
+			return new ProgressDialog(title);
 		}
 
 		public IDisposable Prompt(PromptConfig config)

@@ -8,7 +8,7 @@ namespace Microsoft.AppCenter.Analytics
 	{
 		public static void TrackEvent(string name, IDictionary<string, string> properties)
 		{
-			var details = properties == null ? "" : " " + string.Join(", ", properties.Select(p => p.Key + "=" + p.Value));
+			var details = " " + string.Join(", ", properties.Select(p => p.Key + "=" + p.Value));
 			Phone.Phone.Print("[analytics] " + name + details);
 		}
 	}

@@ -1,5 +1,5 @@
-// Stand-in for the Parse SDK and server: ParseClient (records the configuration; the server runs
-// in this process on the data folder, see LocalServer) and ParseException.
+// Stand-in for the Parse SDK and server: ParseClient (takes the configuration and ignores it; the
+// server runs in this process on the data folder, see LocalServer) and ParseException.
 using System;
 
 namespace Parse
@@ -13,11 +13,8 @@ namespace Parse
 			public string Server { get; set; }
 		}
 
-		internal static Configuration CurrentConfiguration { get; private set; }
-
 		public static void Initialize(Configuration configuration)
 		{
-			CurrentConfiguration = configuration;
 		}
 	}
 

@@ -65,7 +65,7 @@ namespace Phone
 		}
 
 		/// <summary>Makes Xamarin.Forms run on this phone; call before new App().</summary>
-		public static void Init(double width = 360, double height = 640)
+		public static void Init()
 		{
 			Reset();
 			Overlays.Clear();
@@ -74,7 +74,7 @@ namespace Phone
 			focused = null;
 			NotificationHandler = null;
 			Device.PlatformServices = new PlatformServices();
-			Device.Info = new PhoneDeviceInfo(width, height);
+			Device.Info = new PhoneDeviceInfo(360, 640);
 			Device.SetIdiom(TargetIdiom.Phone);
 			DependencyService.RegisterSingleton<ISystemResourcesProvider>(new SystemResources());
 			MessagingCenter.Unsubscribe<Page, AlertArguments>(subscriber, Page.AlertSignalName);
@@ -135,7 +135,7 @@ namespace Phone
 
 		/// <summary>Shows a dialog on top of the screen until a button is tapped (after `type` of its text, if it has a text field).</summary>
 		public static Task<PhoneDialogResult> ShowDialog(string title, string message, string[] buttons, bool withText = false, string placeholder = null) =>
-			Open(new Dialog { Title = title, Message = message, Buttons = buttons ?? new string[0], WithText = withText, Placeholder = placeholder });
+			Open(new Dialog { Title = title, Message = message, Buttons = buttons, WithText = withText, Placeholder = placeholder });
 
 		static Task<PhoneDialogResult> Open(Dialog dialog)
 		{

@@ -7,9 +7,9 @@ namespace Rg.Plugins.Popup.Extensions
 {
 	public static class NavigationExtension
 	{
-		public static Task PopPopupAsync(this INavigation navigation, bool animate = true)
+		public static Task PopPopupAsync(this INavigation navigation)
 		{
-			return PopupNavigation.Instance.PopAsync(animate);
+			return PopupNavigation.Instance.PopAsync();
 		}
 	}
 }

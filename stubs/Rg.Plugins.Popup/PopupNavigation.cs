@@ -34,16 +34,16 @@ namespace Rg.Plugins.Popup.Services
 		public Task PopAsync(bool animate = true)
 		{
 			var page = PopupStack.LastOrDefault();
-			return page == null ? Task.CompletedTask : RemovePageAsync(page, animate);
+			return page == null ? Task.CompletedTask : RemovePageAsync(page);
 		}
 
 		public async Task PopAllAsync(bool animate = true)
 		{
 			foreach (var page in PopupStack.Reverse())
-				await RemovePageAsync(page, animate);
+				await RemovePageAsync(page);
 		}
 
-		async Task RemovePageAsync(PopupPage page, bool animate)
+		async Task RemovePageAsync(PopupPage page)
 		{
 			if (!Phone.Phone.Overlays.Contains(page))
 				return;

@@ -9,7 +9,7 @@ namespace fenravio.Common.Helpers
     public static class LocalNotificationsHelper
     {
         /// <summary>
-        /// Id 0 is the cart reminder (MyTime), so notifications shown here count up from 1.
+        /// Id 0 is the cart reminder (CartNotification), so notifications shown here count up from 1.
         /// </summary>
         private static int _lastNotificationId;
 

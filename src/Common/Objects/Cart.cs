@@ -307,7 +307,8 @@ namespace fenravio.Common.Objects
 
         /// <summary>
         /// The unit price under the promotion, computed as PromotionModel does: percent off (1, 2),
-        /// amount off (3, 6), new price (4, 5); types 7 and 8 only mark the product.
+        /// amount off (3, 6), new price (4, 5); types 7 and 8 only mark the product. Unlike
+        /// PromotionModel, the price is also kept from going above the normal price.
         /// </summary>
         static decimal GetPromotionPrice(Product product, PromotionEffect effect)
         {

@@ -102,18 +102,7 @@ namespace fenravio.Common.ViewCells
                 FontType = MyDevice.FontTypes.MyriadProBold
             };
 
-            _minusLabel = new CustomizableLabel
-            {
-                WidthRequest = MyDevice.GetScaledSize(45),
-                HeightRequest = MyDevice.GetScaledSize(45),
-                HorizontalTextAlignment = TextAlignment.Center,
-                VerticalTextAlignment = TextAlignment.Center,
-                FontSize = MyDevice.GetScaledFontSize(28),
-                TextColor = Color.White,
-                BackgroundColor = MyDevice.GreenColor,
-                FontType = MyDevice.FontTypes.MyriadProBold,
-                Text = "-"
-            };
+            _minusLabel = NewStripButton("-");
 
             _numberLabel = new CustomizableLabel
             {
@@ -126,18 +115,7 @@ namespace fenravio.Common.ViewCells
                 FontType = MyDevice.FontTypes.MyriadProBold
             };
 
-            _plusLabel = new CustomizableLabel
-            {
-                WidthRequest = MyDevice.GetScaledSize(45),
-                HeightRequest = MyDevice.GetScaledSize(45),
-                HorizontalTextAlignment = TextAlignment.Center,
-                VerticalTextAlignment = TextAlignment.Center,
-                FontSize = MyDevice.GetScaledFontSize(28),
-                TextColor = Color.White,
-                BackgroundColor = MyDevice.GreenColor,
-                FontType = MyDevice.FontTypes.MyriadProBold,
-                Text = "+"
-            };
+            _plusLabel = NewStripButton("+");
 
             _minusTapRecognizer = new TapGestureRecognizer();
             _minusTapRecognizer.Tapped += MinusTapped;
@@ -158,6 +136,25 @@ namespace fenravio.Common.ViewCells
             _mainAbsoluteLayout.Children.Add(_plusLabel, new Point(MyDevice.GetScaledSize(485), MyDevice.GetScaledSize(85)));
 
             View = _mainAbsoluteLayout;
+        }
+
+        /// <summary>
+        /// A green square with a white sign, the minus or the plus of the strip.
+        /// </summary>
+        private static CustomizableLabel NewStripButton(string text)
+        {
+            return new CustomizableLabel
+            {
+                WidthRequest = MyDevice.GetScaledSize(45),
+                HeightRequest = MyDevice.GetScaledSize(45),
+                HorizontalTextAlignment = TextAlignment.Center,
+                VerticalTextAlignment = TextAlignment.Center,
+                FontSize = MyDevice.GetScaledFontSize(28),
+                TextColor = Color.White,
+                BackgroundColor = MyDevice.GreenColor,
+                FontType = MyDevice.FontTypes.MyriadProBold,
+                Text = text
+            };
         }
 
         protected override void OnBindingContextChanged()

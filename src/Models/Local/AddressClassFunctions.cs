@@ -115,11 +115,5 @@ namespace fenravio.Models.Local
             return GetAllAddresses().Where(x => x.BranchId == branchId ||
                 BranchHelper.GetServingBranches(x.BuildingId).Any(b => b.ID == branchId)).ToList();
         }
-
-        public static void ResetTable()
-        {
-            if (TableExists())
-                MyDevice.db.DropTable<AddressClass>();
-        }
     }
 }

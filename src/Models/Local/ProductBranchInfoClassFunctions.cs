@@ -43,11 +43,5 @@ namespace fenravio.Models.Local
 
             return MyDevice.db.Table<ProductBranchInfoClass>().Where(x => x.BranchIndex == branchIndex && !x.IsDeleted).ToList();
         }
-
-        public static void ResetTable()
-        {
-            if (TableExists())
-                MyDevice.db.DropTable<ProductBranchInfoClass>();
-        }
     }
 }

@@ -43,11 +43,5 @@ namespace fenravio.Models.Local
 
             return MyDevice.db.Table<RewardClass>().OrderBy(x => x.Points).ToList();
         }
-
-        public static void ResetTable()
-        {
-            if (TableExists())
-                MyDevice.db.DropTable<RewardClass>();
-        }
     }
 }

@@ -8,7 +8,6 @@ namespace XLabs2.Forms.Controls
     /// </summary>
     public abstract class FastGridCell : ViewCell
     {
-        private bool _isInitialized;
         private bool _isSetUp;
 
         /// <summary>
@@ -23,16 +22,11 @@ namespace XLabs2.Forms.Controls
         {
             CellSize = cellSize;
             InitializeCell();
-            _isInitialized = true;
         }
 
         protected override void OnBindingContextChanged()
         {
             base.OnBindingContextChanged();
-
-            // A cell used outside a grid is built on its first item, with an empty size.
-            if (!_isInitialized)
-                PrepareCell(CellSize);
 
             SetupCell(_isSetUp);
             _isSetUp = true;

@@ -10,8 +10,7 @@ namespace XLabs2.Forms.Controls
 {
     /// <summary>
     /// A scrolling grid with one cell per item of ItemsSource, built from ItemTemplate (a
-    /// DataTemplate or a DataTemplateSelector whose root is a FastGridCell, another ViewCell or a
-    /// View). Cells are ItemWidth x ItemHeight and fill rows of MaxItemsPerRow (or as many as the
+    /// DataTemplate whose root is a FastGridCell). Cells are ItemWidth x ItemHeight and fill rows of MaxItemsPerRow (or as many as the
     /// width takes), or one single row when IsHorizontal. Tapping a cell raises ItemSelected with
     /// its item. A source that raises collection changes rebuilds the cells on every change.
     /// </summary>
@@ -228,33 +227,11 @@ namespace XLabs2.Forms.Controls
 
         private View CreateCellView(object item)
         {
-            var template = ItemTemplate;
-            var selector = template as DataTemplateSelector;
-            if (selector != null)
-                template = selector.SelectTemplate(item, this);
-
-            var content = template.CreateContent();
-            View view;
-
-            var fastGridCell = content as FastGridCell;
-            var viewCell = content as ViewCell;
-            if (fastGridCell != null)
-            {
-                fastGridCell.PrepareCell(new Size(ItemWidth, ItemHeight));
-                fastGridCell.BindingContext = item;
-                _cells.Add(fastGridCell);
-                view = fastGridCell.View;
-            }
-            else if (viewCell != null)
-            {
-                viewCell.BindingContext = item;
-                _cells.Add(viewCell);
-                view = viewCell.View;
-            }
-            else
-            {
-                view = (View)content;
-            }
+            var fastGridCell = (FastGridCell)ItemTemplate.CreateContent();
+            fastGridCell.PrepareCell(new Size(ItemWidth, ItemHeight));
+            fastGridCell.BindingContext = item;
+            _cells.Add(fastGridCell);
+            var view = fastGridCell.View;
 
             if (view != null)
             {
