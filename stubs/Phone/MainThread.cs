@@ -11,6 +11,9 @@ namespace Phone
 	public static partial class Phone
 	{
 		class Timer { public DateTime Due; public TimeSpan Interval; public Func<bool> Callback; public bool Fired, Busy; }
+		// The work one input started: its async void methods still running, and when the user last
+		// set it going (the input, or the answer to a dialog it opened).
+		internal class Cause { public int Running; public DateTime Active; }
 
 		static readonly object gate = new object();
 		static readonly Queue<(Action work, bool counts)> queue = new Queue<(Action, bool)>();
@@ -21,10 +24,14 @@ namespace Phone
 		// the phone busy.
 		static bool incidental;
 		static List<Page> shown = new List<Page>();
+		// The cause flows with the input's work through its awaits (the ExecutionContext).
+		static readonly AsyncLocal<Cause> cause = new AsyncLocal<Cause>();
+		static readonly List<Cause> causes = new List<Cause>();
 
 		static int Setting(string name, int value) => int.TryParse(Environment.GetEnvironmentVariable(name), out var v) ? v : value;
 		// quiet: how long nothing may happen before the phone counts as quiet; hold: one-shot timers
-		// due this soon after the last work are waited for; max: the longest one RunQueue may take.
+		// due this soon after the last work, and an input's async void methods for this long, are
+		// waited for; max: the longest one RunQueue may take.
 		static readonly TimeSpan quiet = TimeSpan.FromMilliseconds(Setting("PHONE_QUIET_MS", 250));
 		static readonly TimeSpan hold = TimeSpan.FromMilliseconds(Setting("PHONE_TIMER_MS", 3000));
 		static readonly TimeSpan max = TimeSpan.FromMilliseconds(Setting("PHONE_MAX_MS", 10000));
@@ -76,6 +83,7 @@ namespace Phone
 			{
 				queue.Clear();
 				timers.Clear();
+				causes.Clear();
 			}
 			shown = new List<Page>();
 			idleBusy = BusyThreads();
@@ -87,6 +95,42 @@ namespace Phone
 			mainThread = Thread.CurrentThread;
 			if (SynchronizationContext.Current != context)
 				SynchronizationContext.SetSynchronizationContext(context);
+		}
+
+		internal static Cause CurrentCause => cause.Value;
+
+		// Runs an input's action as a new cause, which its async void methods count against.
+		static void RunInput(Action action)
+		{
+			cause.Value = new Cause();
+			Activate(cause.Value);
+			Run(action);
+			cause.Value = null;
+		}
+
+		// The user set the cause going: its async void methods still running keep the phone busy,
+		// as a one-shot timer does, for up to PHONE_TIMER_MS from now while no dialog is open.
+		internal static void Activate(Cause c)
+		{
+			lock (gate)
+			{
+				c.Active = DateTime.UtcNow;
+				if (!causes.Contains(c))
+					causes.Add(c);
+			}
+		}
+
+		// The main thread's SynchronizationContext hears of each async void method starting and ending.
+		internal static void Started(bool started)
+		{
+			var c = cause.Value;
+			if (c == null)
+				return;
+			lock (gate)
+			{
+				c.Running += started ? 1 : -1;
+				Monitor.PulseAll(gate);
+			}
 		}
 
 		/// <summary>Runs the main thread's work until the phone is quiet.</summary>
@@ -154,6 +198,9 @@ namespace Phone
 					foreach (var t in timers)
 						if (t.Busy || (!t.Fired && t.Due <= last + hold))
 							until = t.Due > until ? t.Due : until;
+					causes.RemoveAll(c => c.Running <= 0 || c.Active + hold <= now);
+					if (causes.Count > 0 && DialogsOpen().Count == 0)
+						until = causes.Select(c => c.Active + hold).Append(until).Max();
 					if (now >= until)
 						break;
 					if (now - start > max)

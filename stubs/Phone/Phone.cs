@@ -32,6 +32,7 @@ namespace Phone
 			public string Title, Message, Placeholder, Text;
 			public string[] Buttons;
 			public bool WithText;
+			public Cause Cause = CurrentCause;
 			public TaskCompletionSource<PhoneDialogResult> Result = new TaskCompletionSource<PhoneDialogResult>(TaskCreationOptions.RunContinuationsAsynchronously);
 		}
 
@@ -149,6 +150,8 @@ namespace Phone
 		{
 			lock (dialogs)
 				dialogs.Remove(dialog);
+			if (dialog.Cause != null)
+				Activate(dialog.Cause);
 			dialog.Result.TrySetResult(new PhoneDialogResult { Button = button, Text = dialog.WithText ? dialog.Text ?? "" : null });
 		}
 
@@ -218,7 +221,7 @@ namespace Phone
 			else if (!line.Enabled)
 				Print(what + ": [" + n + "] is disabled");
 			else
-				Run(act);
+				RunInput(act);
 			RunQueue();
 		}
 
@@ -227,7 +230,7 @@ namespace Phone
 		{
 			EnterMain();
 			var top = Overlays.LastOrDefault();
-			Run(() =>
+			RunInput(() =>
 			{
 				if (top != null)
 				{
@@ -247,7 +250,7 @@ namespace Phone
 			if (NotificationHandler == null)
 				Print("notify: nobody listens");
 			else
-				Run(() => NotificationHandler(json));
+				RunInput(() => NotificationHandler(json));
 			RunQueue();
 		}
 

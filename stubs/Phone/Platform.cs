@@ -144,6 +144,8 @@ namespace Phone
 			}
 		}
 		public override SynchronizationContext CreateCopy() => this;
+		public override void OperationStarted() => Phone.Started(true);
+		public override void OperationCompleted() => Phone.Started(false);
 	}
 
 	class Store : IIsolatedStorageFile
