@@ -166,6 +166,39 @@ namespace tests
 			Assert.Equal((string)user["objectId"], ParseUser.CurrentUser.ObjectId);
 		}
 
+		static JObject Register(string email, params string[] birthDate)
+		{
+			TestApp.Do("tap Sign Up", "pick 2 Ms", "type 3 nadia", "type 4 haddad", "pick 5 +971", "type 6 509876543", "type 7 " + email, "type 8 1111", "type 10 1111");
+			TestApp.Do(birthDate);
+			Assert.Contains("You have succesfully registered", Dialog(TestApp.Do("tap 15", "tap Next")));
+			TestApp.Do("tap OK");
+			return (JObject)TestApp.Stored("_User").Single();
+		}
+
+		[Fact]
+		public void RegisterKeepsTheBirthDayPickedBeforeMonthAndYear()
+		{
+			TestApp.Start();
+
+			var user = Register("nadia@example.com", "pick 12 15", "pick 13 Mar", "pick 14 1990");
+
+			Assert.Equal(new DateTime(1990, 3, 15), (DateTime)user["BirthDate"]["iso"]);
+		}
+
+		[Fact]
+		public void RegisterStoresTheEmailInLowercaseAndItSignsIn()
+		{
+			TestApp.Start();
+
+			var user = Register("Nadia.H@Example.com");
+			Assert.Equal("nadia.h@example.com nadia.h@example.com", $"{user["username"]} {user["email"]}");
+
+			ParseUser.LogOutAsync().Wait();
+			TestApp.Start(false);
+			Assert.DoesNotContain("== dialog ==", SignIn("nadia.h@example.com", "1111"));
+			Assert.Equal("nadia.h@example.com", ParseUser.CurrentUser.Username);
+		}
+
 		[Fact]
 		public void RegistrationChecksEachMistakeBeforeSigningUp()
 		{

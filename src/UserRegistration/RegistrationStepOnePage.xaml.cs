@@ -55,6 +55,13 @@ namespace fenravio.UserRegistration
                 _pinEntry,
                 _confirmPinEntry
             };
+            foreach (var entry in _entryList)
+            {
+                entry.Focused += (sender, e) => OnEntryFocused(entry);
+                entry.Completed += (sender, e) => OnEntryCompleted(entry);
+                entry.Unfocused += (sender, e) => OnEntryUnfocused(entry);
+                entry.TextChanged += (sender, e) => OnEntryTextChanged(entry);
+            }
 
             var monthNames = DateTimeFormatInfo.CurrentInfo.MonthNames;
             // Under a Thai calendar the month list is replaced with the fixed Thai names above
@@ -239,6 +246,9 @@ namespace fenravio.UserRegistration
 
         private void PopulateDayPicker()
         {
+            // The old day index is kept before the list is cleared, because clearing resets the
+            // picker's selection.
+            var day = _dayPicker.SelectedIndex;
             // Until both year and month are chosen, the length of the month is unknown, so all 31
             // days are offered.
             if (_yearPicker.SelectedItem == null || _monthPicker.SelectedItem == null)
@@ -248,15 +258,13 @@ namespace fenravio.UserRegistration
                 {
                     _dayPicker.Items.Add(i.ToString());
                 }
+                _dayPicker.SelectedIndex = day;
                 return;
             }
             var month = _monthPicker.SelectedIndex + 1;
             // SelectedItem is non-null here, so a year was chosen from the list built in the
             // constructor and always parses as an integer.
             var year = int.Parse((string) _yearPicker.SelectedItem);
-            // The old day index is kept before the list is cleared, because clearing resets the
-            // picker's selection.
-            var day = _dayPicker.SelectedIndex;
             _dayPicker.Items.Clear();
             // DaysInMonth caps the list at the real month length, e.g. 28 for February 2023 and 29
             // for February 2024, so a day past the month's end can't be picked.
