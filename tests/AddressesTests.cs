@@ -60,6 +60,25 @@ namespace tests
 		}
 
 		[Fact]
+		public void ChangingTheCityAreaOrVillaClearsTheBuildingAndBranchPickedBefore()
+		{
+			TestApp.Start();
+			SignUp();
+			Fill("Dubai", "Al Barsha", "Garden Heights Block B", "Marina Branch", "22");
+			TestApp.Do("tap Al Barsha", "tap Marina");
+			Assert.Contains("Address Incomplete", TestApp.Do("tap Confirm"));
+			TestApp.Do("tap OK", "tap Building Name", "tap Harbour View Tower", "tap Dubai", "tap Sharjah");
+			Assert.Contains("Address Incomplete", TestApp.Do("tap Confirm"));
+			TestApp.Do("tap OK", "tap Neighbourhood / Area", "tap Al Nahda", "tap Building Name", "tap Lakeside Residence", "tap Villa");
+			Assert.Contains("Address Incomplete", TestApp.Do("tap Confirm"));
+			TestApp.Do("tap OK", "tap Street / Cluster", "tap Lakeside Villas");
+			Assert.Contains("Address Saved", TestApp.Do("tap Confirm"));
+
+			var stored = Assert.Single(TestApp.Stored("UserAddress"));
+			Assert.Equal(("Al Nahda", "bdNahdaV", 2), ((string)stored["Address"], (string)stored["BuildingId"], (int)stored["BranchId"]));
+		}
+
+		[Fact]
 		public void ChooseASavedAddressAndTheBranchToShopFrom()
 		{
 			TestApp.Start();

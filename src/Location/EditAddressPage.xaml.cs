@@ -346,12 +346,15 @@ namespace fenravio.Location
             Areas = AreaModel.AreaList?.Where(x => x.StateId == SelectedState.objectId)?.ToList(); ;
             SelectArea_AbsLayout.IsEnabled = true;
 			SelectAreaLabel.Text = selectAreaTxt;
+			SelectedArea = null;
 
             SelectBuilding_AbsLayout.IsEnabled = false;
 			SelectBuildingLabel.Text = selectBuildingTxt;
+			SelectedBuilding = null;
 
 			SelectBranch_AbsLayout.IsEnabled = false;
 			SelectBranchLabel.Text = selectBranchTxt;
+			SelectedBranch = null;
 
 			// Clears old highlight flags so the lists opened next show no stale selection.
 			AreaClass selectedArea = Areas.FirstOrDefault((arg) => arg.IsSelected);
@@ -396,10 +399,12 @@ namespace fenravio.Location
             {
                 SelectBuildingLabel.Text = selectBuildingTxt;
             }
+            SelectedBuilding = null;
 
 			// Branch stays disabled until a building is picked.
 			SelectBranch_AbsLayout.IsEnabled = false;
 			SelectBranchLabel.Text = selectBranchTxt;
+			SelectedBranch = null;
 
 			BuildingClass selectedBuilding = Buildings.FirstOrDefault((arg) => arg.IsSelected);
 			if (selectedBuilding != null)
@@ -648,6 +653,7 @@ namespace fenravio.Location
                 VillaImg.Source = "registerp_fullellipse.png";
                 ApartmentImg.Source = "registerp_emptyellipse.png";
                 SelectBuildingLabel.Text = selectVillaTxt;
+                SelectedBuilding = null;
                 ApartmenEntry.Placeholder = "Villa Number";
                 BuildingPopUpTitle = "Select Villa / Cluster";
                 _isVillaSelected = true;
@@ -674,6 +680,7 @@ namespace fenravio.Location
                 ApartmenEntry.Placeholder = "Apartment Number";
                 selectBuildingTxt = "Building Name";
                 SelectBuildingLabel.Text = selectBuildingTxt;
+                SelectedBuilding = null;
                 BuildingPopUpTitle = "Select Building";
                 _isVillaSelected = false;
 
