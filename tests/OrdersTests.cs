@@ -225,6 +225,21 @@ namespace tests
 		}
 
 		[Fact]
+		public void PromotionPricesAreRoundedToTheFilsSoRowsTotalsAndTheOrderAgree()
+		{
+			StartSignedIn();
+			var screen = Do("tap drinks", "tap ADD TO CART", "tap Orange Juice", "tap A d d", "tap ProductDetailAdd.png",
+				"back", "tap Water", "tap ADD TO CART", "tap BasketIcon");
+			// 10% off: Apple Juice 8.25 -> 7.43, Orange Juice 9.75 -> 8.78 (x 2); Mineral Water 9.50.
+			var totals = "Label: Subtotal\nLabel: 38.75\nLabel: Delivery Fee\nLabel: FREE\nLabel: Total Discount\nLabel: 4.26\nLabel: Total\nLabel: 34.49";
+			Assert.Contains(totals, screen);
+			Assert.Contains(totals, Do("tap CHECKOUT NOW"));
+			Do("tap PLACE ORDER", "tap OK");
+			var order = TestApp.Stored("Orders").Single();
+			Assert.Equal(new[] { 38.75, 4.26, 34.49 }, new[] { "Subtotal", "Discount", "Total" }.Select(k => (double)order[k]));
+		}
+
+		[Fact]
 		public void TrackAndHistoryListsTheOrdersNewestFirstAndOpensAReceipt()
 		{
 			StartSignedIn();
@@ -242,7 +257,7 @@ namespace tests
 		}
 
 		[Fact]
-		public void CartReminderStartsWithTheFirstProductAndStopsWhenTheCartEmptiesOrIsOrdered()
+		public void CartReminderStartsWithTheFirstProductAndStopsWhenTheCartEmptiesIsOrderedOrAtLogOut()
 		{
 			StartSignedIn();
 			Assert.Null(Cart.CartNotificationToken);
@@ -253,6 +268,12 @@ namespace tests
 			Do("back", "tap BasketIcon", "tap -", "tap Remove");
 			Assert.True(reminder.IsCancellationRequested);
 			Assert.Null(Cart.CartNotificationToken);
+
+			// A cart left at log-out: nobody remains to remind.
+			Do("tap BasketIcon", "tap fruits", "tap OK", "tap ADD TO CART");
+			reminder = Cart.CartNotificationToken;
+			Do("back", "tap MenuIcon", "tap LOG OUT");
+			Assert.True(reminder.IsCancellationRequested);
 		}
 
 		[Fact]

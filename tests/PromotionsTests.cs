@@ -71,7 +71,7 @@ namespace tests
 
 			Assert.Equal(6.80m, Discounted("prd01"));   // type 2: 20% off 8.50
 			Assert.Equal(9.50m, Discounted("prd08"));   // type 5: new price 9.50
-			Assert.Equal(8.775m, Discounted("prd09"));  // type 1: 10% off the juices (9.75), Marina only
+			Assert.Equal(8.78m, Discounted("prd09"));   // type 1: 10% off the juices (9.75), to the fils, Marina only
 			Assert.Equal(new[] { "Fresh Fruit Week", "Juice Days", "Water Saver" }, MyDevice.PromotionList.Select(p => p.Title));
 
 			// Another branch, as every branch change sets it (SelectBranchPage, EditAddressPage, the
@@ -83,6 +83,22 @@ namespace tests
 			Assert.Equal(7.00m, Discounted("prd01"));   // 20% off Lakeside's 8.75
 			Assert.Equal(10.00m, Discounted("prd09"));
 			Assert.Equal(new[] { "Fresh Fruit Week", "Water Saver" }, MyDevice.PromotionList.Select(p => p.Title));
+		}
+
+		[Fact]
+		public void APriceRaisedOnTheServerTakesItsPromotionWhenTheCategoryOpens()
+		{
+			TestApp.Start();
+			TestApp.Do("tap SKIP");
+			var rows = TestApp.Stored("ProductBranchInfos");
+			var apples = rows.Single(r => (string)r["objectId"] == "pbi01b1"); // Red Apples at Marina, 8.50
+			apples["Price"] = 10.0;
+			apples["updatedAt"] = DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+			File.WriteAllText(Path.Combine(TestApp.Data, "ProductBranchInfos.json"), rows.ToString());
+
+			var screen = TestApp.Do("tap fruits.jpg", "tap OK");
+			Assert.Matches(@"Red Apples[\s\S]*AED 8\.00\s+Label: AED 10\.00", screen); // 20% off 10.00
+			Assert.Contains("Label: AED 8.00", TestApp.Do("tap Red Apples"));
 		}
 
 		[Fact]

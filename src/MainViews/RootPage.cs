@@ -292,14 +292,15 @@ namespace fenravio.MainViews
         }
 
         /// <summary>
-        /// Brings the category's prices and stock for the active branch up to date, then shows its
-        /// products.
+        /// Brings the category's prices and stock for the active branch up to date, applies the
+        /// promotions to them again, then shows its products.
         /// </summary>
         public async Task LoadCategory(Category category)
         {
             try
             {
                 await ProductBranchInfoModel.FetchProductBranchInfosByCategory(category.CategoryID);
+                ProductModel.PopulateProductDictionaries();
             }
             catch (Exception e)
             {

@@ -36,9 +36,10 @@ namespace fenravio.Common.Objects
 
         /// <summary>
         /// The running cart reminder (CartNotification), null while none runs. It starts when a
-        /// signed-in user's cart gets products and is cancelled when the cart is emptied or ordered.
+        /// signed-in user's cart gets products and is cancelled when the cart is emptied or ordered,
+        /// or at log-out (MyDevice.Logout).
         /// </summary>
-        public static CancellationTokenSource CartNotificationToken { get; private set; }
+        public static CancellationTokenSource CartNotificationToken { get; set; }
 
         private string _note = string.Empty;
         /// <summary>
@@ -306,9 +307,9 @@ namespace fenravio.Common.Objects
         }
 
         /// <summary>
-        /// The unit price under the promotion, computed as PromotionModel does: percent off (1, 2),
-        /// amount off (3, 6), new price (4, 5); types 7 and 8 only mark the product. Unlike
-        /// PromotionModel, the price is also kept from going above the normal price.
+        /// The unit price under the promotion, computed as PromotionModel does: percent off (1, 2,
+        /// rounded to the fils), amount off (3, 6), new price (4, 5); types 7 and 8 only mark the
+        /// product. Unlike PromotionModel, the price is also kept from going above the normal price.
         /// </summary>
         static decimal GetPromotionPrice(Product product, PromotionEffect effect)
         {
@@ -317,7 +318,7 @@ namespace fenravio.Common.Objects
             {
                 case "1":
                 case "2":
-                    price = product.Price * (100 - effect.percentage) / 100;
+                    price = Math.Round(product.Price * (100 - effect.percentage) / 100, 2, MidpointRounding.AwayFromZero);
                     break;
                 case "3":
                 case "6":

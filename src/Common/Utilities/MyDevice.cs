@@ -292,11 +292,14 @@ namespace fenravio.Common.Utilities
         /// <summary>
         /// Signs out and forgets what belongs to the session rather than to a user row: the
         /// favourites (restored from the user at the next sign-in), the active branch (chosen
-        /// again from the next user's address) and the stamp counts (fetched for the next user).
+        /// again from the next user's address) and the stamp counts (fetched for the next user);
+        /// the cart reminder stops, as nobody is left to remind.
         /// </summary>
         public static async Task Logout()
         {
             await ParseUser.LogOutAsync();
+            Cart.CartNotificationToken?.Cancel();
+            Cart.CartNotificationToken = null;
 
             FavoritiesClassFunctions.ResetTable();
             FavoriteModel.FavoriteDictionary?.Clear();

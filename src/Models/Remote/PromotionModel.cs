@@ -106,10 +106,10 @@ namespace fenravio.Models.Remote
                                     newPromotion.ProductList.Add(product);
                                     
                                     product.IsInPromotion = true;
-                                    // Percentage off. With Price 20 and SaleValue 15, this gives
+                                    // Percentage off, rounded to the fils. With Price 20 and SaleValue 15, this gives
                                     // 20 * 85 / 100 = 17. A SaleValue above 100 would go negative,
                                     // so the result is clamped to 0 below.
-                                    product.DiscountedPrice = product.Price * (100 - p.SaleValue) / 100;
+                                    product.DiscountedPrice = Math.Round(product.Price * (100 - p.SaleValue) / 100, 2, MidpointRounding.AwayFromZero);
                                     
                                     if (product.DiscountedPrice < 0)
                                     {
@@ -137,7 +137,7 @@ namespace fenravio.Models.Remote
                             newPromotion.ProductList.Add(product);
                             
                             product.IsInPromotion = true; 
-                            product.DiscountedPrice = product.Price * (100 - p.SaleValue) / 100;
+                            product.DiscountedPrice = Math.Round(product.Price * (100 - p.SaleValue) / 100, 2, MidpointRounding.AwayFromZero);
                             
                             if (product.DiscountedPrice < 0)
                             {
