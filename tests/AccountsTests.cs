@@ -179,10 +179,11 @@ namespace tests
 		public void RegisterKeepsTheBirthDayPickedBeforeMonthAndYear()
 		{
 			TestApp.Start();
+			var day = MyDevice.DubaiDateTimeNow.Day % 28 + 1; // not today's day
 
-			var user = Register("nadia@example.com", "pick 12 15", "pick 13 Mar", "pick 14 1990");
+			var user = Register("nadia@example.com", "pick 12 " + day, "pick 13 Mar", "pick 14 1990");
 
-			Assert.Equal(new DateTime(1990, 3, 15), (DateTime)user["BirthDate"]["iso"]);
+			Assert.Equal(new DateTime(1990, 3, day), (DateTime)user["BirthDate"]["iso"]);
 		}
 
 		[Fact]
