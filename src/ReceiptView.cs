@@ -182,9 +182,14 @@ namespace fenravio
                 return;
             }
 
-            // The order is stored, so the cart starts again from nothing.
+            // The order is stored, so the cart starts again from nothing, and the stamp card
+            // rewards it took are used up.
             foreach (var product in products)
             {
+                foreach (var reward in StampRewardClassFunctions.GetStampRewards().Where(x => x.ProductId == product.ProductID).Take(product.ProductNumberInCart))
+                {
+                    StampRewardClassFunctions.RemoveStamp(reward.objectId);
+                }
                 while (product.ProductNumberInCart > 0)
                 {
                     Cart.Instance.RemoveCartProduct(product);

@@ -116,9 +116,10 @@ namespace tests
 			Assert.Equal(0, ServerCount());
 			Assert.Equal(0, LocalCount());
 
+			// One unit of the discount item is free.
 			screen = TestApp.Do("tap Go To Cart");
 			Assert.DoesNotContain("popup", screen);
-			Assert.Contains("CHECKOUT NOW AED 8.78", screen);
+			Assert.Contains("CHECKOUT NOW AED 0.00", screen);
 		}
 
 		[Fact]

@@ -310,24 +310,8 @@ namespace fenravio.Common
                     }
                     break;
                 case MenuButtonTypes.Stamps:
-                    // Same sign-in rule as SuggestProduct; with several stamp cards the user
-                    // picks one.
                     MyDevice.mMenuLayout.ResetPosition();
-                    if (ParseUser.CurrentUser == null)
-                    {
-                        MyDevice.rootPage.GoToLoginPage();
-                        return;
-                    }
-                    var stamp = Models.Remote.StampModel.StampList.FirstOrDefault();
-                    if (Models.Remote.StampModel.StampList.Count > 1)
-                    {
-                        var title = await Application.Current.MainPage.DisplayActionSheet("Stamps", "Cancel", null, Models.Remote.StampModel.StampList.Select(x => x.Title).ToArray());
-                        stamp = Models.Remote.StampModel.StampList.Find(x => x.Title == title);
-                    }
-                    if (stamp != null)
-                    {
-                        await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(new Stamp.StampCardPopUpPage(stamp));
-                    }
+                    await OpenStampCards();
                     break;
                 case MenuButtonTypes.Categories:
                     MyDevice.rootPage.LoadCategoriesPage();
@@ -335,6 +319,29 @@ namespace fenravio.Common
                     break;
                 default:
                     break;
+            }
+        }
+
+        /// <summary>
+        /// Shows the user's stamp cards. Same sign-in rule as SuggestProduct; with several stamp
+        /// cards the user picks one.
+        /// </summary>
+        public static async Task OpenStampCards()
+        {
+            if (ParseUser.CurrentUser == null)
+            {
+                MyDevice.rootPage.GoToLoginPage();
+                return;
+            }
+            var stamp = Models.Remote.StampModel.StampList.FirstOrDefault();
+            if (Models.Remote.StampModel.StampList.Count > 1)
+            {
+                var title = await Application.Current.MainPage.DisplayActionSheet("Stamps", "Cancel", null, Models.Remote.StampModel.StampList.Select(x => x.Title).ToArray());
+                stamp = Models.Remote.StampModel.StampList.Find(x => x.Title == title);
+            }
+            if (stamp != null)
+            {
+                await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(new Stamp.StampCardPopUpPage(stamp));
             }
         }
 

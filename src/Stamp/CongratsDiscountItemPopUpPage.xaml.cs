@@ -59,16 +59,17 @@ namespace fenravio.Stamp
 
 		}
 
-		void ViewCardsButton_Clicked(object sender, EventArgs e) {
+		async void ViewCardsButton_Clicked(object sender, EventArgs e) {
 			
-
+			await PopupNavigation.Instance.PopAllAsync (true);
+			await MenuLayoutGridViewHeader.OpenStampCards ();
 		}
 			
 
 		protected override bool OnBackButtonPressed()
 		{
 			// Returning true swallows the hardware back button; with background taps also
-			// disabled, the cart button is the only way out.
+			// disabled, the two buttons are the only ways out.
 			return true;
 		}
 

@@ -207,8 +207,9 @@ namespace fenravio.Stamp
 
         private async void StampMyCardButton_Clicked(object sender, EventArgs e)
         {
-            // At least one new stamp must be marked before staff verification is opened.
-            if (this._stampCounter == 0)
+            // At least one new stamp must be marked, or the discount item ticked, before staff
+            // verification is opened.
+            if (this._stampCounter == 0 && !this._shouldGetReward)
             {
                 AlertClass alert = AlertModel.GetAlert(AlertType.Stamp_NotSelected);
                 await Application.Current.MainPage.DisplayAlert(alert.Title, alert.Message, alert.OkText);

@@ -63,7 +63,7 @@ namespace fenravio.Common.Objects
         }
 
         /// <summary>
-        /// What the running promotions take off ProductTotalPrice.
+        /// What the running promotions and the stamp card rewards take off ProductTotalPrice.
         /// </summary>
         public decimal PromotionTotalDiscountPrice
         {
@@ -93,7 +93,7 @@ namespace fenravio.Common.Objects
                     discount += GetPairDiscount(effect);
                 }
 
-                return discount;
+                return discount + GetStampRewardDiscount();
             }
         }
 
@@ -370,6 +370,26 @@ namespace fenravio.Common.Objects
             }
 
             return freeUnits * reward.Price;
+        }
+
+        /// <summary>
+        /// Each stamp card reward of the signed-in user makes one unit of its product free, at the
+        /// price the unit is charged after its promotion.
+        /// </summary>
+        static decimal GetStampRewardDiscount()
+        {
+            if (ParseUser.CurrentUser == null)
+                return 0;
+
+            var rewards = StampRewardClassFunctions.GetStampRewards();
+            decimal discount = 0;
+            foreach (var product in ProductsInCart)
+            {
+                var effect = GetRunningPromotion(product);
+                var unitPrice = effect == null ? product.Price : GetPromotionPrice(product, effect);
+                discount += Math.Min(rewards.Count(x => x.ProductId == product.ProductID), product.ProductNumberInCart) * unitPrice;
+            }
+            return discount;
         }
 
         static bool ProductTableExists()
