@@ -159,6 +159,16 @@ namespace fenravio.MainViews
         void InitializeBottomLayout()
         {
             _categoryListViewHeaderAbsoluteLayout = new MainCategoryListHeaderLayout(true);
+            // The main categories by name under the promotions and favourites header; a selected
+            // row opens the categories page.
+            listView = new MR.Gestures.ListView
+            {
+                Header = _categoryListViewHeaderAbsoluteLayout,
+                ItemsSource = CategoryModel.ParentCategoryList,
+                ItemTemplate = new DataTemplate(typeof(TextCell))
+            };
+            listView.ItemTemplate.SetBinding(TextCell.TextProperty, "Name");
+            listView.ItemSelected += OnSelection;
             // The list fills the height from the bottom of the search box down to the screen
             // bottom, minus a scaled margin of 8.
             mMidLayout.Children.Add(listView, 
@@ -189,10 +199,10 @@ namespace fenravio.MainViews
         async void SearchEntryCompleted(CustomizableEntry searchEntry)
         {
             MyDevice.rootPage.HideLoading();
-            // Queries shorter than three characters, null text, or text equal to the placeholder
-            // never reach the product search. The placeholder check keeps an untouched entry from
-            // being searched as literal text.
-            if (searchEntry.Text != null && searchEntry.Text.Length >= 3 && searchEntry.Text != searchEntry.Placeholder)
+            // Queries shorter than three characters, null text, or text equal to the placeholder or
+            // the warning below never reach the product search. These checks keep an untouched
+            // entry from being searched as literal text.
+            if (searchEntry.Text != null && searchEntry.Text.Length >= 3 && searchEntry.Text != searchEntry.Placeholder && searchEntry.Text != "Must be longer than 2 characters!")
             {
                 await ProductModel.PopulateSearchProductList(searchEntry.Text);
 
