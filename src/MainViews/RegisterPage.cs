@@ -98,7 +98,7 @@ namespace fenravio.MainViews
 
             // One loading dialog is reused for every submit; ShowLoading and HideLoading must be
             // called in pairs.
-            _loadingDialog = UserDialogs.Instance.Loading("Loading");
+            _loadingDialog = UserDialogs.Instance.Loading("Loading", null, null, false);
 
             Padding = new Thickness(0, Device.OnPlatform(20, 0, 0), 0, 0);
 
@@ -135,8 +135,8 @@ namespace fenravio.MainViews
                 Content = _mainRelativeLayout
             };
 
-            // Sets the order used by Completed to move focus. Signed-in users have no user name
-            // field, and their password fields come before e-mail.
+            // Sets the order used by Completed to move focus, the order of the fields on screen.
+            // Signed-in users have no user name field.
             if (ParseUser.CurrentUser == null)
             {
                 _entryList = new List<Entry>
@@ -156,9 +156,9 @@ namespace fenravio.MainViews
                 {
                     _firstNameEntry,
                     _lastNameEntry,
+                    _emailEntry,
                     _pinEntry,
                     _confirmPinEntry,
-                    _emailEntry,
                     _phoneEntry,
                 };
             }
@@ -310,8 +310,8 @@ namespace fenravio.MainViews
             string[] monthsNameArray;
 
             // Thai calendars get fixed Thai month names; all other cultures use the current
-            // culture's names. Each name is cut to its first 3 characters, so every name must have
-            // at least 3.
+            // culture's names. Each name is cut to its first 3 characters; a shorter name is kept
+            // whole.
             if (DateTimeFormatInfo.CurrentInfo.Calendar.GetType().Name.Contains("Thai"))
             {
                 monthsNameArray = new string[12] { "มกราคม", "กุมภาพันธ์", "มีนาคม", "เมษายน", "พฤษภาคม", "มิถุนายน", "กรกฎาคม", "สิงหาคม", "กันยายน", "ตุลาคม", "พฤศจิกายน", "ธันวาคม" };
@@ -323,7 +323,7 @@ namespace fenravio.MainViews
 
             for (int i = 0; i < 12; i++)
             {
-                _monthPicker.Items.Add(monthsNameArray[i].Substring(0, 3));
+                _monthPicker.Items.Add(monthsNameArray[i].Substring(0, Math.Min(3, monthsNameArray[i].Length)));
             }
 
             // Index = stored month - 1; an unset birth date (MinValue) leaves nothing selected.
@@ -929,7 +929,7 @@ namespace fenravio.MainViews
                     }
                 }
 
-                if (!Regex.Match(_emailEntry.Text.Trim(), @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$").Success)
+                if (!Regex.Match(_emailEntry.Text.Trim(), @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$").Success)
                 {
                     HideLoading();
 
@@ -954,10 +954,7 @@ namespace fenravio.MainViews
                 {
                     try
                     {
-                        // .Result blocks the UI thread until the query returns, and any failure
-                        // arrives wrapped in an AggregateException, so it reaches the general
-                        // catch.
-                        ParseUser parseUser = ParseUser.Query.WhereEqualTo("username", _userNameEntry.Text).FirstAsync().Result;
+                        ParseUser parseUser = await ParseUser.Query.WhereEqualTo("username", _userNameEntry.Text).FirstAsync();
 
                         parseUser.Password = _pinEntry.Text.Trim();
                         parseUser.Email = _emailEntry.Text.Trim();
@@ -1007,12 +1004,6 @@ namespace fenravio.MainViews
                 }
                 else
                 {
-                    // Age is worked out from years alone; with no birth date (MinValue, year 1)
-                    // this reports about the current year minus 1.
-                    Xamarin.Forms.DependencyService.Get<IAnalytics>().LogFabricSignUp("mobileregistration", true);
-                    Xamarin.Forms.DependencyService.Get<IAnalytics>().LogFireBase("Sign_Up", new Dictionary<string, Object> { { "Age", MyDevice.DubaiDateTimeNow.Year - birthDate.Year } });
-                    Analytics.TrackEvent("Sign Up", new Dictionary<string, string> { { "Age", (MyDevice.DubaiDateTimeNow.Year - birthDate.Year).ToString() } });
-
                     ParseUser parseUser = new ParseUser
                     {
                         Username = _userNameEntry.Text.Trim(),
@@ -1073,6 +1064,13 @@ namespace fenravio.MainViews
 
                         return;
                     }
+
+                    // Logged only once the sign-up has succeeded. Age is worked out from years
+                    // alone; with no birth date (MinValue, year 1) this reports about the current
+                    // year minus 1.
+                    Xamarin.Forms.DependencyService.Get<IAnalytics>().LogFabricSignUp("mobileregistration", true);
+                    Xamarin.Forms.DependencyService.Get<IAnalytics>().LogFireBase("Sign_Up", new Dictionary<string, Object> { { "Age", MyDevice.DubaiDateTimeNow.Year - birthDate.Year } });
+                    Analytics.TrackEvent("Sign Up", new Dictionary<string, string> { { "Age", (MyDevice.DubaiDateTimeNow.Year - birthDate.Year).ToString() } });
                 }
 
                 // Addresses are fetched after both the new-user and edit paths; after the edit
@@ -1428,8 +1426,8 @@ namespace fenravio.MainViews
         void OnEntryTextChanged(Entry entry)
         {
             // Forces the mobile number to begin with "05". Input of "12" becomes "0512"; two
-            // characters or fewer become just "05". An 11-character value loses its last
-            // character, leaving 10 digits.
+            // characters or fewer become just "05", except an empty field or "0", so the number
+            // can be deleted. An 11-character value loses its last character, leaving 10 digits.
             if (entry == _phoneEntry)
             {
                 string value = _phoneEntry.Text.Trim();
@@ -1437,7 +1435,7 @@ namespace fenravio.MainViews
                 {
                     _phoneEntry.Text = "05" + value;
                 }
-                if (value.Length <= 2)
+                if (value.Length <= 2 && value != "" && value != "0")
                 {
                     _phoneEntry.Text = "05";
                 }

@@ -45,7 +45,7 @@ namespace fenravio.UserRegistration
                 Content = SubLayout
             };
 
-            _loadingDialog = UserDialogs.Instance.Loading("Loading");
+            _loadingDialog = UserDialogs.Instance.Loading("Loading", null, null, false);
 
             _entryList = new List<Entry> {
                 _firstNameEntry,
@@ -494,16 +494,6 @@ namespace fenravio.UserRegistration
                         return;
                     }
 
-                    // Analytics are logged before SignUpAsync, so a sign-up that later fails is
-                    // still counted. When no birth date was given, age is the current year minus
-                    // 1, because MinValue has year 1.
-                    DependencyService.Get<IAnalytics>().LogFabricSignUp("mobileregistration", true);
-                    DependencyService.Get<IAnalytics>().LogFireBase("Sign_Up", new Dictionary<string, object>
-                    {{"Age", MyDevice.DubaiDateTimeNow.Year - birthDate.Year}});
-                    Analytics.TrackEvent("Sign Up", new Dictionary<string, string>
-                    {
-                        {"Age", $"{MyDevice.DubaiDateTimeNow.Year - birthDate.Year}"}
-                    });
                     // The password is trimmed here, but the match check compared the untrimmed
                     // entries.
                     var user = new ParseUser
@@ -563,6 +553,16 @@ namespace fenravio.UserRegistration
                         await DisplayAlert(alert.Title, alert.Message, alert.OkText);
                         return;
                     }
+
+                    // Analytics are logged once SignUpAsync has succeeded. When no birth date was
+                    // given, age is the current year minus 1, because MinValue has year 1.
+                    DependencyService.Get<IAnalytics>().LogFabricSignUp("mobileregistration", true);
+                    DependencyService.Get<IAnalytics>().LogFireBase("Sign_Up", new Dictionary<string, object>
+                    {{"Age", MyDevice.DubaiDateTimeNow.Year - birthDate.Year}});
+                    Analytics.TrackEvent("Sign Up", new Dictionary<string, string>
+                    {
+                        {"Age", $"{MyDevice.DubaiDateTimeNow.Year - birthDate.Year}"}
+                    });
                 
                 // Runs only after a successful sign-up, because every failure path above returns.
                 await AddressModel.FetchAddressesAndSaveItToLocal();
