@@ -292,9 +292,9 @@ namespace fenravio.MainViews
 
         private async void SearchEntryCompleted(CustomizableEntry searchEntry)
         {
-            // The query must have at least 3 characters and must not match the placeholder text;
-            // otherwise the entry shows the hint instead of searching.
-            if (searchEntry.Text != null && searchEntry.Text.Length >= 3 && searchEntry.Text != searchEntry.Placeholder)
+            // The query must have at least 3 characters and must not match the placeholder text or
+            // the hint; otherwise the entry shows the hint instead of searching.
+            if (searchEntry.Text != null && searchEntry.Text.Length >= 3 && searchEntry.Text != searchEntry.Placeholder && searchEntry.Text != "Must be longer than 2 characters!")
             {
                 MyDevice.rootPage.ShowLoading();
                 await ProductModel.PopulateSearchProductList(searchEntry.Text);
@@ -352,9 +352,9 @@ namespace fenravio.MainViews
             }
             else
             {
-                // On other platforms an even index targets the next cell and an odd index targets
-                // itself, with no delay.
-                if (index % 2 == 0)
+                // On other platforms an even index targets the next cell (the same row) and an odd
+                // index, or the last one, targets itself, with no delay.
+                if (index % 2 == 0 && index + 1 < categoryList.Count)
                 {
                     _gridView?.ScrollToItemWithIndex(index + 1, animated: false);
                 }

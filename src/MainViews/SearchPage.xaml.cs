@@ -112,9 +112,9 @@ namespace fenravio.MainViews
         private async void SearchEntryCompleted(CustomizableEntry searchEntry)
         {
             MyDevice.rootPage.ShowLoading();
-            // Queries need at least three characters. The placeholder check stops its text from
-            // being sent as a query.
-            if (searchEntry.Text.Length >= 3 && searchEntry.Text != searchEntry.Placeholder)
+            // Queries need at least three characters. The placeholder and warning checks stop
+            // their text from being sent as a query.
+            if (searchEntry.Text.Length >= 3 && searchEntry.Text != searchEntry.Placeholder && searchEntry.Text != "Must be longer than 2 characters!")
             {
                 await ProductModel.PopulateSearchProductList(searchEntry.Text);
 
@@ -396,7 +396,7 @@ namespace fenravio.MainViews
             // stopping at either end.
             if (e.Direction == MR.Gestures.Direction.Left)
             {
-                if (mActiveButtonIndex + 1 == mButtonList.Count)
+                if (mActiveButtonIndex + 1 >= mButtonList.Count)
                 {
                     return;
                 }
