@@ -411,7 +411,7 @@ namespace fenravio.MainViews
         public void InstantiateForgotPassPopup()
         {
             ForgotPassPopupConfig = new PromptConfig();
-            ForgotPassPopupConfig.InputType = InputType.Name;
+            ForgotPassPopupConfig.InputType = InputType.Email;
             ForgotPassPopupConfig.Message = "Please enter your e-mail address";
             ForgotPassPopupConfig.Title = "Password Reset";
             ForgotPassPopupConfig.OkText = "Reset";
@@ -689,8 +689,8 @@ namespace fenravio.MainViews
 
         private void NavigateToRootPage(bool isLoggedIn = false)
         {
-                // Handlers are removed only when eventRegistered is already true.
-                // UnregisterAllEvents is the one place that sets it.
+                // Handlers are removed only while eventRegistered is true: RegisterEvents sets it
+                // and UnregisterAllEvents clears it.
                 if (eventRegistered)
                 {
                     UnregisterAllEvents();
@@ -786,6 +786,8 @@ namespace fenravio.MainViews
             forgotPassTapRecognizer = new TapGestureRecognizer();
             forgotPassTapRecognizer.Tapped += ForgotPass;
             forgotPassLabel.GestureRecognizers.Add(forgotPassTapRecognizer);
+
+            eventRegistered = true;
         }
 
         public void UnregisterAllEvents()
@@ -810,9 +812,8 @@ namespace fenravio.MainViews
             forgotPassLabel.GestureRecognizers.Remove(forgotPassTapRecognizer);
             forgotPassTapRecognizer = null;
 
-            // This flag is set only inside this method. NavigateToRootPage checks it before it
-            // unregisters.
-            eventRegistered = true;
+            // NavigateToRootPage checks this flag before it unregisters.
+            eventRegistered = false;
         }
 
         //Navigation Methods

@@ -30,7 +30,8 @@ namespace Acr.UserDialogs
 
 	public enum InputType
 	{
-		Name
+		Name,
+		Email
 	}
 
 	public class ToastConfig
