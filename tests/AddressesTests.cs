@@ -112,6 +112,10 @@ namespace tests
 			Assert.Equal(BranchHelper.BranchList[ReleaseConfig.DefaultBranchIndex].ID, UserClassFunctions.GetActiveBranchFromUser());
 			Assert.Null(ParseUser.CurrentUser);
 			Assert.Empty(TestApp.Stored("UserAddress"));
+
+			// The next start reads the stored branch.
+			TestApp.Start(false);
+			Assert.Equal(BranchHelper.BranchList[ReleaseConfig.DefaultBranchIndex].ID, UserClassFunctions.GetActiveBranchFromUser());
 		}
 
 		[Fact]

@@ -25,7 +25,7 @@ namespace tests
 			Phone.Phone.Out = TextWriter.Null;
 			Phone.Phone.Log.Clear();
 			// What a new process starts with and the app does not set again itself.
-			fenravio.Models.Local.UserClassFunctions.ActiveBranch = -1;
+			fenravio.Models.Local.UserClassFunctions.ActiveBranch = -2;
 			fenravio.Models.Remote.ProductModel.ProductDictionary.Clear();
 			example.Head.Start(Storage);
 			return Phone.Phone.Screen;

@@ -17,10 +17,10 @@ namespace fenravio.Models.Local
 
         private static SQLiteCommand tableExistCommand;
 		/// <summary>
-		/// -1 means no branch is stored. GetActiveBranchFromUser reads the database only when this
-		/// holds -2, so any other value here is returned as the cached answer.
+		/// -1 means no branch is stored. It starts at -2, not yet read: GetActiveBranchFromUser
+		/// reads the database only when this holds -2, and any other value is the cached answer.
 		/// </summary>
-		public static int ActiveBranch = -1;
+		public static int ActiveBranch = -2;
 
 		public static void Initialize()
 		{
@@ -98,8 +98,8 @@ namespace fenravio.Models.Local
         }
 
         /// <summary>
-        /// Returns the cached value unless it is -2. On a missing table or a read error it returns
-        /// -1, and the read value is not written back to the cache.
+        /// Returns the cached value unless it is -2; otherwise the stored value is read and cached.
+        /// On a missing table or a read error it returns -1 and leaves the cache at -2.
         /// </summary>
         public static int GetActiveBranchFromUser()
         {
@@ -114,7 +114,7 @@ namespace fenravio.Models.Local
 				// Only ActiveBranch is selected, so the other fields of the returned object keep
 				// their defaults and must not be read.
 				List<UserClass> users = MyDevice.db.Query<UserClass>("select ActiveBranch from User WHERE _id = 1");
-				int activeBranch = users[0].ActiveBranch;
+				int activeBranch = ActiveBranch = users[0].ActiveBranch;
 				return activeBranch;
             }
 			catch (Exception e)
@@ -459,19 +459,19 @@ namespace fenravio.Models.Local
         }
 
         /// <summary>
-        /// Creates the table when it is missing but does not seed a row. On a freshly created table
-        /// the users[0] read below throws.
+        /// Creates and seeds the table when it is missing, then stores the branch in the row and
+        /// the cache.
         /// </summary>
         public static void AddUserInfo(int activeBranch)
         {
             if(!TableExists())
             {
-                MyDevice.db.CreateTable<UserClass>();
+                CreateUserTable();
             }
             List<UserClass> users = MyDevice.db.Query<UserClass>(" select * from User ");
             UserClass user = users[0];
 
-            user.ActiveBranch = activeBranch;
+            ActiveBranch = user.ActiveBranch = activeBranch;
 
             MyDevice.db.InsertOrReplace(user);
         }
@@ -491,13 +491,14 @@ namespace fenravio.Models.Local
         }
 
         /// <summary>
-        /// Drops the table together with its row. CreateUserTable must then run to seed it again,
-        /// and the cached ActiveBranch is not reset.
+        /// Drops the table together with its row, and the cached ActiveBranch with it. CreateUserTable
+        /// must then run to seed it again.
         /// </summary>
         public static void ResetTable() {
             if (TableExists()) {
                 MyDevice.db.DropTable <UserClass>();
             }
+            ActiveBranch = -2;
         }
 	}
 }
