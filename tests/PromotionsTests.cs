@@ -121,6 +121,23 @@ namespace tests
 		}
 
 		[Fact]
+		public void EmptyBranchOrProductListsLeaveTheOtherPromotionsInPlace()
+		{
+			StartWithPromotions(promotions =>
+			{
+				var none = Promotion("none", "4", "Nowhere", "2025-01-01T00:00:00.000Z", "2035-12-31T00:00:00.000Z", "[{\"ProductID\": \"prd03\", \"NewPrice\": \"0\"}]", 1);
+				none["Branch"] = new JArray();
+				promotions.Add(none);
+				promotions.Add(Promotion("empty", "2", "Soon", "2025-01-01T00:00:00.000Z", "2035-12-31T00:00:00.000Z", "[]", 10));
+			});
+
+			TestApp.Do("tap SKIP");
+
+			Assert.False(ProductModel.ProductDictionary["prd03"].IsInPromotion);
+			Assert.Equal(new[] { "Fresh Fruit Week", "Juice Days", "Water Saver", "Soon" }, MyDevice.PromotionList.Select(p => p.Title));
+		}
+
+		[Fact]
 		public void PromotionsInTheMenuListThePromotionsAndATapOpensItsDetail()
 		{
 			TestApp.Start();

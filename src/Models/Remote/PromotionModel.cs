@@ -68,8 +68,9 @@ namespace fenravio.Models.Remote
             {
                 // "N/A" means the promotion applies to every branch. Otherwise Branch is a comma
                 // list of integers, such as "2,5", and int.Parse throws on any entry that is not a
-                // number. The current branch must be one of them.
-                if (p.Branch != "N/A" && !p.Branch.Split(',').Select(int.Parse).ToArray().Contains(currentBranch)) continue;
+                // number. The current branch must be one of them. An empty branch array leaves
+                // Branch null: the promotion is for no branch.
+                if (p.Branch != "N/A" && (p.Branch == null || !p.Branch.Split(',').Select(int.Parse).ToArray().Contains(currentBranch))) continue;
 
                 var newPromotion = new Promotion{PromotionId = p.objectId, 
                     Description = p.Description, EndDate = p.EndDate, ImageId = p.ImageId, StartDate = p.StartDate,
@@ -465,7 +466,7 @@ namespace fenravio.Models.Remote
 
                     if (promotionObject.Get<bool>("IsDeleted"))
                     {
-                        isDeletedExists = PromotionClassFunctions.RemovePromotion(promotionObject.ObjectId);
+                        isDeletedExists |= PromotionClassFunctions.RemovePromotion(promotionObject.ObjectId);
                         var pro = MyDevice.PromotionList.FirstOrDefault (x => x.PromotionId == promotionObject.ObjectId);
                         if (pro != null && pro.ProductList != null)
                         {
@@ -493,13 +494,13 @@ namespace fenravio.Models.Remote
                         if (promotionObject.ContainsKey("Branch"))
                         {
                             // Branch arrives as an array of numbers and is flattened to "1,4,7".
-                            // The comma is skipped only after the last value. If a value repeats
-                            // as the last one, its earlier copy also gets no comma.
+                            // The comma is skipped only after the last value; the values are
+                            // counted, so one that repeats the last value still gets its comma.
                             var arr = promotionObject.Get<IEnumerable<object>>("Branch").Cast<long>().ToList();
                             foreach (var active in arr)
                             {
                                 pc.Branch += active.ToString();
-                                if (active != arr.Last()) pc.Branch += ",";
+                                if (pc.Branch.Split(',').Length < arr.Count) pc.Branch += ",";
                             }
                         }
                         else pc.Branch = "N/A";
@@ -513,8 +514,9 @@ namespace fenravio.Models.Remote
                             // PromotionVariables is stored as a JSON list and flattened to
                             // "id-price[-outId][-outValue]" entries joined by commas. A missing
                             // field gives "N/A", which is not valid JSON, so the catch leaves an
-                            // empty string.
+                            // empty string; an empty list leaves one too.
                             var objects = JsonConvert.DeserializeObject<List<PromotionVariables>> (promotionObject.ContainsKey ("PromotionVariables") ? promotionObject.Get<string> ("PromotionVariables") : "N/A");
+                            pc.PromotionVariables = "";
                             foreach (var i1 in objects)
                             {
                                 pc.PromotionVariables += i1.ProductID + "-" + i1.NewPrice;
@@ -526,9 +528,8 @@ namespace fenravio.Models.Remote
                                 {
                                     pc.PromotionVariables += "-" + i1.OutNewValue;
                                 }
-                                // The comma is left out when the entry's ProductID equals the last
-                                // entry's ProductID, not only for the final position.
-                                if (objects?.Last().ProductID != i1.ProductID)
+                                // The comma is left out only after the last entry itself.
+                                if (objects?.Last() != i1)
                                 {
                                     pc.PromotionVariables += ",";
                                 }
