@@ -55,6 +55,17 @@ namespace tests
 		}
 
 		[Fact]
+		public void AStampWithoutProductsLetsTheAppStart()
+		{
+			TestApp.Start();
+			Write("Stamps", new JObject { ["objectId"] = "stamp00003", ["Title"] = "New Card", ["Description"] = "Soon", ["ImageId"] = "stamp01", ["Count"] = 6, ["StampsType"] = "2", ["StampVariables"] = new JArray(), ["IsDeleted"] = false });
+			TestApp.Storage += "-2";
+
+			Assert.Contains("== LoginPage ==", TestApp.Start(false));
+			Assert.Contains(StampModel.StampList, x => x.Title == "New Card");
+		}
+
+		[Fact]
 		public void ASignedInUserOpensAStampCardFromTheMenuAndSignedOutGoesToLogin()
 		{
 			SignIn(juiceCount: 3);

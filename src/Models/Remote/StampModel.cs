@@ -48,7 +48,7 @@ namespace fenravio.Models.Remote
                 {
                     if (stampQuery != null)
                     {
-                        var source = new CancellationTokenSource(cancelTime);
+                        using var source = new CancellationTokenSource(cancelTime);
                         CancellationToken cancellationToken = source.Token;
                         stampObjects = await stampQuery.FindAsync(cancellationToken);
                     }
@@ -89,15 +89,17 @@ namespace fenravio.Models.Remote
                         Description = stampObject.Get<string>("Description"),
                         ImageId = stampObject.Get<string>("ImageId"),
                         Count = stampObject.Get<int>("Count"),
-                        StampType = stampObject.Get<string>("StampsType")
+                        StampType = stampObject.Get<string>("StampsType"),
+                        StampVariables = ""
                     };
                     // Joins the IDs into one comma-separated string, e.g. ["a","b","c"] becomes
-                    // "a,b,c". GetStampProducts splits it back apart.
+                    // "a,b,c", and an empty array "". GetStampProducts splits it back apart. The IDs
+                    // are counted, so an ID that repeats the last one still gets its comma.
                     var tempArray = stampObject.Get<IEnumerable<object>>("StampVariables").Cast<string>().ToList();
                     foreach (var productId in tempArray)
                     {
                         temp.StampVariables += productId;
-                        if (productId != tempArray.Last())
+                        if (temp.StampVariables.Split(',').Length < tempArray.Count)
                         {
                             temp.StampVariables += ",";
                         }

@@ -23,7 +23,9 @@ namespace fenravio.Models.Remote
             DateTime? remoteUpdate = null;
 
             var queryLimit = 1000;
+            // Oldest changes first, so a full page's newest date leaves no skipped record behind.
             var userStampQuery = ParseObject.GetQuery("UserStamps")
+                                    .OrderBy("updatedAt")
                                     .WhereGreaterThan("updatedAt", latestLocalUpdate)
                                     .WhereEqualTo("UserId", ParseUser.CurrentUser.ObjectId)
                                     .Limit(queryLimit);
@@ -90,12 +92,13 @@ namespace fenravio.Models.Remote
         {
             var isSucceed = false;
             var cancelTime = 10000;
-            var cancellationToken = new System.Threading.CancellationTokenSource(cancelTime);
 
             var userStamp = UserStampList.Find(x => x.StampId == stampId);
 
             for (int i = 0; i < 3; i++)
             {
+                // Each attempt gets its own ten seconds.
+                using var cancellationToken = new System.Threading.CancellationTokenSource(cancelTime);
                 try
                 {
                     ParseObject userStamParseObject;
