@@ -48,6 +48,12 @@ namespace Parse
 			return Fields.ContainsKey(key);
 		}
 
+		// True while a set value has not been saved yet (a failed save leaves it so).
+		public bool IsKeyDirty(string key)
+		{
+			return Dirty.Contains(key);
+		}
+
 		public T Get<T>(string key)
 		{
 			return LocalServer.Convert<T>(Fields[key]);

@@ -43,6 +43,7 @@ namespace fenravio.Models.Remote
                 {
                     // Each page gets up to three attempts with a 5-second timeout each. A failed
                     // attempt shows a toast and tries again.
+                    buildingObjects = null;
                     for (var i = 0; i < 3; i++)
                     {
                         var cancelTime = 5000;
@@ -50,7 +51,7 @@ namespace fenravio.Models.Remote
                         {
                             if (buildingQuery != null)
                             {
-                                var source = new CancellationTokenSource(cancelTime);
+                                using var source = new CancellationTokenSource(cancelTime);
                                 CancellationToken cancellationToken = source.Token;
                                 buildingObjects = await buildingQuery.Limit(queryLimit).Skip(skipCounter).FindAsync(cancellationToken);
                             }
@@ -67,7 +68,9 @@ namespace fenravio.Models.Remote
                         }
                         break;
                     }
-                    if (buildingObjects == null) break;
+                    // A page that failed all three attempts drops the pages before it too, so the
+                    // update time is not moved past rows that were never fetched.
+                    if (buildingObjects == null) { allObjects.Clear(); break; }
                     var parseObjects = buildingObjects as ParseObject[] ?? buildingObjects.ToArray();
                     allObjects.AddRange(parseObjects);
                     // A page shorter than the limit is the last one. For example, 2350 changed
@@ -112,8 +115,8 @@ namespace fenravio.Models.Remote
             }
             else
             {
-                // No changes, no connection, or no page fetched, so the stored update time is left
-                // untouched.
+                // No changes, no connection, or a page that could not be fetched, so the stored
+                // update time is left untouched.
                 BuildingList = BuildingClassFunctions.GetBuildings();
                 return;
             }

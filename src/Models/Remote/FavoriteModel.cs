@@ -87,10 +87,10 @@ namespace fenravio.Models.Remote
         {
             //check if sending productId is not the same at the current one,
             //if it is don't bother sending
-            if (ParseUser.CurrentUser.ContainsKey("Favorites") && (string)ParseUser.CurrentUser["Favorites"] == productIdString)
+            if (ParseUser.CurrentUser.ContainsKey("Favorites") && !ParseUser.CurrentUser.IsKeyDirty("Favorites") && (string)ParseUser.CurrentUser["Favorites"] == productIdString)
             {
-                // The user already holds this exact string, so nothing is sent and success is
-                // reported.
+                // The user already holds this exact string, saved, so nothing is sent and success
+                // is reported. A string left unsaved by a failed save is sent again.
                 return true;
             }
 
@@ -105,8 +105,9 @@ namespace fenravio.Models.Remote
                 catch (Exception e)
                 {
                     Crashes.TrackError(e);
-                    // The error is tracked and false is returned to the caller.
-                    return false;
+                    // The error is tracked and the save tried again; after the third failure
+                    // false is returned to the caller.
+                    continue;
                 }
             }
             return false;

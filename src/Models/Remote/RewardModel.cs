@@ -22,14 +22,16 @@ namespace fenravio.Models.Remote
         public static List<Reward> RewardList;
 
         /// <summary>
-        /// No order or limit is set on this query, so the server's default result limit applies.
-        /// There is also no connectivity check before querying.
+        /// No limit is set on this query, so the server's default result limit applies; the oldest
+        /// changes come first, so the rest follow on the next fetch. There is also no connectivity
+        /// check before querying.
         /// </summary>
         public static async Task FetchRewards()
         {
             var lastUpdate = UserClassFunctions.GetRewardsUpdatedDateFromUser();
             DateTime? remoteUpdate = null;
             ParseQuery<ParseObject> rewardsQuery = ParseObject.GetQuery("Rewards")
+                .OrderBy("updatedAt")
                 .WhereGreaterThan("updatedAt", lastUpdate);
 
             var tempList = new List<RewardClass>();
