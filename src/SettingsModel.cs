@@ -40,7 +40,7 @@ namespace fenravio
                 {
                     // Each attempt gets its own 5000 ms timeout, so the worst case is about 15
                     // seconds plus toast time.
-                    CancellationTokenSource cts = new CancellationTokenSource(cancelTime);
+                    using CancellationTokenSource cts = new CancellationTokenSource(cancelTime);
                     ParseObject p = await ParseObject.GetQuery("Settings").FirstAsync(cts.Token);
 
                     string rawActiveHours = p.Get<string>("ActiveHours");

@@ -49,7 +49,7 @@ namespace fenravio.Models.Remote
                     {
                         if (areaQuery != null)
                         {
-                            var source = new CancellationTokenSource(cancelTime);
+                            using var source = new CancellationTokenSource(cancelTime);
                             CancellationToken cancellationToken = source.Token;
                             areaObjects = await areaQuery.FindAsync(cancellationToken);
                         }

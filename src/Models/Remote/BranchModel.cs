@@ -46,7 +46,7 @@ namespace fenravio.Models.Remote
                     {
                         if (query != null)
                         {
-                            var cts = new CancellationTokenSource(timeOut);
+                            using var cts = new CancellationTokenSource(timeOut);
                             // A timeout surfaces as an exception and counts as a failed attempt.
                             results = await query.FindAsync(cts.Token);
                         }

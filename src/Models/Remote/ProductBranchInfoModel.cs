@@ -74,7 +74,7 @@ namespace fenravio.Models.Remote
                         var cancelTime = 15000;
                         try
                         {
-                            var cancellationToken = new System.Threading.CancellationTokenSource(cancelTime);
+                            using var cancellationToken = new System.Threading.CancellationTokenSource(cancelTime);
                             objects = await productBranchInfoQuery
                                                 .Limit(queryLimit)
                                                 .Skip(i)
