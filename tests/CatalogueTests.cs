@@ -96,6 +96,8 @@ namespace tests
 			Assert.Contains("Cheddar Cheese", dairy);
 			Assert.Contains("AED 14.00", dairy);
 			Assert.Contains("OUT OF STOCK", dairy);
+			var header = ((fenravio.MainViews.IPage)Xamarin.Forms.Application.Current.MainPage).Header;
+			Assert.Contains(header.Children.OfType<Xamarin.Forms.Label>(), l => l.Text == "Dairy & Eggs" && l.TextColor != Xamarin.Forms.Color.Transparent);
 			Assert.Contains("ProductsPage_BasketIcon.png 0", TestApp.Do("tap OUT OF STOCK"));
 
 			var milk = TestApp.Do("tap Milk", "tap ADD TO CART", "tap +");

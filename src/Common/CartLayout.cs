@@ -440,7 +440,7 @@ namespace fenravio.Common {
 
 				await Application.Current.MainPage.DisplayAlert(t.Title, t.Message, t.OkText);
 				if (MyDevice.currentPage is MainViews.BrowseCategoriesPage) {
-					if ((Application.Current.MainPage as MainViews.BrowseCategoriesPage)._categoryListViewHeaderAbsoluteLayout.carouselIsMoving) {
+					if ((MyDevice.currentPage as MainViews.BrowseCategoriesPage)._categoryListViewHeaderAbsoluteLayout.carouselIsMoving) {
 						await Task.Delay(1000);
 					}
 				}
@@ -456,7 +456,7 @@ namespace fenravio.Common {
 				var t = AlertModel.GetAlert(AlertType.Cart_MissingAddress);
 				await Application.Current.MainPage.DisplayAlert(t.Title, t.Message, t.OkText);
 				if (MyDevice.currentPage is MainViews.BrowseCategoriesPage) {
-					if ((Application.Current.MainPage as MainViews.BrowseCategoriesPage)._categoryListViewHeaderAbsoluteLayout.carouselIsMoving) {
+					if ((MyDevice.currentPage as MainViews.BrowseCategoriesPage)._categoryListViewHeaderAbsoluteLayout.carouselIsMoving) {
 						await Task.Delay(1000);
 					}
 				}
@@ -479,7 +479,7 @@ namespace fenravio.Common {
 						{ "Branch", activeAddress.BranchId.ToString() }
 					});
 					if (MyDevice.currentPage is MainViews.BrowseCategoriesPage) {
-						if ((Application.Current.MainPage as MainViews.BrowseCategoriesPage)._categoryListViewHeaderAbsoluteLayout.carouselIsMoving) {
+						if ((MyDevice.currentPage as MainViews.BrowseCategoriesPage)._categoryListViewHeaderAbsoluteLayout.carouselIsMoving) {
 							await Task.Delay(1000);
 						}
 					}
@@ -611,6 +611,7 @@ namespace fenravio.Common {
 			if ((MyDevice.mMenuLayout.IsMenuMoving) || (Math.Abs(point.Y) > 2)) {
 				return;
 			}
+			lastLayout = otherLayout;
 			IsCartMoving = true;
 
 			if (direction == "left") {

@@ -222,7 +222,7 @@ namespace fenravio.Common
             // page change does not overlap the animation.
             if (MyDevice.currentPage is MainViews.BrowseCategoriesPage) //if Header tapped in BrowseCategoriesPage
             {
-                if ((Application.Current.MainPage as MainViews.BrowseCategoriesPage)._categoryListViewHeaderAbsoluteLayout.carouselIsMoving)
+                if ((MyDevice.currentPage as MainViews.BrowseCategoriesPage)._categoryListViewHeaderAbsoluteLayout.carouselIsMoving)
                 {
                     await Task.Delay(1000);
                 }

@@ -33,7 +33,7 @@ namespace fenravio.Extensions
             // When the new text is longer than MaxLength, the previous value is restored; the
             // handler is detached first so that this assignment does not raise the event again
             // into the same handler.
-            if (entry.Text.Length > MaxLength)
+            if (entry.Text?.Length > MaxLength)
             {
                 entry.TextChanged -= OnEntryTextChanged;
                 entry.Text = e.OldTextValue;

@@ -62,8 +62,8 @@ namespace fenravio.Common.ViewCells
         {
             base.OnBindingContextChanged();
 
-            // Unlike MenuCell, there is no null check here, so clearing BindingContext throws.
-            _mainCategoryNameLabel.Text = _category.Name;
+            // A cleared BindingContext (a recycled or removed row) empties the label.
+            _mainCategoryNameLabel.Text = _category?.Name;
         }
 
         private async void CellGestureRecognizerOnTapped(object sender, System.EventArgs eventArgs)

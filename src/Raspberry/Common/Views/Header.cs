@@ -232,8 +232,10 @@ namespace Raspberry.Common.Views
 					LineBreakMode = LineBreakMode.TailTruncation,
 					InputTransparent = true
 				};
-				// This second label replaces the one above, so the title is shown full width, left
-				// aligned, in a transparent colour, offset by 80 scaled units.
+				// The title shows centred in the header, in the given colour and alignment.
+				Children.Add(_titleLabel, new Point((WidthRequest - _titleLabel.WidthRequest) / 2, 0));
+				// A second, transparent label covers the title full width, left aligned, offset by
+				// 80 scaled units; it draws nothing and lets taps through.
 				_titleLabel = new CustomizableLabel()
 				{
 					WidthRequest = WidthRequest,
