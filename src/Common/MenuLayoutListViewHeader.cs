@@ -283,6 +283,11 @@ namespace fenravio.Common
                     }
                     break;
 
+                case MenuCellItem.MenuButtonTypes.Stamps:
+                    MyDevice.mMenuLayout.ResetPosition();
+                    await MenuLayoutGridViewHeader.OpenStampCards();
+                    break;
+
                 case MenuCellItem.MenuButtonTypes.Categories:
                     MyDevice.rootPage.LoadCategoriesPage();
                     MyDevice.mMenuLayout.ResetPosition();
@@ -293,6 +298,7 @@ namespace fenravio.Common
 
         public void Dispose()
         {
+            MyDevice.AuthenticationStateChanged -= MyDeviceOnAuthenticationStateChanged;
         }
     }
 }

@@ -205,10 +205,9 @@ namespace fenravio.Common.ViewCells
             // ProductNumberInCart as it changes.
             _productCountLabel.SetBinding(Label.TextProperty, "ProductNumberInCart", converter: null);
 
-            // This only ever hides the label and never sets it back to visible, so a recycled cell
-            // keeps it hidden after showing an equal-price product.
-            if (_product.DiscountedPrice == _product.Price)
-                _originalPriceLabel.IsVisible = false;
+            // The struck-through price hides for an equal-price product and shows again when a
+            // recycled cell gets a discounted one.
+            _originalPriceLabel.IsVisible = _product.DiscountedPrice != _product.Price;
 
             ImageModel.SetImageSource(_productImage, _product.ImageName, _product.ProductImagePath, _product.ProductImageEnviromentPath);
         }
