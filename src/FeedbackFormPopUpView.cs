@@ -318,7 +318,7 @@ namespace fenravio
                 await feedback.SaveAsync();
 
                 // 4 or 5 stars lead to the store review prompt; 1 to 3 get the thank-you alert.
-                if (_rating.TotalStarsSelected > 3)
+                if (feedback.Get<int>("Rating") > 3)
                 {
                     RateUsDialogManager rateUsDialog = new RateUsDialogManager();
                     rateUsDialog.OpenRateUsPopup();

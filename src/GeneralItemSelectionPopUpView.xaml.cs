@@ -153,7 +153,7 @@ namespace fenravio
 
         protected override Task OnDisappearingAnimationBeginAsync()
         {
-            return Content.FadeTo(1);
+            return Content.FadeTo(0);
         }
     }
 

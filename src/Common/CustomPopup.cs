@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Xamarin.Forms;
 using Microsoft.AppCenter.Crashes;
 using fenravio.Common.Utilities;
@@ -83,8 +85,8 @@ namespace fenravio.Common
         }
 
         /// <summary>
-        /// Content is disposed and removed from the parent before listeners are told, then the
-        /// queue head is removed; only absolute and relative parents are handled.
+        /// Content is disposed and removed from the parent before listeners are told, then this
+        /// popup leaves the queue; only absolute and relative parents are handled.
         /// </summary>
         public void Destroy()
         {
@@ -100,7 +102,7 @@ namespace fenravio.Common
 
             Dispose();
 
-            MyDevice.rootPage.PopupQueue.Dequeue();
+            MyDevice.rootPage.PopupQueue = new Queue<CustomPopup>(MyDevice.rootPage.PopupQueue.Where(popup => popup != this));
 
         }
 

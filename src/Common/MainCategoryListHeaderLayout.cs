@@ -289,12 +289,14 @@ namespace fenravio.Common
 					await Task.Delay(1000);
 					carouselIsMoving = false;
 					await Task.Delay(3500);
-					// Dispose may have cleared _carouselView during the 3.5 s wait, so it is
-					// checked again before use.
+					// Dispose may have cleared _carouselView during the 3.5 s or the 0.5 s wait, so
+					// it is checked again before use.
 					if (_carouselView != null && _carouselView.ItemsSource != null)
 					{
 						carouselIsMoving = true;
 						await Task.Delay(500);
+						if (_carouselView == null)
+							break;
 						var count = _carouselView.ItemsSource.Cast<object>().Count();
 						// Wraps back to the first page. With 3 promotions the positions run 0, 1,
 						// 2, 0. The count is read again on each turn, so a source that changes

@@ -48,8 +48,8 @@ namespace fenravio.Common.ViewCells
             if (!StoreInfoCellQueue.Contains(this))
                 StoreInfoCellQueue.Enqueue(this);
 
-            // The padding is 32 on each side, but the children are placed from X 0 and sized to
-            // the full width, so the Find button's X is measured against WidthRequest.
+            // The padding is 32 on each side and the children are placed from its inner left edge,
+            // so the Find button's X is measured against the width inside the padding.
             var mainView = new MR.Gestures.AbsoluteLayout
             {
                 WidthRequest = MyDevice.GetScaledSize(575),
@@ -189,9 +189,9 @@ namespace fenravio.Common.ViewCells
             mainView.Children.Add(_phoneNumberLabel, new Point(0, MyDevice.GetScaledSize(77)));
             mainView.Children.Add(_mailAddressLabel, new Point(0, MyDevice.GetScaledSize(102)));
             mainView.Children.Add(_callBorderLayout, new Point(0, MyDevice.GetScaledSize(139)));
-            // The Find button is right-aligned. With a 575-wide cell and a 282-wide button it
-            // starts at 293 scaled units.
-            mainView.Children.Add(_findBorderLayout, new Point(mainView.WidthRequest - _findBorderLayout.WidthRequest, MyDevice.GetScaledSize(139)));
+            // The Find button is right-aligned inside the padding. With a 575-wide cell, 32 padding
+            // each side and a 282-wide button it starts at 229 scaled units past the left padding.
+            mainView.Children.Add(_findBorderLayout, new Point(mainView.WidthRequest - mainView.Padding.HorizontalThickness - _findBorderLayout.WidthRequest, MyDevice.GetScaledSize(139)));
 
             View = mainView;
         }
