@@ -185,9 +185,6 @@ namespace fenravio
 					if (version == -1 && !UserClassFunctions.TableExists())
 					{
 						var attention = AlertModel.GetAlert(AlertType.First_Time_User_Internet_Alert);
-						await DisplayAlert(attention.Title, attention.Message, attention.OkText);
-						DependencyService.Get<INativeMethods>().CloseApp();
-
 						await DisplayAlert(attention?.Title, attention?.Message, attention?.OkText);
 						DependencyService.Get<INativeMethods>()?.CloseApp();
 						return;
@@ -199,8 +196,6 @@ namespace fenravio
 					if (ReleaseConfig.RELEASE_VERSION < version)
 					{
 						var update = AlertModel.GetAlert(AlertType.Update_Alert);
-						await DisplayAlert(update.Title, update.Message, update.OkText);
-
 						await DisplayAlert(update?.Title, update?.Message, update?.OkText);
 						if (Device.RuntimePlatform == "iOS")
 							Device.OpenUri(new
@@ -347,6 +342,10 @@ namespace fenravio
 			catch (Exception e)
 			{
 				Crashes.TrackError( e);
+				// The user is told and the app loads again, since back cannot leave this page.
+				AlertClass alert = AlertModel.GetAlert(AlertType.Restart_App_Alert);
+				await DisplayAlert(alert.Title, alert.Message, alert.OkText);
+				Application.Current.MainPage = new LoadingPage();
 			}
 		}
 

@@ -94,14 +94,15 @@ namespace fenravio.Location
 				Branches = BranchHelper.GetServingBranches(currentBuilding.objectId);
 
                 // Keeps the user's current active branch if it serves this building, matched by
-                // name. Otherwise it falls back to the first serving branch.
+                // name. Otherwise it falls back to the first serving branch, or to none when no
+                // branch serves the building now.
                 SelectedBranch = Branches?.Find(x => x?.Name == BranchHelper.GetBranch(UserClassFunctions.GetUser().ActiveBranch)?.Name);
                 if (SelectedBranch == null)
                 {
-                    SelectedBranch = Branches[0];
+                    SelectedBranch = Branches.FirstOrDefault();
                 }
 
-				SelectBranchLabel.Text = SelectedBranch.Name;
+				SelectBranchLabel.Text = SelectedBranch?.Name ?? selectBranchTxt;
 
                 Buildings = BuildingModel.BuildingList?.Where(x => x?.AreaId == currentArea.objectId)?.ToList();
 
@@ -270,8 +271,6 @@ namespace fenravio.Location
 
             if (AddressClass == null)
             {
-                // AddressClass is assigned before the send, whether or not the send succeeds.
-                AddressClass = newAddress;
                 var success = await AddressModel.SendAddressToRemote(newAddress);
                 if (!success)
                 {
@@ -280,6 +279,9 @@ namespace fenravio.Location
                     await DisplayAlert(alert.Title, alert.Message, alert.OkText);
                     return;
                 }
+                // AddressClass is assigned only once the send succeeded, so a retry after a failed
+                // send creates the address again.
+                AddressClass = newAddress;
             }
             else
             {
@@ -535,9 +537,8 @@ namespace fenravio.Location
         }
 
         /// <summary>
-        /// This handler checks and toggles the area layout's IsEnabled value, not the branch
-        /// layout's. It also leaves IsAnyAppeared unset and keeps no reference to the dialog it
-        /// opens.
+        /// Like the branch layout's handler, it guards re-entry with the branch layout's IsEnabled
+        /// value. It leaves IsAnyAppeared unset and keeps no reference to the dialog it opens.
         /// </summary>
         private async void BranchSelection_Tapped(object sender, EventArgs e)
         {
@@ -547,14 +548,14 @@ namespace fenravio.Location
                 return;
             }
             MyDevice.rootPage.ShowLoading();
-            if (SelectArea_AbsLayout.IsEnabled)
+            if (SelectBranch_AbsLayout.IsEnabled)
             {
-                SelectArea_AbsLayout.IsEnabled = false;
+                SelectBranch_AbsLayout.IsEnabled = false;
                 await PopupNavigation.Instance.PushAsync(
                     new GeneralItemSelectionPopUpView(Branches.Cast<GeneralPopUpItemModel>().ToList(), this, ""),
                     animate: true).ContinueWith(arg => MyDevice.rootPage.HideLoading());
 
-                SelectArea_AbsLayout.IsEnabled = true;
+                SelectBranch_AbsLayout.IsEnabled = true;
             }
         }
 

@@ -31,12 +31,13 @@ namespace fenravio.Location
 		{			
 			InitializeComponent ();
 
+			// Set before the binding context, since Outlets raises no change notice.
+			Outlets = outlets;
+
 			BindingContext = this;
 
 			_height = MyDevice.ScreenHeight;
 			_width = MyDevice.ScreenWidth;
-
-			Outlets = outlets;
 		}
 
 

@@ -90,6 +90,8 @@ namespace fenravio.Stamp
                 this.Underline.IsVisible = false;
                 this.MoreStampsLabel.Text = "Just " + (StampClass.Count - (UserStampClass.Count + this._stampCounter)) + " more stamps to go!";
                 this._isCheckboxClickable = false;
+                // A card that is no longer full takes back a reward ticked before.
+                this._shouldGetReward = false;
             }
             else
             {

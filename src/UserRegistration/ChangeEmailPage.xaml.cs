@@ -39,6 +39,8 @@ namespace fenravio.UserRegistration
         {
             if (ParseUser.CurrentUser != null)
             {
+                // Spaces the keyboard adds around the address are no part of it.
+                _emailEntry.Text = _emailEntry.Text?.Trim();
                 // An unchanged address stops here, before any network call.
                 if (_emailEntry.Text == ParseUser.CurrentUser.Username)
                 {
@@ -54,12 +56,15 @@ namespace fenravio.UserRegistration
                     return;
                 }
 
+                ParseUser user = null;
+                var username = ParseUser.CurrentUser.Username;
+                var email = ParseUser.CurrentUser.Email;
                 try
                 {
                     // Logging in again with the current username and the typed password
                     // re-confirms the password before anything changes. A failed login throws and
                     // ends in the catch block.
-                    var user = await ParseUser.LogInAsync(ParseUser.CurrentUser.Username, _passwordEntry.Text);
+                    user = await ParseUser.LogInAsync(username, _passwordEntry.Text);
 
                     if (user != null)
                     {
@@ -83,7 +88,16 @@ namespace fenravio.UserRegistration
                 catch (Exception ex)
                 {
                     Crashes.TrackError(ex);
-                    await DisplayAlert("Fail", "Your password is incorrect. Please try again.", "OK");
+                    if (user == null)
+                    {
+                        await DisplayAlert("Fail", "Your password is incorrect. Please try again.", "OK");
+                        return;
+                    }
+                    // The password was right but the check or the save failed, so the user keeps
+                    // the saved address.
+                    user.Username = username;
+                    user["email"] = email;
+                    await DisplayAlert("Fail", "Your email address could not be updated. Please try again.", "OK");
                 }
             }
         }

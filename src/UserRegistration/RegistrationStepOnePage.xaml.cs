@@ -77,9 +77,9 @@ namespace fenravio.UserRegistration
             // that is empty for twelve-month calendars.
             for (var i = 0; i < 12; i++)
             {
-                // Each name is cut to three characters, so the month picker's index, not its text,
-                // carries the month (index 0 is January).
-                _monthPicker.Items.Add(monthNames[i].Substring(0, 3));
+                // Each name is cut to at most three characters, so the month picker's index, not its
+                // text, carries the month (index 0 is January).
+                _monthPicker.Items.Add(monthNames[i].Substring(0, Math.Min(3, monthNames[i].Length)));
             }
 
             // The picker indices are zero-based, so a stored birth month of 3 selects index 2; -1
@@ -144,13 +144,11 @@ namespace fenravio.UserRegistration
                 _dayPicker.SelectedItem = !ParseUser.CurrentUser.ContainsKey("BirthDate")
                     ? _dayPicker.SelectedItem
                     : ParseUser.CurrentUser.Get<DateTime>("BirthDate").Day.ToString();
-                // This sets the item from a date format string, while the month list holds
-                // three-letter names and the index was already set above.
+                // The month list holds the culture's cut names, so the item is taken from the list by
+                // the stored month, as the index above.
                 _monthPicker.SelectedItem = !ParseUser.CurrentUser.ContainsKey("BirthDate")
                     ? _monthPicker.SelectedItem
-                    : ParseUser.CurrentUser.Get<DateTime>("BirthDate")
-                        .ToString(DateTimeFormatInfo.InvariantInfo.MonthDayPattern.Substring(0, 3),
-                            CultureInfo.InvariantCulture);
+                    : _monthPicker.Items[ParseUser.CurrentUser.Get<DateTime>("BirthDate").Month - 1];
                 EmailLayout.IsVisible = false;
                 EditLayout.IsVisible = true;
                 AgreeBorder.IsVisible = false;
