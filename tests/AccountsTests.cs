@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -248,16 +249,48 @@ namespace tests
 			Assert.Equal("+971559998877", AddressClassFunctions.GetAllAddresses().Single().PhoneNumber);
 		}
 
+		[Theory]
+		[InlineData("de-DE", "Mär")]
+		[InlineData("zh-CN", "三月")]
+		public void EditProfileShowsTheStoredBirthDateInThePhonesLanguage(string culture, string march)
+		{
+			var before = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo(culture);
+			try
+			{
+				TestApp.Start();
+				AddUser();
+				var users = TestApp.Stored("_User");
+				users[0]["BirthDate"] = new JObject { ["__type"] = "Date", ["iso"] = "1990-03-15T00:00:00.000Z" };
+				Write("_User", users);
+				SignInFromHome();
+
+				var screen = TestApp.Do("tap MenuIcon", "tap My Profile", "tap EDIT PROFILE");
+				Assert.Contains("Picker: (Day) 15 ", screen);
+				Assert.Contains("Picker: (Month) " + march + " ", screen);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = before;
+			}
+		}
+
 		[Fact]
 		public void ChangeEmailChecksThePasswordAndTheNewEmailSignsIn()
 		{
 			TestApp.Start();
 			AddUser();
+			// An older account whose e-mail is not its username.
+			var users = TestApp.Stored("_User");
+			users.Add(new JObject { ["objectId"] = "user000002", ["createdAt"] = Created, ["updatedAt"] = Created, ["username"] = "sam.old", ["email"] = "old@example.com" });
+			Write("_User", users);
 			SignInFromHome();
 			TestApp.Do("tap MenuIcon", "tap My Profile", "tap CHANGE EMAIL");
 
 			Assert.Contains("Your password is incorrect", Dialog(TestApp.Do("type 2 sammy@example.com", "type 3 0000", "tap Save")));
-			Assert.Contains("Your email address is updated!", Dialog(TestApp.Do("tap OK", "type 3 " + Password, "tap Save")));
+			Assert.Contains("could not be updated", Dialog(TestApp.Do("tap OK", "type 2 old@example.com", "type 3 " + Password, "tap Save")));
+			// A space the keyboard put before the address is not saved.
+			Assert.Contains("Your email address is updated!", Dialog(TestApp.Do("tap OK", "type 2  sammy@example.com", "tap Save")));
 			var screen = TestApp.Do("tap OK");
 			Assert.Contains("Edit My Profile", screen);
 

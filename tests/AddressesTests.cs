@@ -25,6 +25,12 @@ namespace tests
 			Assert.Contains("is mandatory", TestApp.Do("tap Confirm"));
 			TestApp.Do("tap OK");
 			TestApp.Do("type " + Number("Editor", "Full address") + " Near the mosque");
+			// A send that fails (the server cannot store it) is sent again on the next confirm.
+			var failing = Path.Combine(TestApp.Data, "UserAddress.json");
+			Directory.CreateDirectory(failing);
+			Assert.Contains("Connection Problem", TestApp.Do("tap Confirm"));
+			Directory.Delete(failing);
+			TestApp.Do("tap OK");
 			Assert.Contains("Address Saved", TestApp.Do("tap Confirm"));
 			Assert.Contains("== BrowseCategoriesPage ==", TestApp.Do("tap OK"));
 
@@ -57,6 +63,21 @@ namespace tests
 			var local = Assert.Single(AddressClassFunctions.GetAllAddresses());
 			Assert.Equal(((string)stored["objectId"], "14", 1, true), (local.Id, local.AddressLine3, local.BranchId.Value, local.IsActive));
 			Assert.Equal(1, UserClassFunctions.GetActiveBranchFromUser());
+		}
+
+		[Fact]
+		public void AnAddressWhoseBuildingNoBranchServesNowOpensWithoutABranch()
+		{
+			TestApp.Start();
+			SignUp();
+			AddAddress("Sharjah", "Al Nahda", "Lakeside Residence", null, "7");
+			CloseBranch(2);
+			TestApp.Start(fresh: false);
+
+			var screen = TestApp.Do("tap 1", "tap My Profile", "tap Lakeside Residence");
+			Assert.Contains("== EditAddressPage ==", screen);
+			Assert.Contains("Label: Branch", screen);
+			Assert.Contains("Address Incomplete", TestApp.Do("tap Confirm"));
 		}
 
 		[Fact]
@@ -123,12 +144,7 @@ namespace tests
 			Assert.Equal(new[] { 2 }, Serving("bdNahdaV"));
 			Assert.Empty(Serving(""));
 
-			var file = Path.Combine(TestApp.Data, "Branches.json");
-			var branches = JArray.Parse(File.ReadAllText(file));
-			var lakeside = branches.First(x => (int)x["ID"] == 2);
-			lakeside["isStoreOpen"] = false;
-			lakeside["updatedAt"] = DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
-			File.WriteAllText(file, branches.ToString());
+			CloseBranch(2);
 			TestApp.Start(fresh: false);
 
 			Assert.Equal(new[] { 1 }, Serving("bdBarsha1"));
@@ -153,6 +169,16 @@ namespace tests
 			TestApp.Storage = Path.Combine(Path.GetDirectoryName(TestApp.Storage), "phone2");
 			TestApp.Start(fresh: false);
 			Assert.Contains("== AvailableAddressPage ==", TestApp.Do("type 1 sam@example.com", "type 2 secret12", "tap SIGN IN"));
+		}
+
+		static void CloseBranch(int id)
+		{
+			var file = Path.Combine(TestApp.Data, "Branches.json");
+			var branches = JArray.Parse(File.ReadAllText(file));
+			var branch = branches.First(x => (int)x["ID"] == id);
+			branch["isStoreOpen"] = false;
+			branch["updatedAt"] = DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+			File.WriteAllText(file, branches.ToString());
 		}
 
 		static int[] Serving(string buildingId) =>

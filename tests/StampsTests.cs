@@ -96,6 +96,17 @@ namespace tests
 		}
 
 		[Fact]
+		public void UnmarkingTheLastStampTakesBackTheTickedDiscountItem()
+		{
+			SignIn(juiceCount: 5);
+			OpenJuiceCard();
+
+			var screen = TestApp.Do("tap 2", "tap Get your Discount Item now as well?", "tap 2", "tap Stamp My Card!");
+			Assert.Contains("Please tap the stamps you want to add first.", screen);
+			Assert.DoesNotContain("StaffVerificationPopUpPage", screen);
+		}
+
+		[Fact]
 		public void AFullCardGivesTheDiscountItemIntoTheCart()
 		{
 			SignIn();
