@@ -185,6 +185,9 @@ namespace fenravio
 					if (version == -1 && !UserClassFunctions.TableExists())
 					{
 						var attention = AlertModel.GetAlert(AlertType.First_Time_User_Internet_Alert);
+						await DisplayAlert(attention.Title, attention.Message, attention.OkText);
+						DependencyService.Get<INativeMethods>().CloseApp();
+
 						await DisplayAlert(attention?.Title, attention?.Message, attention?.OkText);
 						DependencyService.Get<INativeMethods>()?.CloseApp();
 						return;
@@ -196,6 +199,8 @@ namespace fenravio
 					if (ReleaseConfig.RELEASE_VERSION < version)
 					{
 						var update = AlertModel.GetAlert(AlertType.Update_Alert);
+						await DisplayAlert(update.Title, update.Message, update.OkText);
+
 						await DisplayAlert(update?.Title, update?.Message, update?.OkText);
 						if (Device.RuntimePlatform == "iOS")
 							Device.OpenUri(new
