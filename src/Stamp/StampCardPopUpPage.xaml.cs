@@ -57,8 +57,8 @@ namespace fenravio.Stamp
         }
         
         /// <summary>
-        /// The page is torn down whenever it disappears, including when another popup is pushed on
-        /// top of it.
+        /// The page is torn down when it disappears, that is when it is closed; a popup pushed on
+        /// top of it does not make it disappear.
         /// </summary>
         protected override void OnDisappearing()
         {
