@@ -14,7 +14,7 @@ namespace fenravio.Models.Remote
         //SAVE A SUGGESTION TO REMOTE
         public static async Task<bool> SendSuggestionToRemote(string text, int type)
         {
-            bool test = false;
+            bool isSuccess = false;
 
             //trys to save the suggestion 3 times if first goes wrong
             ParseObject suggestion = new ParseObject("SuggestedProducts");
@@ -35,7 +35,7 @@ namespace fenravio.Models.Remote
                     {
                         var cts = new CancellationTokenSource(timeOut);
                         await suggestion.SaveAsync(cts.Token);
-                        test = true;
+                        isSuccess = true;
                     }
                 }
                 catch (Exception e)
@@ -47,7 +47,7 @@ namespace fenravio.Models.Remote
                 }
                 break;
             }
-            return test;
+            return isSuccess;
         }
     }
 }
