@@ -74,8 +74,6 @@ namespace fenravio.Models.Local
 			if (!TableExists()) //Table not exist
                 return;
 
-            TableQuery<FavoritesClass> productIdList = MyDevice.db.Table<FavoritesClass>();
-			
 			FavoritesClass favoritesClass = new FavoritesClass();
 			favoritesClass.productID = productID;
             // The delete goes by the primary key taken from the new object, so only productID

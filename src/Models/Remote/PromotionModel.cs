@@ -444,7 +444,6 @@ namespace fenravio.Models.Remote
                         catch (Exception e)
                         {
                             Crashes.TrackError(e, null);
-                            var networkMessage = MyDevice.InternetErrorMessage1;
                             if (attempt == 2)
                                 _fetchSucceeded = false;
                         }
