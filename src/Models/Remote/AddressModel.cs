@@ -113,7 +113,7 @@ namespace fenravio.Models.Remote
                                             : string.Empty,
                             BranchId = addressObject.ContainsKey("BranchId")
                                             ? addressObject.Get<int>("BranchId")
-                                            : (int?)0,
+                                            : 0,
                             Note = addressObject.ContainsKey("Note")
                                            ? addressObject.Get<string>("Note")
                                            : string.Empty,

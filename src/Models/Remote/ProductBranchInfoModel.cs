@@ -173,7 +173,7 @@ namespace fenravio.Models.Remote
                     IsInStore = item.Get<bool>("IsInStore"),
                     Price = Convert.ToDecimal(item.Get<double>("Price")),
                     IsDeleted = item.ContainsKey("IsDeleted") && item.Get<bool>("IsDeleted"),
-                    UpdatedAt = updateDate ? (DateTime?)item.UpdatedAt : DateTime.MinValue
+                    UpdatedAt = updateDate ? item.UpdatedAt : DateTime.MinValue
                 };
                 productBranchInfos.Add(productBranchInfoClass);
             }
