@@ -516,19 +516,19 @@ namespace fenravio.Models.Remote
                             // empty string; an empty list leaves one too.
                             var objects = JsonConvert.DeserializeObject<List<PromotionVariables>> (promotionObject.ContainsKey ("PromotionVariables") ? promotionObject.Get<string> ("PromotionVariables") : "N/A");
                             pc.PromotionVariables = "";
-                            foreach (var i1 in objects)
+                            foreach (var entry in objects)
                             {
-                                pc.PromotionVariables += i1.ProductID + "-" + i1.NewPrice;
-                                if (i1.OutProductID != null)
+                                pc.PromotionVariables += entry.ProductID + "-" + entry.NewPrice;
+                                if (entry.OutProductID != null)
                                 {
-                                    pc.PromotionVariables += "-" + i1.OutProductID;
+                                    pc.PromotionVariables += "-" + entry.OutProductID;
                                 }
-                                if (i1.OutNewValue != null)
+                                if (entry.OutNewValue != null)
                                 {
-                                    pc.PromotionVariables += "-" + i1.OutNewValue;
+                                    pc.PromotionVariables += "-" + entry.OutNewValue;
                                 }
                                 // The comma is left out only after the last entry itself.
-                                if (objects?.Last() != i1)
+                                if (objects?.Last() != entry)
                                 {
                                     pc.PromotionVariables += ",";
                                 }
