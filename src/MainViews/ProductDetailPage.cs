@@ -617,7 +617,7 @@ namespace fenravio.MainViews
             var imageSourceList = new List<ImageSource>();
             if (imagesId != null && imagesId.Count > 0)
             {
-                imageSourceList = ImageModel.getProductDetailImageUrls(imagesId);
+                imageSourceList = ImageModel.GetProductDetailImageSources(imagesId);
             }
 
             return imageSourceList;

@@ -152,7 +152,7 @@ namespace fenravio.Models.Remote
         /// <summary>
         /// One source per image id ("{id}.jpg"), chosen as SetImageSource does.
         /// </summary>
-        public static List<ImageSource> getProductDetailImageUrls(List<string> imageIds)
+        public static List<ImageSource> GetProductDetailImageSources(List<string> imageIds)
         {
             var imageSources = new List<ImageSource>();
             foreach (var imageId in imageIds)
