@@ -303,9 +303,9 @@ namespace fenravio.Common
 
 
                     Rectangle menuBounds = new Rectangle(new Point(offsetX, 0), new Size(this.Bounds.Width, this.Bounds.Height));
-                    Rectangle mainBounds = new Rectangle(new Point(offsetX, 0), new Size(otherLayout.Bounds.Width, ((RelativeLayout)otherLayout).Bounds.Height));
+                    Rectangle mainBounds = new Rectangle(new Point(offsetX, 0), new Size(otherLayout.Bounds.Width, otherLayout.Bounds.Height));
 
-                    ((RelativeLayout)otherLayout).TranslateTo(mainBounds.X, mainBounds.Y, 1, Easing.Linear);
+                    otherLayout.TranslateTo(mainBounds.X, mainBounds.Y, 1, Easing.Linear);
                     // A 1 ms duration makes the pan follow the finger almost immediately. The page
                     // and the menu always get the same X, so they move together.
                     this.TranslateTo(menuBounds.X, menuBounds.Y, 1, Easing.Linear).ContinueWith(antecendent => bIsAnimationWorking = false);
@@ -332,7 +332,7 @@ namespace fenravio.Common
                 offsetX = 0;
 
                 Rectangle menuBounds = new Rectangle(new Point(0, 0), new Size(MyDevice.GetScaledSize(mMenuWidth), this.Bounds.Height));
-                Rectangle mainBounds = new Rectangle(new Point(0, 0), new Size(lastLayout.Bounds.Width, ((RelativeLayout)lastLayout).Bounds.Height));
+                Rectangle mainBounds = new Rectangle(new Point(0, 0), new Size(lastLayout.Bounds.Width, lastLayout.Bounds.Height));
 
 
                 // The Clicked handler is detached together with the blocker, so a later re-add
@@ -348,7 +348,7 @@ namespace fenravio.Common
                 // TranslationX is set directly, with no animation, so the menu closes in the same
                 // frame.
                 this.TranslationX = menuBounds.X;
-                ((RelativeLayout)lastLayout).TranslationX = mainBounds.X;
+                lastLayout.TranslationX = mainBounds.X;
 
             }
         }
@@ -382,7 +382,7 @@ namespace fenravio.Common
             {
                 offsetX = MyDevice.GetScaledSize(mMenuWidth);
                 menuBounds = new Rectangle(new Point(MyDevice.GetScaledSize(mMenuWidth), 0), new Size(this.Bounds.Width, this.Bounds.Height));
-                mainBounds = new Rectangle(new Point(MyDevice.GetScaledSize(mMenuWidth), 0), new Size(otherLayout.Bounds.Width, ((RelativeLayout)otherLayout).Bounds.Height));
+                mainBounds = new Rectangle(new Point(MyDevice.GetScaledSize(mMenuWidth), 0), new Size(otherLayout.Bounds.Width, otherLayout.Bounds.Height));
 
 
                 if (!otherLayout.Children.Contains(InputBlockerForSwipeMenu))
@@ -410,7 +410,7 @@ namespace fenravio.Common
             {
                 offsetX = 0;
                 menuBounds = new Rectangle(new Point(0, 0), new Size(MyDevice.GetScaledSize(mMenuWidth), this.Bounds.Height));
-                mainBounds = new Rectangle(new Point(0, 0), new Size(otherLayout.Bounds.Width, ((RelativeLayout)otherLayout).Bounds.Height));
+                mainBounds = new Rectangle(new Point(0, 0), new Size(otherLayout.Bounds.Width, otherLayout.Bounds.Height));
 
                 if (otherLayout.Children.Contains(InputBlockerForSwipeMenu))
                 {
@@ -424,7 +424,7 @@ namespace fenravio.Common
 
             this.TranslateTo(menuBounds.X, menuBounds.Y, MyDevice.AnimationTimer, Easing.Linear);
 
-            ((RelativeLayout)otherLayout).TranslateTo(mainBounds.X, mainBounds.Y, MyDevice.AnimationTimer, Easing.Linear).ContinueWith(antecendent =>
+            otherLayout.TranslateTo(mainBounds.X, mainBounds.Y, MyDevice.AnimationTimer, Easing.Linear).ContinueWith(antecendent =>
             {
                 this.bIsAnimationWorking = false;
                 this.IsMenuMoving = false;
