@@ -103,7 +103,7 @@ namespace fenravio.Common
             suggestionPopupConfig.Title = "Suggest a Product";
             suggestionPopupConfig.OkText = "Send";
             suggestionPopupConfig.Placeholder = "Product name / description";
-            suggestionPopupConfig.OnAction += SugggestionPopupReturned;
+            suggestionPopupConfig.OnAction += SuggestionPopupReturned;
         }
 
         public void OpenSuggestionPopup()
@@ -111,7 +111,7 @@ namespace fenravio.Common
             suggestionPopup = UserDialogs.Instance.Prompt(suggestionPopupConfig);
         }
 
-        async void SugggestionPopupReturned(PromptResult ret)
+        async void SuggestionPopupReturned(PromptResult ret)
         {
             // Cancelled prompts and blank or whitespace-only text are not sent.
             if (ret.Ok && !string.IsNullOrWhiteSpace(ret.Value))
