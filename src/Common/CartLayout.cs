@@ -518,14 +518,14 @@ namespace fenravio.Common {
 				IsCartOpen = false;
 				offsetX = 0;
 
-				var mainDesete = new Rectangle(new Point(0, 0), new Size(this.Bounds.Width, this.Bounds.Height));
-				var otherDeslete = new Rectangle(new Point(0, 0), new Size(lastLayout.Bounds.Width, lastLayout.Bounds.Height));
+				var mainDestination = new Rectangle(new Point(0, 0), new Size(this.Bounds.Width, this.Bounds.Height));
+				var otherDestination = new Rectangle(new Point(0, 0), new Size(lastLayout.Bounds.Width, lastLayout.Bounds.Height));
 				if (lastLayout.Children.Contains(InputBlockerForSwipeCart)) {
 					InputBlockerForSwipeCart.Clicked -= OnSwipeClicked;
 					lastLayout.Children.Remove(InputBlockerForSwipeCart);
 				}
-				this.TranslationX = mainDesete.X;
-				lastLayout.TranslationX = otherDeslete.X;
+				this.TranslationX = mainDestination.X;
+				lastLayout.TranslationX = otherDestination.X;
 			}
 		}
 
@@ -541,8 +541,8 @@ namespace fenravio.Common {
 
 			bIsAnimationWorking = true;
 
-			Rectangle mainDestionation;
-			Rectangle otherDeslete;
+			Rectangle mainDestination;
+			Rectangle otherDestination;
 			if (!IsCartOpen) {
 				// The page left last released the rows' images; the rows show them again.
 				foreach (CartCellNew cell in mCartListView.TemplatedItems) {
@@ -551,8 +551,8 @@ namespace fenravio.Common {
 
 				offsetX = -MyDevice.GetScaledSize(mCartWidth);
 
-				mainDestionation = new Rectangle(new Point(MyDevice.GetScaledSize(-mCartWidth), 0), new Size(this.Bounds.Width, this.Bounds.Height));
-				otherDeslete = new Rectangle(new Point(MyDevice.GetScaledSize(-mCartWidth), 0), new Size(otherLayout.Bounds.Width, otherLayout.Bounds.Height));
+				mainDestination = new Rectangle(new Point(MyDevice.GetScaledSize(-mCartWidth), 0), new Size(this.Bounds.Width, this.Bounds.Height));
+				otherDestination = new Rectangle(new Point(MyDevice.GetScaledSize(-mCartWidth), 0), new Size(otherLayout.Bounds.Width, otherLayout.Bounds.Height));
 
 				if (!otherLayout.Children.Contains(InputBlockerForSwipeCart)) {
 					otherLayout.Children.Add(InputBlockerForSwipeCart,
@@ -565,8 +565,8 @@ namespace fenravio.Common {
 
 				offsetX = 0;
 
-				mainDestionation = new Rectangle(new Point(0, 0), new Size(this.Bounds.Width, this.Bounds.Height));
-				otherDeslete = new Rectangle(new Point(0, 0), new Size(otherLayout.Bounds.Width, otherLayout.Bounds.Height));
+				mainDestination = new Rectangle(new Point(0, 0), new Size(this.Bounds.Width, this.Bounds.Height));
+				otherDestination = new Rectangle(new Point(0, 0), new Size(otherLayout.Bounds.Width, otherLayout.Bounds.Height));
 
 				if (otherLayout.Children.Contains(InputBlockerForSwipeCart)) {
 					InputBlockerForSwipeCart.Clicked -= OnSwipeClicked;
@@ -574,9 +574,9 @@ namespace fenravio.Common {
 				}
 			}
 
-			this.TranslateTo(mainDestionation.X, mainDestionation.Y, MyDevice.AnimationTimer, Easing.Linear);
+			this.TranslateTo(mainDestination.X, mainDestination.Y, MyDevice.AnimationTimer, Easing.Linear);
 
-			otherLayout.TranslateTo(otherDeslete.X, otherDeslete.Y, MyDevice.AnimationTimer, Easing.Linear)
+			otherLayout.TranslateTo(otherDestination.X, otherDestination.Y, MyDevice.AnimationTimer, Easing.Linear)
 				.ContinueWith(antecendent => {
 					bIsAnimationWorking = false;
 					IsCartMoving = false;
@@ -656,12 +656,12 @@ namespace fenravio.Common {
 				}
 			}
 
-			var mMainDestionation = new Rectangle(new Point(offsetX, 0), new Size(this.Bounds.Width, this.Bounds.Height));
-			var mOtherDestionation = new Rectangle(new Point(offsetX, 0), new Size(otherLayout.Bounds.Width, otherLayout.Bounds.Height));
+			var mainDestination = new Rectangle(new Point(offsetX, 0), new Size(this.Bounds.Width, this.Bounds.Height));
+			var otherDestination = new Rectangle(new Point(offsetX, 0), new Size(otherLayout.Bounds.Width, otherLayout.Bounds.Height));
 
 
-			otherLayout.TranslateTo(mOtherDestionation.X, mOtherDestionation.Y, 1, Easing.Linear);
-			this.TranslateTo(mMainDestionation.X, mMainDestionation.Y, 1, Easing.Linear)
+			otherLayout.TranslateTo(otherDestination.X, otherDestination.Y, 1, Easing.Linear);
+			this.TranslateTo(mainDestination.X, mainDestination.Y, 1, Easing.Linear)
 				.ContinueWith(antecendent => bIsAnimationWorking = false);
 
 		}
