@@ -425,20 +425,20 @@ namespace fenravio.Common {
 
 		async void Checkout(object sender, EventArgs e) {
 			if (!Plugin.Connectivity.CrossConnectivity.Current.IsConnected) {
-				var alert1 = AlertModel.GetAlert(AlertType.Connection_Alert);
-				await Application.Current.MainPage.DisplayAlert(alert1.Title, alert1.Message, alert1.OkText);
+				var alert = AlertModel.GetAlert(AlertType.Connection_Alert);
+				await Application.Current.MainPage.DisplayAlert(alert.Title, alert.Message, alert.OkText);
 				return;
 			}
 			mCheckoutButton.IsEnabled = false;
 			var branchId = UserClassFunctions.GetUser().ActiveBranch;
 			var activeAddress = AddressClassFunctions.GetAddressList(branchId).FirstOrDefault(x => x.IsActive == true);
 			if (Cart.Instance.ProductTotalPrice == decimal.Zero) {
-				var t = AlertModel.GetAlert(AlertType.Cart_EmptyBasket);
-				await Application.Current.MainPage.DisplayAlert(t.Title, t.Message, t.OkText);
+				var alert = AlertModel.GetAlert(AlertType.Cart_EmptyBasket);
+				await Application.Current.MainPage.DisplayAlert(alert.Title, alert.Message, alert.OkText);
 			} else if (ParseUser.CurrentUser == null) {
-				var t = AlertModel.GetAlert(AlertType.Cart_NeedLogin);
+				var alert = AlertModel.GetAlert(AlertType.Cart_NeedLogin);
 
-				await Application.Current.MainPage.DisplayAlert(t.Title, t.Message, t.OkText);
+				await Application.Current.MainPage.DisplayAlert(alert.Title, alert.Message, alert.OkText);
 				if (MyDevice.currentPage is MainViews.BrowseCategoriesPage) {
 					if ((MyDevice.currentPage as MainViews.BrowseCategoriesPage)._categoryListViewHeaderAbsoluteLayout.carouselIsMoving) {
 						await Task.Delay(1000);
@@ -453,8 +453,8 @@ namespace fenravio.Common {
 								{ "Branch", "null"}
 							});
 
-				var t = AlertModel.GetAlert(AlertType.Cart_MissingAddress);
-				await Application.Current.MainPage.DisplayAlert(t.Title, t.Message, t.OkText);
+				var alert = AlertModel.GetAlert(AlertType.Cart_MissingAddress);
+				await Application.Current.MainPage.DisplayAlert(alert.Title, alert.Message, alert.OkText);
 				if (MyDevice.currentPage is MainViews.BrowseCategoriesPage) {
 					if ((MyDevice.currentPage as MainViews.BrowseCategoriesPage)._categoryListViewHeaderAbsoluteLayout.carouselIsMoving) {
 						await Task.Delay(1000);
@@ -463,15 +463,15 @@ namespace fenravio.Common {
 				ResetPosition();
 				MyDevice.rootPage.LoadSettingsPage();
 			} else {
-				var p = await Cart.IsCheckoutAllowed();
-				if (p != null) {
-					await Application.Current.MainPage.DisplayAlert(p.Title, p.Message, p.OkText);
+				var alert = await Cart.IsCheckoutAllowed();
+				if (alert != null) {
+					await Application.Current.MainPage.DisplayAlert(alert.Title, alert.Message, alert.OkText);
 				} else {
-					var pfQuantity = 0;
-					foreach (var pf in Cart.ProductsInCart) {
-						pfQuantity += pf.ProductNumberInCart;
+					var itemCount = 0;
+					foreach (var product in Cart.ProductsInCart) {
+						itemCount += product.ProductNumberInCart;
 					}
-					DependencyService.Get<IAnalytics>().LogFabricStartCheckout(Cart.Instance.ProductTotalPrice, "AED", pfQuantity);
+					DependencyService.Get<IAnalytics>().LogFabricStartCheckout(Cart.Instance.ProductTotalPrice, "AED", itemCount);
 					DependencyService.Get<IAnalytics>().LogFireBase("Initiated_Checkout", new Dictionary<string, object> { });
 					Analytics.TrackEvent("Initiated_Checkout", new Dictionary<string, string> {
 						{ "Area", activeAddress.Address},
