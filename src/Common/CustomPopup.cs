@@ -11,7 +11,7 @@ namespace fenravio.Common
     {
         public event Action<CustomPopup> PopupDestroyed;
         private TapGestureRecognizer _tapShadedGestureRecognizer;
-        private ScrollView _contentAbsoluteLayout;
+        private ScrollView _contentScrollView;
         private AbsoluteLayout _background;
         public Layout ParentLayout;
         private bool _isScrollable;
@@ -56,7 +56,7 @@ namespace fenravio.Common
             _content = content;
             if (_isScrollable)
             {
-                _contentAbsoluteLayout = new ScrollView()
+                _contentScrollView = new ScrollView()
                 {
                     Content = content,
                     WidthRequest = popupWidth,
@@ -67,7 +67,7 @@ namespace fenravio.Common
 
                 // Content is centred on screen, then shifted by the offsets; for a screen width of
                 // 640 and a popup width of 400, x is 120 plus xOffSet.
-                Children.Add(_contentAbsoluteLayout, new Point((MyDevice.ScreenWidth - popupWidth) / 2 + xOffSet,
+                Children.Add(_contentScrollView, new Point((MyDevice.ScreenWidth - popupWidth) / 2 + xOffSet,
                     (MyDevice.ScreenHeight - popupHeight) / 2 + yOffset));
             }
             else
@@ -126,9 +126,9 @@ namespace fenravio.Common
                 _background = null;
 
                 if (_isScrollable)
-                    Children?.Remove(_contentAbsoluteLayout);
+                    Children?.Remove(_contentScrollView);
 
-                _contentAbsoluteLayout = null;
+                _contentScrollView = null;
                 _content = null;
 
                 GC.Collect();
