@@ -31,7 +31,7 @@ namespace fenravio.Common.ViewCells
             }
         }
 
-        public AbsoluteLayout mainRelativeLayout;
+        public AbsoluteLayout mainAbsoluteLayout;
 
         public CategoryCellNew() { }
 
@@ -42,7 +42,7 @@ namespace fenravio.Common.ViewCells
         public void Dispose()
         {
             categoryImage.Source = null;
-            mainRelativeLayout = null;
+            mainAbsoluteLayout = null;
             View = null;
         }
 
@@ -60,7 +60,7 @@ namespace fenravio.Common.ViewCells
 
         protected override void InitializeCell()
         {
-            mainRelativeLayout = new AbsoluteLayout
+            mainAbsoluteLayout = new AbsoluteLayout
             {
                 Padding = 0,
                 VerticalOptions = LayoutOptions.FillAndExpand,
@@ -79,7 +79,7 @@ namespace fenravio.Common.ViewCells
             {
                 // Android: X and Y are absolute scaled offsets, and the flag makes width and
                 // height proportional, so 1, 1 fills the whole layout.
-                mainRelativeLayout.Children.Add(categoryImage, new Rectangle(MyDevice.GetScaledSize(4), MyDevice.GetScaledSize(5), 1, 1), AbsoluteLayoutFlags.SizeProportional);
+                mainAbsoluteLayout.Children.Add(categoryImage, new Rectangle(MyDevice.GetScaledSize(4), MyDevice.GetScaledSize(5), 1, 1), AbsoluteLayoutFlags.SizeProportional);
             }
             else
             {
@@ -87,11 +87,11 @@ namespace fenravio.Common.ViewCells
                 // bounds are attached before the image is added as a child.
                 AbsoluteLayout.SetLayoutBounds(categoryImage, new Rectangle(0, 0, MyDevice.GetScaledSize(310), MyDevice.GetScaledSize(300)));
 
-                mainRelativeLayout.Children.Add(categoryImage);
+                mainAbsoluteLayout.Children.Add(categoryImage);
             }
 
             // Runs after the layout is built, so the cell shows the finished tree.
-            View = mainRelativeLayout;
+            View = mainAbsoluteLayout;
         }
     }
 }
