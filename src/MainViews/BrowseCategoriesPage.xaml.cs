@@ -158,7 +158,7 @@ namespace fenravio.MainViews
                     return;
 
                 // Stored so SetScrollPos can bring this category back into view later.
-                CategoryCellNew.lastSelectedCell = category;
+                CategoryCellNew.lastSelectedCategory = category;
 
                 IAnalytics analytics = DependencyService.Get<IAnalytics>();
                 analytics.LogFireBase("Category", new Dictionary<string,object>
@@ -323,13 +323,13 @@ namespace fenravio.MainViews
         public void SetScrollPos()
         {
             // Nothing to restore until a category has been selected.
-            if (CategoryCellNew.lastSelectedCell == null) return;
+            if (CategoryCellNew.lastSelectedCategory == null) return;
 
 
             var categoryList = new List<Category>();
             categoryList = CategoryModel.ParentCategoryList;
             // IndexOf returns -1 if the stored category is no longer in the list.
-            int index = categoryList.IndexOf(CategoryCellNew.lastSelectedCell);
+            int index = categoryList.IndexOf(CategoryCellNew.lastSelectedCategory);
             // Each platform picks a different target cell in the two-column grid. On iOS the index
             // moves forward by one (unless it is already the last item), and an even result is
             // then moved back by one. For example, index 2 becomes 3 and that cell is targeted;

@@ -19,7 +19,7 @@ namespace fenravio.Common.ViewCells
     {
         private CachedImage categoryImage;
 
-        public static fenravio.Common.Objects.Category lastSelectedCell;
+        public static fenravio.Common.Objects.Category lastSelectedCategory;
 
         public static Queue<CategoryCellNew> LastSixCell;
 
