@@ -58,7 +58,7 @@ namespace fenravio.Common
             double totalHeight = 0;
             // Half the width because the grid shows two cells per row. This value is also used as
             // each grid row's height in the total height below.
-            double userCellWidth = widthRequest / 2;
+            double menuCellHeight = widthRequest / 2;
             double headerHeight = 90;
 
             this.WidthRequest = GetScaledSize(widthRequest);
@@ -71,7 +71,7 @@ namespace fenravio.Common
             foreach (var menuButtonType in _menuTypeList)
             {
                 MenuCellItem item = new MenuCellItem() { Name = _menuItemNameDictionary[menuButtonType], MenuButtonType = menuButtonType };
-                ViewCells.MenuGridCell menuCell = new ViewCells.MenuGridCell(widthRequest, userCellWidth) { BindingContext = item };
+                ViewCells.MenuGridCell menuCell = new ViewCells.MenuGridCell(widthRequest, menuCellHeight) { BindingContext = item };
                 if (menuButtonType == MenuButtonTypes.Logout)
                 {
                     _logoutCell = menuCell;
@@ -199,7 +199,7 @@ namespace fenravio.Common
             // With widthRequest 500, each row is GetScaledSize(250) high. Spacing is scaled 0, so
             // the 8 gaps add nothing unless Spacing changes. The two panel heights and 30 scaled
             // units of padding are added on top.
-            totalHeight += ((_menuGrid.Children.Count + 1) / 2 * MyDevice.GetScaledSize(userCellWidth)) + ((_menuCellList.Count - 1) * _menuItemStackLayout.Spacing) + UserPanel.HeightRequest + SocialPanel.HeightRequest + MyDevice.GetScaledSize(30);
+            totalHeight += ((_menuGrid.Children.Count + 1) / 2 * MyDevice.GetScaledSize(menuCellHeight)) + ((_menuCellList.Count - 1) * _menuItemStackLayout.Spacing) + UserPanel.HeightRequest + SocialPanel.HeightRequest + MyDevice.GetScaledSize(30);
             this.HeightRequest = totalHeight;
         }
 
