@@ -125,7 +125,7 @@ namespace fenravio.Common
             // that is 12*50 + 11*10 = 710.
             totalHeight += _menuCellList.Count * MyDevice.GetScaledSize(menuItemHeightRequest) + (_menuCellList.Count - 1) * _menuItemStackLayout.Spacing;
 
-            var bal = new BorderAbsoluteLayout
+            var categoryPanel = new BorderAbsoluteLayout
             {
                 WidthRequest = widthRequest + MyDevice.GetScaledSize(2),
                 HeightRequest = MyDevice.GetScaledSize(listHeaderHeight),
@@ -149,16 +149,16 @@ namespace fenravio.Common
 
             // This centres the 50-high Categories cell inside the 90-high bordered box. The offset
             // is (90-50)/2 = 20 before scaling.
-            bal.Children.Add(menuCellCategories.View, position: new Point(0, MyDevice.GetScaledSize(listHeaderHeight - menuItemHeightRequest) / 2));
+            categoryPanel.Children.Add(menuCellCategories.View, position: new Point(0, MyDevice.GetScaledSize(listHeaderHeight - menuItemHeightRequest) / 2));
 
             Children.Add(_menuItemStackLayout, position: new Point(0, MyDevice.GetScaledSize(5)));
 
             // This leaves a scaled gap of 25 between the last stacked row and the Categories box.
             totalHeight += MyDevice.GetScaledSize(25);
 
-            Children.Add(bal, position: new Point(0, totalHeight));
+            Children.Add(categoryPanel, position: new Point(0, totalHeight));
 
-            totalHeight += bal.HeightRequest;
+            totalHeight += categoryPanel.HeightRequest;
 
             // The requested height is the stacked rows, the gap, the box and a scaled bottom gap
             // of 23. Without this, the last box would sit flush with the edge.
