@@ -35,9 +35,6 @@ namespace fenravio.Common
 		{
 			WidthRequest = MyDevice.ScreenWidth;
 			BackgroundColor = Color.Transparent;
-			var selector = new PromotionCarouselViewDataTemplateSelector();
-			selector.CategoryPromotionViewTemplate = new DataTemplate(typeof(CategoryPromotionView));
-			selector.CategoryNoPromotionViewTemplate = new DataTemplate(typeof(CategoryNoPromotionView));
 			RepopulateCarouselView();
 			_categoriesLabel = new CustomizableLabel
 				{
