@@ -12,8 +12,8 @@ namespace fenravio.Common.PopupViews
     {
         private CachedImage _productImage;
         private Button _addButton;
+        private CustomizableLabel _promotionTitleLabel;
         private CustomizableLabel _productNameLabel;
-        private CustomizableLabel _productQuantityLabel;
         private CustomizableLabel _productPriceLabel;
         
         /// <summary>
@@ -58,7 +58,7 @@ namespace fenravio.Common.PopupViews
                 Text = "ON PROMOTION"
             };
     
-            _productNameLabel = new CustomizableLabel()
+            _promotionTitleLabel = new CustomizableLabel()
             {
                 WidthRequest = MyDevice.GetScaledSize(351),
                 HeightRequest = MyDevice.GetScaledSize(28),
@@ -69,7 +69,7 @@ namespace fenravio.Common.PopupViews
                 TextColor = Color.FromHex("505658")
             };
 
-            _productQuantityLabel = new CustomizableLabel()
+            _productNameLabel = new CustomizableLabel()
             {
                 WidthRequest = MyDevice.GetScaledSize(351),
                 HeightRequest = MyDevice.GetScaledSize(28),
@@ -108,9 +108,9 @@ namespace fenravio.Common.PopupViews
             // 20 and 30 unit gaps. The button sits 20 units in from the bottom-right corner.
             Children.Add(_productImage, new Point((_popupWidthRequest - _productImage.WidthRequest) / 2, 0));
             Children.Add(savingsLabel, new Point(_popupWidthRequest - savingsLabel.WidthRequest - MyDevice.GetScaledSize(20), MyDevice.GetScaledSize(20)));
-            Children.Add(_productNameLabel, new Point(MyDevice.GetScaledSize(30), _productImage.HeightRequest + MyDevice.GetScaledSize(10)));
-            Children.Add(_productQuantityLabel, new Point(MyDevice.GetScaledSize(30), _productImage.HeightRequest + _productNameLabel.HeightRequest + MyDevice.GetScaledSize(20)));
-            Children.Add(_productPriceLabel, new Point(MyDevice.GetScaledSize(30), _productImage.HeightRequest + _productNameLabel.HeightRequest + _productQuantityLabel.HeightRequest + MyDevice.GetScaledSize(30)));
+            Children.Add(_promotionTitleLabel, new Point(MyDevice.GetScaledSize(30), _productImage.HeightRequest + MyDevice.GetScaledSize(10)));
+            Children.Add(_productNameLabel, new Point(MyDevice.GetScaledSize(30), _productImage.HeightRequest + _promotionTitleLabel.HeightRequest + MyDevice.GetScaledSize(20)));
+            Children.Add(_productPriceLabel, new Point(MyDevice.GetScaledSize(30), _productImage.HeightRequest + _promotionTitleLabel.HeightRequest + _productNameLabel.HeightRequest + MyDevice.GetScaledSize(30)));
             Children.Add(_addButton, new Point(_popupWidthRequest - _addButton.WidthRequest - MyDevice.GetScaledSize(20), _popupHeightRequest - _addButton.HeightRequest - MyDevice.GetScaledSize(20)));
         }
 
@@ -181,10 +181,9 @@ namespace fenravio.Common.PopupViews
             
             ImageModel.SetImageSource(_productImage, _product.ImageName, _product.ProductImagePath,
                 _product.ProductImageEnviromentPath);
-            // The name label shows the globally selected promotion's title, not a product field.
-            // The quantity label carries the product name.
-            _productNameLabel.Text = MyDevice.SelectedPromotion.Title;
-            _productQuantityLabel.Text = _product.Name;
+            // The title label shows the globally selected promotion's title, not a product field.
+            _promotionTitleLabel.Text = MyDevice.SelectedPromotion.Title;
+            _productNameLabel.Text = _product.Name;
             // Formats the price to two decimals, so 12.5 shows as "AED 12.50".
             _productPriceLabel.Text = $"AED {_product.DiscountedPrice:0.00}";
         }
