@@ -179,7 +179,7 @@ namespace fenravio.MainViews
 
             // The visible SKIP and SIGN IN controls are Labels; the transparent Buttons created
             // below sit on top of them with the same size and origin and receive the taps.
-            var skipButton = new Label
+            var skipLabel = new Label
             {
                 WidthRequest = MyDevice.GetScaledSize(_entryWidth / 2 - 155),
                 HeightRequest = MyDevice.GetScaledSize(_entryHeight) - MyDevice.GetScaledSize(10),
@@ -192,7 +192,7 @@ namespace fenravio.MainViews
                 FontAttributes = FontAttributes.Bold,
             };
 
-            var loginButton = new Label
+            var loginLabel = new Label
             {
                 WidthRequest = MyDevice.GetScaledSize(_entryWidth / 2 + 133),
                 HeightRequest = MyDevice.GetScaledSize(_entryHeight) - MyDevice.GetScaledSize(10),
@@ -250,16 +250,16 @@ namespace fenravio.MainViews
             // tied to the label's top left further down.
             _loginButton = new Button
             {
-                WidthRequest = loginButton.WidthRequest,
-                HeightRequest = loginButton.HeightRequest,
+                WidthRequest = loginLabel.WidthRequest,
+                HeightRequest = loginLabel.HeightRequest,
                 BackgroundColor = Color.Transparent,
                 BorderRadius = 0,
             };
 
             _skipButton = new Button
             {
-                WidthRequest = skipButton.WidthRequest,
-                HeightRequest = skipButton.HeightRequest,
+                WidthRequest = skipLabel.WidthRequest,
+                HeightRequest = skipLabel.HeightRequest,
                 BackgroundColor = Color.Transparent,
                 BorderRadius = 0,
             };
@@ -322,7 +322,7 @@ namespace fenravio.MainViews
                 return sibling.Bounds.Bottom + MyDevice.GetScaledSize(_entryGap) - MyDevice.GetScaledSize(10);
             }));
 
-            _mainLayout.Children.Add(skipButton,
+            _mainLayout.Children.Add(skipLabel,
             Constraint.RelativeToView(pinEntryBox,
             (parent, sibling) =>
             {
@@ -335,8 +335,8 @@ namespace fenravio.MainViews
                 return sibling.Bounds.Bottom + MyDevice.GetScaledSize(_entryGap) + MyDevice.GetScaledSize(10);
             }));
 
-            _mainLayout.Children.Add(loginButton,
-            Constraint.RelativeToView(skipButton,
+            _mainLayout.Children.Add(loginLabel,
+            Constraint.RelativeToView(skipLabel,
             (parent, sibling) =>
             {
                 return sibling.Bounds.Right + MyDevice.GetScaledSize(15);
@@ -349,7 +349,7 @@ namespace fenravio.MainViews
 
             _mainLayout.Children.Add(registerLabel,
                 Constraint.Constant((MyDevice.ScreenWidth - registerLabel.WidthRequest) / 2),
-                Constraint.RelativeToView(loginButton,
+                Constraint.RelativeToView(loginLabel,
                 (parent, sibling) =>
                 {
                     return sibling.Bounds.Bottom + MyDevice.GetScaledSize(30);
@@ -365,24 +365,24 @@ namespace fenravio.MainViews
             // Overlay buttons are added last so they are topmost in z-order and catch taps meant
             // for the labels beneath.
             _mainLayout.Children.Add(_loginButton,
-            Constraint.RelativeToView(loginButton,
+            Constraint.RelativeToView(loginLabel,
             (parent, sibling) =>
             {
                 return sibling.Bounds.Left;
             }),
-            Constraint.RelativeToView(loginButton,
+            Constraint.RelativeToView(loginLabel,
             (parent, sibling) =>
             {
                 return sibling.Bounds.Top;
             }));
 
             _mainLayout.Children.Add(_skipButton,
-            Constraint.RelativeToView(skipButton,
+            Constraint.RelativeToView(skipLabel,
             (parent, sibling) =>
             {
                 return sibling.Bounds.Left;
             }),
-            Constraint.RelativeToView(skipButton,
+            Constraint.RelativeToView(skipLabel,
             (parent, sibling) =>
             {
                 return sibling.Bounds.Top;
