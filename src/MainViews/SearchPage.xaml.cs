@@ -249,7 +249,7 @@ namespace fenravio.MainViews
             mBoxViewList.Clear();
             mTopSellingProductList.Clear();
 
-            bool isFirst = false;
+            bool hasPreviousCategory = false;
 
             foreach (var kvp in mProductDictionary)
             {
@@ -262,9 +262,9 @@ namespace fenravio.MainViews
                         mTopSellingProductList = kvp.Value;
                     }
 
-                    // Despite its name, isFirst turns true after the first category, so a " - "
+                    // hasPreviousCategory turns true after the first category, so a " - "
                     // separator goes before every entry except the first.
-                    if (isFirst)
+                    if (hasPreviousCategory)
                     {
                         RelativeLayout subCategoryButtonParent = new RelativeLayout { BackgroundColor = Color.Transparent };
                         CustomizableLabel subCategorySeperator = new CustomizableLabel
@@ -286,7 +286,7 @@ namespace fenravio.MainViews
                     }
                     else
                     {
-                        isFirst = true;
+                        hasPreviousCategory = true;
                     }
 
                     RelativeLayout subCategoryParent = new RelativeLayout { BackgroundColor = Color.Transparent };
