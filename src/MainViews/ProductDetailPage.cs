@@ -246,8 +246,8 @@ namespace fenravio.MainViews
                 productSubInfoPanelLayout.Children.Add(subInfoLabel);
                 #endregion
 
-                #region PrizeLayout
-                var prizeLayout = new BorderAbsoluteLayout()
+                #region PriceLayout
+                var priceLayout = new BorderAbsoluteLayout()
                 {
                     WidthRequest = MyDevice.GetScaledSize(614),
                     HeightRequest = MyDevice.GetScaledSize(78),
@@ -285,12 +285,12 @@ namespace fenravio.MainViews
 
                 // Labels are centred vertically in the 78-unit panel: the title sits (78 − 30) / 2
                 // = 24 scaled units down, the price (78 − 36) / 2 = 21.
-                prizeLayout.Children.Add(titleLabel, new Point(MyDevice.GetScaledSize(26),
-                    (prizeLayout.HeightRequest - titleLabel.HeightRequest) / 2));
+                priceLayout.Children.Add(titleLabel, new Point(MyDevice.GetScaledSize(26),
+                    (priceLayout.HeightRequest - titleLabel.HeightRequest) / 2));
                 // The price is right-aligned with a 26-unit inset: x = 614 − 585 − 26 = 3 scaled
                 // units, and its text is end-aligned within its 585-unit width.
-                prizeLayout.Children.Add(priceLabel, new Point(prizeLayout.WidthRequest - priceLabel.WidthRequest - MyDevice.GetScaledSize(26),
-                    (prizeLayout.HeightRequest - priceLabel.HeightRequest) / 2));
+                priceLayout.Children.Add(priceLabel, new Point(priceLayout.WidthRequest - priceLabel.WidthRequest - MyDevice.GetScaledSize(26),
+                    (priceLayout.HeightRequest - priceLabel.HeightRequest) / 2));
 
                 #endregion
 
@@ -472,21 +472,21 @@ namespace fenravio.MainViews
 
                     // Horizontal centring uses WidthRequest values known at build time:
                     // (ScreenWidth − 614 scaled) / 2.
-                    _scrollViewLayout.Children.Add(prizeLayout, Constraint.Constant((_scrollViewLayout.WidthRequest - prizeLayout.WidthRequest) / 2),
+                    _scrollViewLayout.Children.Add(priceLayout, Constraint.Constant((_scrollViewLayout.WidthRequest - priceLayout.WidthRequest) / 2),
                         Constraint.RelativeToView(productSubInfoPanelLayout, (layout, view) => view.Bounds.Bottom + MyDevice.GetScaledSize(10)));
                 }
                 else
                 {
-                    _scrollViewLayout.Children.Add(prizeLayout, Constraint.Constant((_scrollViewLayout.WidthRequest - prizeLayout.WidthRequest) / 2),
+                    _scrollViewLayout.Children.Add(priceLayout, Constraint.Constant((_scrollViewLayout.WidthRequest - priceLayout.WidthRequest) / 2),
                         Constraint.RelativeToView(productInfoPanelLayout, (layout, view) => view.Bounds.Bottom + MyDevice.GetScaledSize(10)));
                 }
 
-                _scrollViewLayout.Children.Add(_addToCartBorder, Constraint.Constant((_scrollViewLayout.WidthRequest - _addToCartBorder.WidthRequest) / 2), Constraint.RelativeToView(prizeLayout,
+                _scrollViewLayout.Children.Add(_addToCartBorder, Constraint.Constant((_scrollViewLayout.WidthRequest - _addToCartBorder.WidthRequest) / 2), Constraint.RelativeToView(priceLayout,
                     (layout, view) => view.Bounds.Bottom + MyDevice.GetScaledSize(20)));
 
                 // CartItemLayout takes the same x and y as the Add to Cart border;
                 // ToggleCartLayouts shows only one of them.
-                _scrollViewLayout.Children.Add(CartItemLayout, Constraint.Constant((_scrollViewLayout.WidthRequest - _addToCartBorder.WidthRequest) / 2), Constraint.RelativeToView(prizeLayout,
+                _scrollViewLayout.Children.Add(CartItemLayout, Constraint.Constant((_scrollViewLayout.WidthRequest - _addToCartBorder.WidthRequest) / 2), Constraint.RelativeToView(priceLayout,
                     (layout, view) => view.Bounds.Bottom + MyDevice.GetScaledSize(20)));
 
                 if (viewedProducts.Count > 0)
