@@ -630,11 +630,11 @@ namespace fenravio.MainViews
         /// </summary>
         private void restartCartCell()
         {
-            foreach (var grid in CartCellNew.LastSixCell)
+            foreach (var cell in CartCellNew.LastSixCell)
             {
-                if (grid.product.ProductID == MyDevice.SelectedProduct.ProductID)
+                if (cell.product.ProductID == MyDevice.SelectedProduct.ProductID)
                 {
-                    grid.Restart();
+                    cell.Restart();
                 }
             }
         }
