@@ -112,7 +112,7 @@ namespace fenravio.MainViews
         {
             this.mMidLayout = new MR.Gestures.RelativeLayout
             {
-                Padding = (Thickness)0
+                Padding = 0
             };
             mainRelativeLayout.BackgroundColor = Color.FromRgb(245, 245, 245);
             mainRelativeLayout.Children.Add(mMidLayout, Constraint.Constant(0), Constraint.Constant(0));
@@ -326,8 +326,7 @@ namespace fenravio.MainViews
             if (CategoryCellNew.lastSelectedCell == null) return;
 
 
-            var categoryList = new List<Category>();
-            categoryList = CategoryModel.ParentCategoryList;
+            var categoryList = CategoryModel.ParentCategoryList;
             // IndexOf returns -1 if the stored category is no longer in the list.
             int index = categoryList.IndexOf(CategoryCellNew.lastSelectedCell);
             // Each platform picks a different target cell in the two-column grid. On iOS the index
