@@ -1448,11 +1448,7 @@ namespace fenravio.MainViews
             // event is enough because the change raises TextChanged again.
             if (entry.Text.Length > _maxCharacterNumber)
             {
-                Entry currentEntry = entry;
-
-                String currentEntryText = currentEntry.Text;
-
-                currentEntry.Text = currentEntryText.Remove(currentEntryText.Length - 1);
+                entry.Text = entry.Text.Remove(entry.Text.Length - 1);
             }
         }
 
