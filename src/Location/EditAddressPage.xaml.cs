@@ -607,8 +607,7 @@ namespace fenravio.Location
             try
             {
                 // Duration is in milliseconds, so 3000 shows the toast for three seconds.
-                var xtime = 3000;
-                UserDialogs.Instance.Toast(new ToastConfig(message).SetMessageTextColor(System.Drawing.Color.White).SetDuration(xtime));
+                UserDialogs.Instance.Toast(new ToastConfig(message).SetMessageTextColor(System.Drawing.Color.White).SetDuration(3000));
             }
             catch (Exception e)
             {
