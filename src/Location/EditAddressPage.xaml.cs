@@ -246,16 +246,16 @@ namespace fenravio.Location
             AddressClass newAddress = new AddressClass();
 
             // Name, surname and phone come from the current Parse user, not from the form.
-            newAddress.Name = ((ParseUser)ParseUser.CurrentUser).Get<string>("FirstName");
-            newAddress.Surname = ((ParseUser)ParseUser.CurrentUser).Get<string>("LastName");
-            newAddress.PhoneNumber = ((ParseUser)ParseUser.CurrentUser).Get<string>("PhoneNumber");
+            newAddress.Name = ParseUser.CurrentUser.Get<string>("FirstName");
+            newAddress.Surname = ParseUser.CurrentUser.Get<string>("LastName");
+            newAddress.PhoneNumber = ParseUser.CurrentUser.Get<string>("PhoneNumber");
             newAddress.Address = SelectedArea?.AreaName;
             newAddress.AddressDescription = SelectedBuilding?.BuildingName;
             //AddressLine3 holds the apartment number
             newAddress.AddressLine3 = ApartmenEntry.Text;
             newAddress.Note = AddressDetail.Text;
             newAddress.BuildingId = SelectedBuilding.objectId;
-            newAddress.UserID = ((ParseUser)ParseUser.CurrentUser).ObjectId;
+            newAddress.UserID = ParseUser.CurrentUser.ObjectId;
             // Saved inactive; MakeActive below activates it only after the server call succeeds.
             newAddress.IsActive = false;
             newAddress.ApartmentNumber = ApartmenEntry.Text;
