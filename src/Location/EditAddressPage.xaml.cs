@@ -106,11 +106,11 @@ namespace fenravio.Location
 
                 Buildings = BuildingModel.BuildingList?.Where(x => x?.AreaId == currentArea.objectId)?.ToList();
 
-                BuildingClass condo = Buildings?.Find(x => x?.objectId == currentBuilding.objectId);
-				SelectedBuilding = condo;
+                BuildingClass savedBuilding = Buildings?.Find(x => x?.objectId == currentBuilding.objectId);
+				SelectedBuilding = savedBuilding;
                 // A cluster building puts the form in villa mode. The building list then holds
                 // only clusters, or only non-clusters, so the picker matches the saved kind.
-                if (condo != null && condo.IsCluster)
+                if (savedBuilding != null && savedBuilding.IsCluster)
 				{
                     VillaImg.Source = "registerp_fullellipse.png";
                     ApartmentImg.Source = "registerp_emptyellipse.png";
@@ -133,7 +133,7 @@ namespace fenravio.Location
 
 
                 // Replaces the mode caption set above with the saved building's name.
-                SelectedBuilding = condo;
+                SelectedBuilding = savedBuilding;
                 SelectBuildingLabel.Text = SelectedBuilding.BuildingName;
 
                 Areas = AreaModel.AreaList?.Where(x => x?.StateId == currentState.objectId)?.ToList(); ;
