@@ -165,18 +165,18 @@ namespace fenravio.UserRegistration
                 );
 
             frontSquareBorder.Children.Add(backButton);
-            Image backIcon = new Image
+            Image logoImage = new Image
             {
                 Source = ImageSource.FromFile("registerp_800logo.png")
             };
-            backIcon.SetBinding
+            logoImage.SetBinding
                 (
                 Xamarin.Forms.AbsoluteLayout.LayoutBoundsProperty,
                                 new Binding(".", converter:
                         Common.Utilities.MyDevice.StaticScaledSizeConverter, converterParameter: "70|16|68|37|1")
                 );
 
-            frontSquareBorder.Children.Add(backIcon);
+            frontSquareBorder.Children.Add(logoImage);
             backSquareBorder.Children.Add(frontSquareBorder);
             absoluteLayout.Children.Add(backSquareBorder);
 
