@@ -85,11 +85,11 @@ namespace fenravio.Stamp
 			{
 				// Built before PopAllAsync, since popping this page runs Dispose and clears its
 				// content.
-				DiscountItemPopUpPage _discountItemPopUpPage = new DiscountItemPopUpPage(Stamp, _userStamp);
+				DiscountItemPopUpPage discountItemPopUpPage = new DiscountItemPopUpPage(Stamp, _userStamp);
 
 				await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync(true);
 				
-				await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(_discountItemPopUpPage, true);
+				await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(discountItemPopUpPage, true);
 			}
 		}
 	}
