@@ -661,8 +661,8 @@ namespace fenravio.Location
                 if (SelectedArea != null)
                 {
                     // The list is filtered by the selected area and by IsCluster matching the new
-                    // mode. Where() never returns null, so the ?. and ?? null add nothing.
-                    Buildings = BuildingModel.BuildingList.Where(x => x.AreaId == SelectedArea?.objectId && x.IsCluster == _isVillaSelected)?.ToList() ?? null;
+                    // mode.
+                    Buildings = BuildingModel.BuildingList.Where(x => x.AreaId == SelectedArea?.objectId && x.IsCluster == _isVillaSelected).ToList();
                 }
             }
         }
@@ -686,7 +686,7 @@ namespace fenravio.Location
 
                 if (SelectedArea != null)
                 {
-                    Buildings = BuildingModel.BuildingList.Where(x => x.AreaId == SelectedArea?.objectId && x.IsCluster == _isVillaSelected)?.ToList() ?? null;
+                    Buildings = BuildingModel.BuildingList.Where(x => x.AreaId == SelectedArea?.objectId && x.IsCluster == _isVillaSelected).ToList();
                 }
             }
         }
