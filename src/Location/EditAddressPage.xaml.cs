@@ -475,13 +475,13 @@ namespace fenravio.Location
             else if (selectedItem is AreaClass)
             {
                 SelectedArea = (AreaClass)selectedItem;
-                SelectAreaLabel.Text = ((AreaClass)selectedItem).AreaName;
+                SelectAreaLabel.Text = SelectedArea.AreaName;
                 SetAreaView();
             }
             else if (selectedItem is StateClass)
             {
                 SelectedState = (StateClass)selectedItem;
-                SelectStateLabel.Text = ((StateClass)selectedItem).StateName;
+                SelectStateLabel.Text = SelectedState.StateName;
                 SetStateView();
             }
             else if (selectedItem is Branch)
