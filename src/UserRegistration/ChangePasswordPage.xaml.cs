@@ -227,9 +227,9 @@ namespace fenravio.UserRegistration
 
             absoluteLayout.Children.Add(whiteSquareBorder);
 
-            AbsoluteLayout oldPasswordAbsoluteLayout = new AbsoluteLayout();
+            AbsoluteLayout fieldsAbsoluteLayout = new AbsoluteLayout();
 
-            oldPasswordAbsoluteLayout.SetBinding
+            fieldsAbsoluteLayout.SetBinding
             (
             Xamarin.Forms.AbsoluteLayout.LayoutBoundsProperty,
             new Binding(".", converter:
@@ -301,7 +301,7 @@ namespace fenravio.UserRegistration
                Common.Utilities.MyDevice.StaticScaledSizeConverter, converterParameter: "19")
                );
             oldPasswordBorder.Children.Add(_oldPasswordEntry);
-            oldPasswordAbsoluteLayout.Children.Add(oldPasswordBorder);
+            fieldsAbsoluteLayout.Children.Add(oldPasswordBorder);
 
 
 
@@ -390,7 +390,7 @@ namespace fenravio.UserRegistration
                 );
             eye1.Children.Add(eyeImage1);
             newPasswordBorder.Children.Add(eye1);
-            oldPasswordAbsoluteLayout.Children.Add(newPasswordBorder);
+            fieldsAbsoluteLayout.Children.Add(newPasswordBorder);
 
             BorderAbsoluteLayout confirmPasswordBorder = new BorderAbsoluteLayout
             {
@@ -480,7 +480,7 @@ namespace fenravio.UserRegistration
             eye2.Children.Add(eyeImage2);
             confirmPasswordBorder.Children.Add(eye2);
 
-            oldPasswordAbsoluteLayout.Children.Add(confirmPasswordBorder);
+            fieldsAbsoluteLayout.Children.Add(confirmPasswordBorder);
 
             BorderAbsoluteLayout buttonsBorder = new BorderAbsoluteLayout
             {
@@ -601,8 +601,8 @@ namespace fenravio.UserRegistration
 
 
             buttonsBorder.Children.Add(saveSquareBorder);
-            oldPasswordAbsoluteLayout.Children.Add(buttonsBorder);
-            absoluteLayout.Children.Add(oldPasswordAbsoluteLayout);
+            fieldsAbsoluteLayout.Children.Add(buttonsBorder);
+            absoluteLayout.Children.Add(fieldsAbsoluteLayout);
 
             Content = absoluteLayout;
         }
