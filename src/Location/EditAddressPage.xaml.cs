@@ -106,11 +106,11 @@ namespace fenravio.Location
 
                 Buildings = BuildingModel.BuildingList?.Where(x => x?.AreaId == currentArea.objectId)?.ToList();
 
-                BuildingClass condo = Buildings?.Find(x => x?.objectId == currentBuilding.objectId);
-				SelectedBuilding = condo;
+                BuildingClass savedBuilding = Buildings?.Find(x => x?.objectId == currentBuilding.objectId);
+				SelectedBuilding = savedBuilding;
                 // A cluster building puts the form in villa mode. The building list then holds
                 // only clusters, or only non-clusters, so the picker matches the saved kind.
-                if (condo != null && condo.IsCluster)
+                if (savedBuilding != null && savedBuilding.IsCluster)
 				{
                     VillaImg.Source = "registerp_fullellipse.png";
                     ApartmentImg.Source = "registerp_emptyellipse.png";
@@ -133,7 +133,7 @@ namespace fenravio.Location
 
 
                 // Replaces the mode caption set above with the saved building's name.
-                SelectedBuilding = condo;
+                SelectedBuilding = savedBuilding;
                 SelectBuildingLabel.Text = SelectedBuilding.BuildingName;
 
                 Areas = AreaModel.AreaList?.Where(x => x?.StateId == currentState.objectId)?.ToList(); ;
@@ -246,16 +246,16 @@ namespace fenravio.Location
             AddressClass newAddress = new AddressClass();
 
             // Name, surname and phone come from the current Parse user, not from the form.
-            newAddress.Name = ((ParseUser)ParseUser.CurrentUser).Get<string>("FirstName");
-            newAddress.Surname = ((ParseUser)ParseUser.CurrentUser).Get<string>("LastName");
-            newAddress.PhoneNumber = ((ParseUser)ParseUser.CurrentUser).Get<string>("PhoneNumber");
+            newAddress.Name = ParseUser.CurrentUser.Get<string>("FirstName");
+            newAddress.Surname = ParseUser.CurrentUser.Get<string>("LastName");
+            newAddress.PhoneNumber = ParseUser.CurrentUser.Get<string>("PhoneNumber");
             newAddress.Address = SelectedArea?.AreaName;
             newAddress.AddressDescription = SelectedBuilding?.BuildingName;
             //AddressLine3 holds the apartment number
             newAddress.AddressLine3 = ApartmenEntry.Text;
             newAddress.Note = AddressDetail.Text;
             newAddress.BuildingId = SelectedBuilding.objectId;
-            newAddress.UserID = ((ParseUser)ParseUser.CurrentUser).ObjectId;
+            newAddress.UserID = ParseUser.CurrentUser.ObjectId;
             // Saved inactive; MakeActive below activates it only after the server call succeeds.
             newAddress.IsActive = false;
             newAddress.ApartmentNumber = ApartmenEntry.Text;
@@ -475,13 +475,13 @@ namespace fenravio.Location
             else if (selectedItem is AreaClass)
             {
                 SelectedArea = (AreaClass)selectedItem;
-                SelectAreaLabel.Text = ((AreaClass)selectedItem).AreaName;
+                SelectAreaLabel.Text = SelectedArea.AreaName;
                 SetAreaView();
             }
             else if (selectedItem is StateClass)
             {
                 SelectedState = (StateClass)selectedItem;
-                SelectStateLabel.Text = ((StateClass)selectedItem).StateName;
+                SelectStateLabel.Text = SelectedState.StateName;
                 SetStateView();
             }
             else if (selectedItem is Branch)
@@ -607,8 +607,7 @@ namespace fenravio.Location
             try
             {
                 // Duration is in milliseconds, so 3000 shows the toast for three seconds.
-                var xtime = 3000;
-                UserDialogs.Instance.Toast(new ToastConfig(message).SetMessageTextColor(System.Drawing.Color.White).SetDuration(xtime));
+                UserDialogs.Instance.Toast(new ToastConfig(message).SetMessageTextColor(System.Drawing.Color.White).SetDuration(3000));
             }
             catch (Exception e)
             {
@@ -662,8 +661,8 @@ namespace fenravio.Location
                 if (SelectedArea != null)
                 {
                     // The list is filtered by the selected area and by IsCluster matching the new
-                    // mode. Where() never returns null, so the ?. and ?? null add nothing.
-                    Buildings = BuildingModel.BuildingList.Where(x => x.AreaId == SelectedArea?.objectId && x.IsCluster == _isVillaSelected)?.ToList() ?? null;
+                    // mode.
+                    Buildings = BuildingModel.BuildingList.Where(x => x.AreaId == SelectedArea?.objectId && x.IsCluster == _isVillaSelected).ToList();
                 }
             }
         }
@@ -687,7 +686,7 @@ namespace fenravio.Location
 
                 if (SelectedArea != null)
                 {
-                    Buildings = BuildingModel.BuildingList.Where(x => x.AreaId == SelectedArea?.objectId && x.IsCluster == _isVillaSelected)?.ToList() ?? null;
+                    Buildings = BuildingModel.BuildingList.Where(x => x.AreaId == SelectedArea?.objectId && x.IsCluster == _isVillaSelected).ToList();
                 }
             }
         }
