@@ -81,7 +81,7 @@ namespace tests
 			Assert.Equal(3, (int)TestApp.Stored("Feedback").Single()["Rating"]);
 			Assert.Equal(1, (int)TestApp.Stored("_User").Single()["FeedbackPromptsCount"]);
 
-			OnSignal_Definitions.HandleNotification(new OSNotification { payload = new OSNotificationPayload { title = "Hi", body = "Order sent" } });
+			OneSignal_Definitions.HandleNotification(new OSNotification { payload = new OSNotificationPayload { title = "Hi", body = "Order sent" } });
 			Assert.Contains("] Hi: Order sent", Phone.Phone.Log.ToString());
 		}
 

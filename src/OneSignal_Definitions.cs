@@ -7,7 +7,7 @@ namespace fenravio
     /// Turns an incoming OneSignal notification into a local notification, keeping only the title,
     /// body, type and a fixed set of product and outlet keys.
     /// </summary>
-    public class OnSignal_Definitions
+    public class OneSignal_Definitions
     {
         public static void HandleNotification(OSNotification notification)
         {
