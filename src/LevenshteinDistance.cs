@@ -151,13 +151,13 @@ namespace fenravio
 
                     // The candidate's product and category are looked up to see whether the input
                     // names its category.
-                    Common.Objects.Product P = ProductModel.ProductItem(currentWord);
+                    Common.Objects.Product product = ProductModel.ProductItem(currentWord);
 
 
-                    var VPRODUOCT = CategoryModel.CategoryDictionary?.Where(x => x.Key == P.RealCategoryID).First();
+                    var categoryEntry = CategoryModel.CategoryDictionary?.Where(x => x.Key == product.RealCategoryID).First();
 
                     // A category hit keeps the raw distance, so it ranks before every other tier.
-                    if (ProductModel.ContainsString(VPRODUOCT.Value.Value.Name.ToLower(), inputWord, StringComparison.OrdinalIgnoreCase))
+                    if (ProductModel.ContainsString(categoryEntry.Value.Value.Name.ToLower(), inputWord, StringComparison.OrdinalIgnoreCase))
                     {
                         dict.Add(currentWord, currentLevenshteinDistance);
                     }
