@@ -80,11 +80,11 @@ namespace fenravio
         public static String GetSuggestedWord(String inputWord, List<string> wordList)
         {
             // Start above any reachable score so the first word always becomes the suggestion.
-            float suggestedLevenshteinDistance = (float)Int16.MaxValue;
+            float suggestedLevenshteinDistance = Int16.MaxValue;
             String suggestedWord = inputWord;
             foreach (string currentWord in wordList)
             {
-                float currentLevenshteinDistance = (float)LevenshteinDistance.Compute(inputWord, currentWord,true,true);
+                float currentLevenshteinDistance = LevenshteinDistance.Compute(inputWord, currentWord,true,true);
                 // An exact match after case and space folding wins at once, and the rest of the
                 // list is skipped.
                 if (currentLevenshteinDistance == 0)
@@ -122,7 +122,7 @@ namespace fenravio
             foreach (string currentWord in wordList)
             {
 
-                float currentLevenshteinDistance = (float)LevenshteinDistance.Compute(inputWord, currentWord,true,true);
+                float currentLevenshteinDistance = LevenshteinDistance.Compute(inputWord, currentWord,true,true);
                 if (currentLevenshteinDistance == 0)
                 {
                     try
