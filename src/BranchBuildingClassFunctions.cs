@@ -56,7 +56,7 @@ namespace fenravio
             if (TableExists())
             {
                 // Rows flagged IsDeleted stay stored but are never returned.
-                return MyDevice.db.Table<BranchBuildingClass>().Where(x => !x.IsDeleted).ToList().ToList();
+                return MyDevice.db.Table<BranchBuildingClass>().Where(x => !x.IsDeleted).ToList();
             }
 
             return new List<BranchBuildingClass>();
