@@ -55,13 +55,13 @@ namespace fenravio
                 MyDevice.db.CreateTable<UserStampClass>();
 
             // SingleOrDefault throws if more than one row shares this objectId.
-            var userStampArea = MyDevice.db.Table<UserStampClass>().Where(a => a.objectId == userStamp.objectId).SingleOrDefault();
+            var userStampToUpdate = MyDevice.db.Table<UserStampClass>().Where(a => a.objectId == userStamp.objectId).SingleOrDefault();
 
-            userStampArea = userStamp;
+            userStampToUpdate = userStamp;
 
             // Update matches on the primary key of the passed object, so the lookup result is not
             // what gets written.
-            MyDevice.db.Update(userStampArea);
+            MyDevice.db.Update(userStampToUpdate);
         }
 
         public static List<UserStampClass> GetUserStamps()
