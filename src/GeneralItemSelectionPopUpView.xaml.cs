@@ -19,16 +19,16 @@ namespace fenravio
         public ObservableCollection<GeneralPopUpItemModel> Items { get; set; }
         public string PopUpTitle { get; set; }
         public GeneralPopUpItemModel SelectedItem;
-        public IPopUpInteractor buildingInteractor;
+        public IPopUpInteractor popUpInteractor;
         public static bool IsAnyAppeared { get; set; } = false;
         /// <summary>
         /// AllItems holds the full list for filtering, while Items is the part currently shown.
         /// </summary>
-        public GeneralItemSelectionPopUpView(List<GeneralPopUpItemModel> Items, IPopUpInteractor buildingInteractor, string title)
+        public GeneralItemSelectionPopUpView(List<GeneralPopUpItemModel> Items, IPopUpInteractor popUpInteractor, string title)
         {
             AllItems = new ObservableCollection<GeneralPopUpItemModel>(Items);
             this.Items = new ObservableCollection<GeneralPopUpItemModel>(Items);
-            this.buildingInteractor = buildingInteractor;
+            this.popUpInteractor = popUpInteractor;
             PopUpTitle = title;
             InitializeComponent();
             SetListViewHeight();
@@ -81,7 +81,7 @@ namespace fenravio
 
             // The item is found by Name, so duplicate names mark only the first one.
             Items.FirstOrDefault(arg => arg.Name == (e.SelectedItem as GeneralPopUpItemModel).Name).IsSelected = true;
-            buildingInteractor.OnItemSelected(e.SelectedItem as GeneralPopUpItemModel);
+            popUpInteractor.OnItemSelected(e.SelectedItem as GeneralPopUpItemModel);
             // The popup closes as soon as the interactor has been told the choice.
             await PopupNavigation.Instance.PopAsync(false);
 
