@@ -188,7 +188,7 @@ namespace fenravio
             {
                 foreach (var reward in StampRewardClassFunctions.GetStampRewards().Where(x => x.ProductId == product.ProductID).Take(product.ProductNumberInCart))
                 {
-                    StampRewardClassFunctions.RemoveStamp(reward.objectId);
+                    StampRewardClassFunctions.RemoveStampReward(reward.objectId);
                 }
                 while (product.ProductNumberInCart > 0)
                 {

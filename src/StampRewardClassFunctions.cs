@@ -85,7 +85,7 @@ namespace fenravio
             return query.ToList();
         }
 
-        public static void RemoveStamp(string objectId)
+        public static void RemoveStampReward(string objectId)
         {
             if (!TableExists())
             {
@@ -100,7 +100,7 @@ namespace fenravio
             }
         }
 
-        public static void RemoveAllStamps()
+        public static void RemoveAllStampRewards()
         {
             if (!TableExists())
             {
