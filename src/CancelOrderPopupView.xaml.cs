@@ -85,7 +85,7 @@ namespace fenravio
 				await OrderModel.CancelOrder (orderId, ProductName.Text == string.Empty ? reasonsList [ReasonPicker.SelectedIndex] : ProductName.Text);
 				await PopupNavigation.Instance.PopAsync (true);
 
-				(((Application.Current.MainPage) as ReceiptView)).ReorderFromCancelled ();
+				(Application.Current.MainPage as ReceiptView).ReorderFromCancelled ();
 
 				return;
 			}
