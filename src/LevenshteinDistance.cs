@@ -80,11 +80,11 @@ namespace fenravio
         public static String GetSuggestedWord(String inputWord, List<string> wordList)
         {
             // Start above any reachable score so the first word always becomes the suggestion.
-            float suggestedLevenshteinDistance = (float)Int16.MaxValue;
+            float suggestedLevenshteinDistance = Int16.MaxValue;
             String suggestedWord = inputWord;
             foreach (string currentWord in wordList)
             {
-                float currentLevenshteinDistance = (float)LevenshteinDistance.Compute(inputWord, currentWord,true,true);
+                float currentLevenshteinDistance = LevenshteinDistance.Compute(inputWord, currentWord,true,true);
                 // An exact match after case and space folding wins at once, and the rest of the
                 // list is skipped.
                 if (currentLevenshteinDistance == 0)
@@ -122,7 +122,7 @@ namespace fenravio
             foreach (string currentWord in wordList)
             {
 
-                float currentLevenshteinDistance = (float)LevenshteinDistance.Compute(inputWord, currentWord,true,true);
+                float currentLevenshteinDistance = LevenshteinDistance.Compute(inputWord, currentWord,true,true);
                 if (currentLevenshteinDistance == 0)
                 {
                     try
@@ -151,13 +151,13 @@ namespace fenravio
 
                     // The candidate's product and category are looked up to see whether the input
                     // names its category.
-                    Common.Objects.Product P = ProductModel.ProductItem(currentWord);
+                    Common.Objects.Product product = ProductModel.ProductItem(currentWord);
 
 
-                    var VPRODUOCT = CategoryModel.CategoryDictionary?.Where(x => x.Key == P.RealCategoryID).First();
+                    var categoryEntry = CategoryModel.CategoryDictionary?.Where(x => x.Key == product.RealCategoryID).First();
 
                     // A category hit keeps the raw distance, so it ranks before every other tier.
-                    if (ProductModel.ContainsString(VPRODUOCT.Value.Value.Name.ToLower(), inputWord, StringComparison.OrdinalIgnoreCase))
+                    if (ProductModel.ContainsString(categoryEntry.Value.Value.Name.ToLower(), inputWord, StringComparison.OrdinalIgnoreCase))
                     {
                         dict.Add(currentWord, currentLevenshteinDistance);
                     }
