@@ -74,9 +74,9 @@ public partial class App : Application
 			// previous run is reused.
 			PromotionDetailProductCell.PromotionDetailProductCellQueue = new Queue<PromotionDetailProductCell>();
 			PromotionCell.PromotionPageCellQueue = new Queue<PromotionCell>();
-			CartCellNew.LastSixCell = new Queue<CartCellNew>();
-			ProductCellNew.LastSixCell = new Queue<ProductCellNew>();
-			CategoryCellNew.LastSixCell = new Queue<CategoryCellNew>();
+			CartCellNew.BuiltCells = new Queue<CartCellNew>();
+			ProductCellNew.BuiltCells = new Queue<ProductCellNew>();
+			CategoryCellNew.BuiltCells = new Queue<CategoryCellNew>();
 			StoreInfoBranchCell.StoreInfoCellQueue = new Queue<StoreInfoBranchCell>();
 
 			Cart.ProductsInCart = new ObservableCollection<Product>();

@@ -21,7 +21,7 @@ namespace fenravio
     /// struck-through regular one while the product is in a promotion), and an ADD TO CART button
     /// (OUT OF STOCK when the active branch has none) that turns into a minus/count/plus strip once
     /// the product is in the cart. Tapping the image or the name opens the product; the heart marks
-    /// or unmarks it as a favourite. Every built cell is recorded in LastSixCell.
+    /// or unmarks it as a favourite. Every built cell is recorded in BuiltCells.
     /// </summary>
     [Preserve(AllMembers = true)]
     public class ProductCellNew : FastGridCell
@@ -29,7 +29,7 @@ namespace fenravio
         /// <summary>
         /// Must be created before the first cell is built (the app does so on start).
         /// </summary>
-        public static Queue<ProductCellNew> LastSixCell;
+        public static Queue<ProductCellNew> BuiltCells;
 
         private BorderAbsoluteLayout _mainAbsoluteLayout;
         private StackLayout _productInfoLayout;
@@ -55,8 +55,8 @@ namespace fenravio
 
         protected override void InitializeCell()
         {
-            if (!LastSixCell.Contains(this))
-                LastSixCell.Enqueue(this);
+            if (!BuiltCells.Contains(this))
+                BuiltCells.Enqueue(this);
 
             var cellWidth = CellSize.Width;
             var cellHeight = CellSize.Height;

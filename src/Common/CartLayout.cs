@@ -498,7 +498,7 @@ namespace fenravio.Common {
 		}
 
 		public void UpdateCartCellLabels() {
-			foreach (var cell in CartCellNew.LastSixCell) {
+			foreach (var cell in CartCellNew.BuiltCells) {
 				cell.UpdatePriceLabel();
 				cell.UpdateNumberLabel();
 			}

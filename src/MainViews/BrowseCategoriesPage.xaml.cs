@@ -66,11 +66,11 @@ namespace fenravio.MainViews
 
             // Category cells are tracked in a shared static list; clearing it drops references to
             // this page's cells.
-            foreach (var categoryCellNew in CategoryCellNew.LastSixCell)
+            foreach (var categoryCellNew in CategoryCellNew.BuiltCells)
             {
                 categoryCellNew.Dispose();
             }
-            CategoryCellNew.LastSixCell.Clear();
+            CategoryCellNew.BuiltCells.Clear();
 
             _gridView.Header = null;
             _gridView.ItemsSource = null;

@@ -50,11 +50,11 @@ namespace fenravio.MainViews
 
             // Cells are tracked in a static list, so they must be disposed and the list cleared
             // here, or they would outlive this page and carry over to the next instance.
-            foreach(CategoryCellNew cell in CategoryCellNew.LastSixCell)
+            foreach(CategoryCellNew cell in CategoryCellNew.BuiltCells)
             {
                 cell.Dispose();
             }
-            CategoryCellNew.LastSixCell.Clear();
+            CategoryCellNew.BuiltCells.Clear();
 
             _categoryListViewHeaderAbsoluteLayout.Dispose();
 

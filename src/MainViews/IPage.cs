@@ -87,12 +87,12 @@ namespace fenravio.MainViews
             if (OnPauseBecauseTakePhoto)
                 return;
 
-            foreach (CartCellNew cell in CartCellNew.LastSixCell)
+            foreach (CartCellNew cell in CartCellNew.BuiltCells)
             {
                 cell.Dispose();
             }
 
-            CartCellNew.LastSixCell.Clear();
+            CartCellNew.BuiltCells.Clear();
             
             // Detaching the page content before flushing the cell caches lets the old view tree be
             // collected by the GC calls that follow.

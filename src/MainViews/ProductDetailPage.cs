@@ -624,13 +624,13 @@ namespace fenravio.MainViews
         }
 
         /// <summary>
-        /// Restarts every cell in CartCellNew.LastSixCell whose product matches the selected
+        /// Restarts every cell in CartCellNew.BuiltCells whose product matches the selected
         /// product by ProductID; cells for other products are left alone, and nothing happens if no
         /// cell matches.
         /// </summary>
         private void restartCartCell()
         {
-            foreach (var cell in CartCellNew.LastSixCell)
+            foreach (var cell in CartCellNew.BuiltCells)
             {
                 if (cell.product.ProductID == MyDevice.SelectedProduct.ProductID)
                 {

@@ -47,12 +47,12 @@ namespace fenravio.MainViews
                 return;
             }
             Dispose();
-            foreach (var productCell in ProductCellNew.LastSixCell)
+            foreach (var productCell in ProductCellNew.BuiltCells)
             {
                 productCell.RemoveTapRecognizers();
             }
 
-            ProductCellNew.LastSixCell.Clear();
+            ProductCellNew.BuiltCells.Clear();
             base.OnDisappearing();
         }
         public async void Dispose()

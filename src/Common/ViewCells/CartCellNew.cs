@@ -23,7 +23,7 @@ namespace fenravio.Common.ViewCells
         /// The cells bound to a product, so the cart layout and pages can refresh or dispose them.
         /// It must be created before the first cell is bound.
         /// </summary>
-        public static Queue<CartCellNew> LastSixCell;
+        public static Queue<CartCellNew> BuiltCells;
 
         /// <summary>
         /// Per ProductID, whether a remove confirmation is open for that product; further minus
@@ -164,8 +164,8 @@ namespace fenravio.Common.ViewCells
             if (product == null)
             {
                 // An unbound cell leaves the shared queue, since its users read product.
-                if (LastSixCell != null && LastSixCell.Contains(this))
-                    LastSixCell = new Queue<CartCellNew>(LastSixCell.Where(cell => cell != this));
+                if (BuiltCells != null && BuiltCells.Contains(this))
+                    BuiltCells = new Queue<CartCellNew>(BuiltCells.Where(cell => cell != this));
                 return;
             }
 
@@ -174,15 +174,15 @@ namespace fenravio.Common.ViewCells
 
         /// <summary>
         /// Shows the bound product again from scratch: texts, image, count and price; the cell
-        /// joins LastSixCell again if a page's Dispose took it out.
+        /// joins BuiltCells again if a page's Dispose took it out.
         /// </summary>
         public void Restart()
         {
             if (product == null)
                 return;
 
-            if (!LastSixCell.Contains(this))
-                LastSixCell.Enqueue(this);
+            if (!BuiltCells.Contains(this))
+                BuiltCells.Enqueue(this);
 
             _productNameLabel.Text = product.Name;
             _productQuantityLabel.Text = product.Quantity;

@@ -21,7 +21,7 @@ namespace fenravio.Common.ViewCells
 
         public static fenravio.Common.Objects.Category lastSelectedCategory;
 
-        public static Queue<CategoryCellNew> LastSixCell;
+        public static Queue<CategoryCellNew> BuiltCells;
 
         public fenravio.Common.Objects.Category category
         {
